@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using TorlaDor.Local.Services;
+using TorlaDor.Local.ViewModels;
+
+namespace TorlaDor.Local.Views;
+
+public partial class WorkflowBuilderView : UserControl
+{
+    /// <summary>
+    /// All behaviour comes from the markup and its bound view model.
+    /// </summary>
+    public WorkflowBuilderView()
+    {
+        InitializeComponent();
+    }
+}
