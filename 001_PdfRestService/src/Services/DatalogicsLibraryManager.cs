@@ -1,6 +1,7 @@
 using Datalogics.PDFL;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using Path = System.IO.Path;
 
 namespace PdfRestService.Services
 {

@@ -217,7 +217,7 @@ namespace PdfRestService.Services
             {
                 var element = content.GetElement(i);
                 if (element is Text || element is Image || element is Datalogics.PDFL.Path) return true;
-                if (element is Group group && HasVisibleContent(group.Content)) return true;
+                if (element is Datalogics.PDFL.Group group && HasVisibleContent(group.Content)) return true;
                 if (element is Form form && HasVisibleContent(form.Content)) return true;
             }
             return false;
@@ -554,8 +554,8 @@ namespace PdfRestService.Services
                     // Latin body text stays at 0.55.
                     DatalogicsPdfService.TextScript script = DetectDominantScript(text);
                     double charAdvance = (script == DatalogicsPdfService.TextScript.Hebrew
-                        || script == DatalogicsPdfService.TextScript.JapaneseHiraganaKatakana
-                        || script == DatalogicsPdfService.TextScript.ChineseKorean)
+                        || script == DatalogicsPdfService.TextScript.Japanese
+                        || script == DatalogicsPdfService.TextScript.Han || script == DatalogicsPdfService.TextScript.Korean)
                         ? 1.0 : 0.55;
                     // With 11-pt text and a 451.28-pt line, Latin gives 451.28 / 6.05 → 74 chars
                     // and wide scripts 451.28 / 11 → 41. The script is detected from the body

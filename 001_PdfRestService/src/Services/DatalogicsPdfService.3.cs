@@ -1,6 +1,7 @@
 using Datalogics.PDFL;
 using Microsoft.Extensions.Logging;
 using PdfRestService.Models;
+using Path = System.IO.Path;
 
 namespace PdfRestService.Services;
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Datalogics.PDFL;
 using Microsoft.Extensions.Logging;
 using PdfRestService.Models;
+using Path = System.IO.Path;
 
 namespace PdfRestService.Services;
 

@@ -12,7 +12,6 @@ using Microsoft.Extensions.Options;
 using PdfRestService.Common;
 using PdfRestService.Models;
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Writer;
 
 namespace PdfRestService.Services
 {

@@ -261,7 +261,7 @@ namespace PdfRestService.Services
                 using (DatalogicsLibraryManager.Instance.Acquire())
                 using (Datalogics.PDFL.Document document = new Datalogics.PDFL.Document(uploadPath))
                 {
-                    Datalogics.PDFL.PermissionFlags flags = document.PermissionFlags;
+                    Datalogics.PDFL.DocumentPermissions flags = document.PermissionFlags;
 
                     // Each flag is tested with mask equality, so a permission counts as allowed
                     // only when all bits of that flag are set.
@@ -271,15 +271,15 @@ namespace PdfRestService.Services
                         Message = "Permissions retrieved.",
                         HasPermissionsSet = HasRestrictedPermissions(document),
                         HasOpenPassword = IsDocumentEncrypted(document),
-                        AllowPrinting = (flags & Datalogics.PDFL.PermissionFlags.Print) == Datalogics.PDFL.PermissionFlags.Print,
-                        AllowHighQualityPrinting = (flags & Datalogics.PDFL.PermissionFlags.HighPrint) == Datalogics.PDFL.PermissionFlags.HighPrint,
-                        AllowModification = (flags & Datalogics.PDFL.PermissionFlags.Edit) == Datalogics.PDFL.PermissionFlags.Edit,
-                        AllowCopy = (flags & Datalogics.PDFL.PermissionFlags.Copy) == Datalogics.PDFL.PermissionFlags.Copy,
-                        AllowFormFilling = (flags & Datalogics.PDFL.PermissionFlags.FillAndSign) == Datalogics.PDFL.PermissionFlags.FillAndSign,
-                        AllowAnnotations = (flags & Datalogics.PDFL.PermissionFlags.EditNotes) == Datalogics.PDFL.PermissionFlags.EditNotes,
-                        AllowFormSubmit = (flags & Datalogics.PDFL.PermissionFlags.FormSubmit) == Datalogics.PDFL.PermissionFlags.FormSubmit,
-                        AllowAccessibility = (flags & Datalogics.PDFL.PermissionFlags.Accessible) == Datalogics.PDFL.PermissionFlags.Accessible,
-                        AllowDocumentAssembly = (flags & Datalogics.PDFL.PermissionFlags.DocAssembly) == Datalogics.PDFL.PermissionFlags.DocAssembly
+                        AllowPrinting = (flags & Datalogics.PDFL.DocumentPermissions.Print) == Datalogics.PDFL.DocumentPermissions.Print,
+                        AllowHighQualityPrinting = (flags & Datalogics.PDFL.DocumentPermissions.HighQualityPrint) == Datalogics.PDFL.DocumentPermissions.HighQualityPrint,
+                        AllowModification = (flags & Datalogics.PDFL.DocumentPermissions.Edit) == Datalogics.PDFL.DocumentPermissions.Edit,
+                        AllowCopy = (flags & Datalogics.PDFL.DocumentPermissions.Copy) == Datalogics.PDFL.DocumentPermissions.Copy,
+                        AllowFormFilling = (flags & Datalogics.PDFL.DocumentPermissions.FillAndSign) == Datalogics.PDFL.DocumentPermissions.FillAndSign,
+                        AllowAnnotations = (flags & Datalogics.PDFL.DocumentPermissions.EditNotes) == Datalogics.PDFL.DocumentPermissions.EditNotes,
+                        AllowFormSubmit = (flags & Datalogics.PDFL.DocumentPermissions.SubmitFormData) == Datalogics.PDFL.DocumentPermissions.SubmitFormData,
+                        AllowAccessibility = (flags & Datalogics.PDFL.DocumentPermissions.Accessible) == Datalogics.PDFL.DocumentPermissions.Accessible,
+                        AllowDocumentAssembly = (flags & Datalogics.PDFL.DocumentPermissions.DocumentAssembly) == Datalogics.PDFL.DocumentPermissions.DocumentAssembly
                     };
 
                     return resp;

@@ -26,8 +26,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task ConvertToPdfAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new ConvertToPdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new ConvertToPdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.ConvertToPdfAsync(request);
@@ -41,8 +41,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task ConvertToPowerPointAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new ConvertToPdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new ConvertToPdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.ConvertToPowerPointAsync(request);
@@ -56,7 +56,7 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task OcrPdfAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
+        var service = CreateService(_mockLogger.Object);
         var request = new OcrPdfRequest
         {
             Languages = new List<string> { "Eng" }
@@ -74,9 +74,10 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task ConvertToImagesAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
+        var service = CreateService(_mockLogger.Object);
         var request = new ConvertPDFToImageRequest
         {
+            File = null!,
             Quality = ImageQuality.Medium,
             Format = "jpg",
             OutputFileName = "converted.zip"
@@ -94,8 +95,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task RedactPdfAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new RedactPdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new RedactPdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.RedactPdfAsync(request);
@@ -109,8 +110,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task FlattenTransparenciesAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new ConvertToPdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new ConvertToPdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.FlattenTransparenciesAsync(request);
@@ -124,8 +125,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task FlattenAnnotationsAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new ConvertToPdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new ConvertToPdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.FlattenAnnotationsAsync(request);
@@ -139,8 +140,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task LinearizePdfAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new LinearizePdfRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new LinearizePdfRequest { OutputFileName = "out.pdf" };
 
         // Act
         var response = await service.LinearizePdfAsync(request);
@@ -154,8 +155,8 @@ public class DatalogicsPdfServiceTests : DatalogicsTestBase
     public async Task ConvertToPdfXAsync_WithNullFile_ReturnsUnsuccessfulResponse()
     {
         // Arrange
-        var service = new DatalogicsPdfService(_mockConfig.Object, _mockLogger.Object);
-        var request = new ConvertToPdfXRequest();
+        var service = CreateService(_mockLogger.Object);
+        var request = new ConvertToPdfXRequest { OutputFileName = "out.pdf", PdfXCompliance = PdfXType.X4 };
 
         // Act
         var response = await service.ConvertToPdfXAsync(request);

@@ -1,0 +1,217 @@
+// Part of the stand-in for the Datalogics PDF Library (see README.md): page content as a list of
+// elements (text, paths, images, forms and groups) and the values they are drawn with.
+
+namespace Datalogics.PDFL
+{
+    /// <summary>The elements of a page, form or group, in drawing order.</summary>
+    public partial class Content
+    {
+        private Content()
+        {
+        }
+
+        /// <summary>Number of elements.</summary>
+        public int NumElements => throw new NotSupportedException("Content.NumElements: issue 5");
+
+        /// <summary>The element at <paramref name="index"/>.</summary>
+        public Element GetElement(int index) => throw new NotSupportedException("Content.GetElement: issue 5");
+
+        /// <summary>Appends <paramref name="element"/>; it is drawn last.</summary>
+        public void AddElement(Element element) => throw new NotSupportedException("Content.AddElement: issue 5");
+    }
+
+    /// <summary>A drawable element of page content.</summary>
+    public abstract partial class Element
+    {
+        private protected Element()
+        {
+        }
+
+        /// <summary>Scales the element in page space (its position included).</summary>
+        public void Scale(double sx, double sy) => throw new NotSupportedException("Element.Scale: issue 5");
+
+        /// <summary>Moves the element by h, v in page space.</summary>
+        public void Translate(double h, double v) => throw new NotSupportedException("Element.Translate: issue 5");
+    }
+
+    /// <summary>A text element made of runs.</summary>
+    public partial class Text : Element
+    {
+        private readonly List<TextRun> _runs = new();
+
+        /// <summary>Creates an empty text element.</summary>
+        public Text()
+        {
+        }
+
+        /// <summary>Number of runs.</summary>
+        public int NumberOfRuns => _runs.Count;
+
+        /// <summary>The run at <paramref name="index"/>.</summary>
+        public TextRun GetRun(int index) => _runs[index];
+
+        /// <summary>Appends a run.</summary>
+        public void AddRun(TextRun run) => _runs.Add(run);
+    }
+
+    /// <summary>A run of text in one font, colour and position.</summary>
+    public class TextRun
+    {
+        /// <summary>Creates a run: <paramref name="matrix"/> places it and holds the font size as its scale.</summary>
+        public TextRun(string text, Font font, GraphicState graphicState, TextState textState, Matrix matrix)
+        {
+            Text = text;
+            Font = font;
+            GraphicState = graphicState;
+            TextState = textState;
+            Matrix = matrix;
+        }
+
+        /// <summary>The colours the run is drawn with.</summary>
+        public GraphicState GraphicState { get; }
+
+        /// <summary>The run's text.</summary>
+        internal string Text { get; }
+
+        /// <summary>The run's font.</summary>
+        internal Font Font { get; }
+
+        /// <summary>The run's text state.</summary>
+        internal TextState TextState { get; }
+
+        /// <summary>The run's text matrix.</summary>
+        internal Matrix Matrix { get; }
+    }
+
+    /// <summary>Text settings of a run (spacing, rise, rendering mode); the defaults are used.</summary>
+    public class TextState
+    {
+        /// <summary>Creates the default text state.</summary>
+        public TextState()
+        {
+        }
+    }
+
+    /// <summary>The colours an element is drawn with.</summary>
+    public class GraphicState
+    {
+        /// <summary>Creates a state that fills and strokes in black.</summary>
+        public GraphicState()
+        {
+        }
+
+        /// <summary>The fill colour.</summary>
+        public Color FillColor { get; set; } = new(0, 0, 0);
+
+        /// <summary>The stroke colour.</summary>
+        public Color StrokeColor { get; internal set; } = new(0, 0, 0);
+    }
+
+    /// <summary>A font, known by name.</summary>
+    public class Font
+    {
+        /// <summary>Creates the font <paramref name="name"/>.</summary>
+        public Font(string name)
+            : this(name, 0)
+        {
+        }
+
+        /// <summary>Creates the font <paramref name="name"/> with creation options.</summary>
+        public Font(string name, FontCreateFlags flags)
+        {
+            Name = name;
+            Flags = flags;
+        }
+
+        /// <summary>The name the font was created with.</summary>
+        internal string Name { get; }
+
+        /// <summary>The creation options.</summary>
+        internal FontCreateFlags Flags { get; }
+
+        /// <summary>Width of <paramref name="text"/> at <paramref name="fontSize"/>, in points.</summary>
+        public double MeasureTextWidth(string text, double fontSize) => throw new NotSupportedException("Font.MeasureTextWidth: issue 5");
+    }
+
+    /// <summary>A path element: segments, and how they are painted.</summary>
+    public partial class Path : Element
+    {
+        private readonly List<(char Op, Point? Point)> _segments = new();
+
+        /// <summary>Creates an empty path.</summary>
+        public Path()
+        {
+        }
+
+        /// <summary>The colours the path is painted with.</summary>
+        public GraphicState GraphicState { get; set; } = new();
+
+        /// <summary>How the path is painted.</summary>
+        public PathPaintOpFlags PaintOp { internal get; set; }
+
+        /// <summary>The segments: 'm' move, 'l' line, 'h' close (with no point).</summary>
+        internal IReadOnlyList<(char Op, Point? Point)> Segments => _segments;
+
+        /// <summary>Starts a new subpath at <paramref name="point"/>.</summary>
+        public void MoveTo(Point point) => _segments.Add(('m', point));
+
+        /// <summary>Adds a line to <paramref name="point"/>.</summary>
+        public void AddLine(Point point) => _segments.Add(('l', point));
+
+        /// <summary>Closes the current subpath.</summary>
+        public void ClosePath() => _segments.Add(('h', null));
+    }
+
+    /// <summary>A form XObject placed on the page.</summary>
+    public partial class Form : Element
+    {
+        private Form()
+        {
+        }
+
+        /// <summary>The form's own content.</summary>
+        public Content Content => throw new NotSupportedException("Form.Content: issue 5");
+    }
+
+    /// <summary>A group of elements.</summary>
+    public partial class Group : Element
+    {
+        private Group()
+        {
+        }
+
+        /// <summary>The group's content.</summary>
+        public Content Content => throw new NotSupportedException("Group.Content: issue 5");
+    }
+
+    /// <summary>An image: an image element of page content, or a rendered page.</summary>
+    public partial class Image : Element, IDisposable
+    {
+        /// <summary>Loads the image file at <paramref name="path"/> for use in <paramref name="document"/>, placed at the origin in its own size.</summary>
+        public Image(string path, Document document) => throw new NotSupportedException("Image..ctor: issue 5");
+
+        /// <summary>The image's colour space.</summary>
+        public ColorSpace ColorSpace => throw new NotSupportedException("Image.ColorSpace: issue 5");
+
+        /// <summary>Where the image is placed: A and D are its width and height on the page.</summary>
+        public Matrix Matrix => throw new NotSupportedException("Image.Matrix: issue 5");
+
+        /// <summary>Width in pixels.</summary>
+        public int Width => throw new NotSupportedException("Image.Width: issue 6");
+
+        /// <summary>Height in pixels.</summary>
+        public int Height => throw new NotSupportedException("Image.Height: issue 6");
+
+        /// <summary>Writes the image to <paramref name="path"/> as <paramref name="type"/>.</summary>
+        public void Save(string path, ImageType type) => throw new NotSupportedException("Image.Save: issue 6");
+
+        /// <summary>Writes the image to <paramref name="path"/> as <paramref name="type"/> with the given compression.</summary>
+        public void Save(string path, ImageType type, ImageSaveParams parameters) => throw new NotSupportedException("Image.Save: issue 6");
+
+        /// <summary>Releases the image.</summary>
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,51 @@
+// Part of the stand-in for the Datalogics PDF Library (see README.md): the library session and
+// the exception every library failure is reported with. The stand-in needs no runtime set-up, so
+// a session only records its font folders.
+
+namespace Datalogics.PDFL
+{
+    /// <summary>A library session; documents are worked on while one is open.</summary>
+    public class Library : IDisposable
+    {
+        private readonly List<string> _fontDirectories;
+        private readonly LibraryFlags _flags;
+
+        /// <summary>Starts a session with the folders fonts are looked up in.</summary>
+        public Library(IList<string> fontDirectories, LibraryFlags flags)
+        {
+            _fontDirectories = fontDirectories?.ToList() ?? new List<string>();
+            _flags = flags;
+        }
+
+        /// <summary>Ends the session.</summary>
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    /// <summary>A failure reported by the library, with its error code.</summary>
+    public class LibraryException : Exception
+    {
+        /// <summary>The code used for a file that cannot be opened or read.</summary>
+        internal const int CannotOpenFile = 1;
+
+        /// <summary>The code used for a wrong or missing password.</summary>
+        internal const int BadPassword = 2;
+
+        /// <summary>The code used for a page index or range outside the document.</summary>
+        internal const int BadPageIndex = 3;
+
+        /// <summary>The code used for a document that cannot be written.</summary>
+        internal const int CannotSave = 4;
+
+        internal LibraryException(string message, int errorCode, Exception? inner = null)
+            : base(message, inner)
+        {
+            ErrorCode = errorCode;
+        }
+
+        /// <summary>The error code of the failure.</summary>
+        public int ErrorCode { get; }
+    }
+}

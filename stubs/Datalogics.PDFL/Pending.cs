@@ -1,0 +1,87 @@
+// Part of the stand-in for the Datalogics PDF Library (see README.md): the members of Document
+// and Page whose work belongs to a later issue. Each throws NotSupportedException naming its
+// issue until that issue moves it, done, into a file of its own.
+
+namespace Datalogics.PDFL
+{
+    public partial class Document
+    {
+        /// <summary>The document catalog.</summary>
+        public PDFDict Root => throw new NotSupportedException("Document.Root: issue 4");
+
+        /// <summary>The root of the bookmark tree (it has no title of its own).</summary>
+        public Bookmark BookmarkRoot => throw new NotSupportedException("Document.BookmarkRoot: issue 4");
+
+        /// <summary>The permissions the document grants to whoever opened it.</summary>
+        public DocumentPermissions PermissionFlags => throw new NotSupportedException("Document.PermissionFlags: issue 4");
+
+        /// <summary>Whether the file is linearized.</summary>
+        public bool IsLinearized => throw new NotSupportedException("Document.IsLinearized: issue 4");
+
+        /// <summary>The base URI of the document's links.</summary>
+        public string BaseURI => throw new NotSupportedException("Document.BaseURI: issue 4");
+
+        /// <summary>The PDF version, such as "1.7".</summary>
+        public string VersionString => throw new NotSupportedException("Document.VersionString: issue 4");
+
+        /// <summary>The XMP metadata packet.</summary>
+        public string XMPMetadata
+        {
+            get => throw new NotSupportedException("Document.XMPMetadata: issue 4");
+            set => throw new NotSupportedException("Document.XMPMetadata: issue 4");
+        }
+
+        /// <summary>Returns the name tree <paramref name="name"/> of the catalog's Names dictionary, or null.</summary>
+        public NameTree? GetNameTree(string name) => throw new NotSupportedException("Document.GetNameTree: issue 4");
+
+        /// <summary>Encrypts the document with the given passwords and permissions.</summary>
+        public void Secure(PermissionFlags permissions, string ownerPassword, string userPassword, EncryptionType encryption, bool encryptMetadata) =>
+            throw new NotSupportedException("Document.Secure: issue 4");
+
+        /// <summary>Turns XFA form fields into AcroForm fields.</summary>
+        public void ConvertXFAFieldsToAcroFormFields() => throw new NotSupportedException("Document.ConvertXFAFieldsToAcroFormFields: issue 4");
+
+        /// <summary>Applies every redaction marked on the pages.</summary>
+        public void ApplyRedactions() => throw new NotSupportedException("Document.ApplyRedactions: issue 5");
+
+        /// <summary>Converts the colours of every page.</summary>
+        public void ColorConvertPages(ColorConvertParams parameters) => throw new NotSupportedException("Document.ColorConvertPages: issue 5");
+
+        /// <summary>Embeds the fonts the document uses.</summary>
+        public void EmbedFonts() => throw new NotSupportedException("Document.EmbedFonts: issue 5");
+
+        /// <summary>Flattens transparency on every page.</summary>
+        public void FlattenTransparency() => throw new NotSupportedException("Document.FlattenTransparency: issue 5");
+
+        /// <summary>Adds a text watermark to every page.</summary>
+        public void Watermark(WatermarkTextParams textParams, WatermarkParams watermarkParams) =>
+            throw new NotSupportedException("Document.Watermark: issue 5");
+    }
+
+    public partial class Page
+    {
+        /// <summary>The page dictionary.</summary>
+        public PDFDict PDFDict => throw new NotSupportedException("Page.PDFDict: issue 4");
+
+        /// <summary>Number of annotations on the page.</summary>
+        public int NumAnnotations => throw new NotSupportedException("Page.NumAnnotations: issue 4");
+
+        /// <summary>Returns the annotation at <paramref name="index"/>.</summary>
+        public Annotation GetAnnotation(int index) => throw new NotSupportedException("Page.GetAnnotation: issue 4");
+
+        /// <summary>Removes the annotation at <paramref name="index"/>.</summary>
+        public void RemoveAnnotation(int index) => throw new NotSupportedException("Page.RemoveAnnotation: issue 4");
+
+        /// <summary>The page's content as elements.</summary>
+        public Content Content => throw new NotSupportedException("Page.Content: issue 5");
+
+        /// <summary>Writes the elements of <see cref="Content"/> back into the page's content stream.</summary>
+        public void UpdateContent() => throw new NotSupportedException("Page.UpdateContent: issue 5");
+
+        /// <summary>Whether the page uses transparency.</summary>
+        public bool HasTransparency(bool includeAnnotations) => throw new NotSupportedException("Page.HasTransparency: issue 5");
+
+        /// <summary>Renders the <paramref name="area"/> of the page to an image.</summary>
+        public Image GetImage(Rect area, PageImageParams parameters) => throw new NotSupportedException("Page.GetImage: issue 6");
+    }
+}
