@@ -41,17 +41,8 @@ namespace Datalogics.PDFL
         /// <summary>Turns XFA form fields into AcroForm fields.</summary>
         public void ConvertXFAFieldsToAcroFormFields() => throw new NotSupportedException("Document.ConvertXFAFieldsToAcroFormFields: issue 4");
 
-        /// <summary>Applies every redaction marked on the pages.</summary>
-        public void ApplyRedactions() => throw new NotSupportedException("Document.ApplyRedactions: issue 5");
-
-        /// <summary>Converts the colours of every page.</summary>
-        public void ColorConvertPages(ColorConvertParams parameters) => throw new NotSupportedException("Document.ColorConvertPages: issue 5");
-
         /// <summary>Embeds the fonts the document uses.</summary>
         public void EmbedFonts() => throw new NotSupportedException("Document.EmbedFonts: issue 5");
-
-        /// <summary>Flattens transparency on every page.</summary>
-        public void FlattenTransparency() => throw new NotSupportedException("Document.FlattenTransparency: issue 5");
 
         /// <summary>Adds a text watermark to every page.</summary>
         public void Watermark(WatermarkTextParams textParams, WatermarkParams watermarkParams) =>
@@ -77,9 +68,6 @@ namespace Datalogics.PDFL
 
         /// <summary>Writes the elements of <see cref="Content"/> back into the page's content stream.</summary>
         public void UpdateContent() => throw new NotSupportedException("Page.UpdateContent: issue 5");
-
-        /// <summary>Whether the page uses transparency.</summary>
-        public bool HasTransparency(bool includeAnnotations) => throw new NotSupportedException("Page.HasTransparency: issue 5");
 
         /// <summary>Renders the <paramref name="area"/> of the page to an image.</summary>
         public Image GetImage(Rect area, PageImageParams parameters) => throw new NotSupportedException("Page.GetImage: issue 6");

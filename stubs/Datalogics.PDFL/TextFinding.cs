@@ -1,6 +1,8 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): finding words and text on
 // pages, and marking found text for redaction.
 
+using System.Text.RegularExpressions;
+
 namespace Datalogics.PDFL
 {
     /// <summary>Options of the word finders.</summary>
@@ -65,13 +67,41 @@ namespace Datalogics.PDFL
     /// <summary>Finds text matching a regular expression across a document's pages.</summary>
     public class DocTextFinder : IDisposable
     {
-        /// <summary>Creates a text finder for <paramref name="document"/>.</summary>
-        public DocTextFinder(Document document, WordFinderConfig config) =>
-            throw new NotSupportedException("DocTextFinder..ctor: issue 5");
+        private readonly Document _document;
 
-        /// <summary>The matches of <paramref name="regex"/> on the pages <paramref name="firstPage"/> to <paramref name="lastPage"/> (0-based).</summary>
-        public IList<DocTextFinderMatch> GetMatchList(int firstPage, int lastPage, string regex) =>
-            throw new NotSupportedException("DocTextFinder.GetMatchList: issue 5");
+        /// <summary>Creates a text finder for <paramref name="document"/>.</summary>
+        public DocTextFinder(Document document, WordFinderConfig config)
+        {
+            // The options change nothing here: the text keeps its spaces and ligatures as the
+            // content draws them, and words split by a hyphen are not joined.
+            _document = document;
+        }
+
+        /// <summary>
+        /// The matches of <paramref name="regex"/> on the pages <paramref name="firstPage"/> to
+        /// <paramref name="lastPage"/> (0-based), in page and text order. The text of each page is
+        /// its letters as PdfPig reads them (see <see cref="PageLetters"/>); a match stays within
+        /// one page, and gets one quad for each line it covers.
+        /// </summary>
+        public IList<DocTextFinderMatch> GetMatchList(int firstPage, int lastPage, string regex)
+        {
+            if (firstPage < 0 || lastPage < firstPage || lastPage >= _document.NumPages)
+                throw new LibraryException($"Pages {firstPage}..{lastPage} are not in the document ({_document.NumPages} pages).", LibraryException.BadPageIndex);
+            var expression = new Regex(regex, RegexOptions.None, TimeSpan.FromSeconds(10));
+            var matches = new List<DocTextFinderMatch>();
+            using var pdf = _document.OpenWithPdfPig();
+            for (var pageIndex = firstPage; pageIndex <= lastPage; pageIndex++)
+            {
+                var page = PageLetters.Read(pdf.GetPage(pageIndex + 1));
+                foreach (Match match in expression.Matches(page.Text))
+                {
+                    var letters = page.LettersOf(match.Index, match.Length);
+                    if (letters.Count > 0)
+                        matches.Add(new DocTextFinderMatch(match.Value, [new DocTextFinderQuadInfo(pageIndex, page.QuadsOf(letters))]));
+                }
+            }
+            return matches;
+        }
 
         /// <summary>Releases the finder.</summary>
         public void Dispose()
@@ -115,16 +145,41 @@ namespace Datalogics.PDFL
     /// <summary>An area of a page marked for redaction; <see cref="Document.ApplyRedactions"/> removes what lies under it.</summary>
     public class Redaction
     {
-        /// <summary>Marks <paramref name="quads"/> on <paramref name="page"/> for redaction.</summary>
-        public Redaction(Page page, IList<Quad> quads, Color color) => throw new NotSupportedException("Redaction..ctor: issue 5");
+        /// <summary>Marks <paramref name="quads"/> on <paramref name="page"/> for redaction, outlined in <paramref name="color"/>.</summary>
+        public Redaction(Page page, IList<Quad> quads, Color color)
+        {
+            Page = page;
+            Quads = quads.ToList();
+            FillColor = color;
+            page.Document.AddRedaction(this);
+        }
 
         /// <summary>Whether the area is filled once redacted.</summary>
         public bool FillNormal
         {
-            set => throw new NotSupportedException("Redaction.FillNormal: issue 5");
+            set => Filled = value;
         }
 
+        /// <summary>The page the area is on.</summary>
+        internal Page Page { get; }
+
+        /// <summary>The area.</summary>
+        internal IReadOnlyList<Quad> Quads { get; }
+
+        /// <summary>Whether <see cref="Document.ApplyRedactions"/> fills the area.</summary>
+        internal bool Filled { get; private set; }
+
+        /// <summary>The colour the area is filled with: the marking colour until another is set.</summary>
+        internal Color FillColor { get; private set; }
+
+        /// <summary>The opacity of the fill.</summary>
+        internal double FillAlpha { get; private set; } = 1;
+
         /// <summary>Sets the colour and opacity the area is filled with.</summary>
-        public void SetFillColor(Color color, double alpha) => throw new NotSupportedException("Redaction.SetFillColor: issue 5");
+        public void SetFillColor(Color color, double alpha)
+        {
+            FillColor = color;
+            FillAlpha = Math.Clamp(alpha, 0, 1);
+        }
     }
 }
