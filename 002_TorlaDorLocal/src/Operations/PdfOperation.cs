@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Microsoft.AspNetCore.Http;
 using TorlaDor.Local.Services;
 using TorlaDor.Local.ViewModels;
@@ -184,14 +185,14 @@ public sealed class OperationContext
     /// <summary>Returns an integer parameter value.</summary>
     public int Int(string key, int fallback = 0)
         => _params.TryGetValue(key, out var v) && v != null
-           && int.TryParse(v.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var i)
+           && int.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var i)
             ? i
             : fallback;
 
     /// <summary>Returns a double parameter value.</summary>
     public double Dbl(string key, double fallback = 0)
         => _params.TryGetValue(key, out var v) && v != null
-           && double.TryParse(v.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var d)
+           && double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var d)
             ? d
             : fallback;
 

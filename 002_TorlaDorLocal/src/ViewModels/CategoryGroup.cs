@@ -1,8 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorlaDor.Core.Workflows;
-using TorlaDor.Local.Dialogs;
 using TorlaDor.Local.Operations;
 using TorlaDor.Local.Services;
 

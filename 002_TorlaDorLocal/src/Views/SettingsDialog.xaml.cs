@@ -43,7 +43,7 @@ public partial class SettingsDialog : Window
     private void OnSave(object sender, RoutedEventArgs e)
     {
         var s = SettingsService.Current;
-        s.SaveMode = DefaultRadio.IsChecked == true ? SaveMode.UseDefaultFolder : SaveMode.AskEachTime;
+        s.SaveMode = DefaultRadio.IsChecked == true ? SaveMode.UseDefaultFolder : SaveMode.AskEveryTime;
         // Blank input is stored as null, meaning no default folder.
         s.DefaultOutputFolder = string.IsNullOrWhiteSpace(FolderBox.Text) ? null : FolderBox.Text.Trim();
         s.OpenFolderAfterSave = RevealCheck.IsChecked == true;

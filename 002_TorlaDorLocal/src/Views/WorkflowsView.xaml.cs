@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TorlaDor.Local.Services;
 using TorlaDor.Local.ViewModels;
-using TorlaDor.Core.Workflows;
 
 namespace TorlaDor.Local.Views;
 
