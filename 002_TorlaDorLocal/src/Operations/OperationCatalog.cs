@@ -7,6 +7,7 @@ using TorlaDor.Local.ViewModels;
 using PdfRestService;
 using PdfRestService.Models;
 using PdfRestService.Services;
+using PdfRestService.Common;
 
 namespace TorlaDor.Local.Operations;
 
