@@ -7,7 +7,6 @@ using TorlaDor.Local.ViewModels;
 using PdfRestService;
 using PdfRestService.Models;
 using PdfRestService.Services;
-using PdfRestService.Common;
 
 namespace TorlaDor.Local.Operations;
 

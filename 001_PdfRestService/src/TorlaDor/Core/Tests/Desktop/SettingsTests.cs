@@ -1,6 +1,5 @@
 using TorlaDor.Local.Operations;
 using TorlaDor.Local.Services;
-using Xunit;
 
 namespace TorlaDor.Core.Tests.Desktop;
 

@@ -1,36 +1,20 @@
+using TorlaDor.Core.Tests.Services;
 using TorlaDor.Local.Operations;
 using TorlaDor.Local.Services;
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
-using Xunit;
 
 namespace TorlaDor.Core.Tests.Desktop;
 
 /// <summary>Saved workflows and the runner that chains catalog operations, as the app joins them.</summary>
 [Collection("DatalogicsSerialTests")]
-public class WorkflowTests : IDisposable
+public class WorkflowTests : DatalogicsTestBase
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("torladorwf").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
     private static WorkflowStep Step(string id, params (string Key, object? Value)[] parameters) =>
         new() { OperationId = id, Parameters = parameters.ToDictionary(p => p.Key, p => p.Value) };
 
-    /// <summary>Writes a PDF whose page n reads "Page n".</summary>
-    private string MakePdf(int pages)
-    {
-        var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        for (var n = 1; n <= pages; n++)
-            builder.AddPage(PageSize.A4).AddText($"Page {n}", 12, new PdfPoint(72, 720), font);
-        var path = Path.Combine(_dir, "input.pdf");
-        File.WriteAllBytes(path, builder.Build());
-        return path;
-    }
+    /// <summary>A PDF whose page n reads "Page n".</summary>
+    private string NumberedPdf(int pages) =>
+        WritePdf("input.pdf", Enumerable.Range(1, pages).Select(n => new[] { $"Page {n}" }).ToArray());
 
     [Fact]
     public void Store_SavedWorkflow_IsListedAfterReload_AndGoneAfterDelete()
@@ -59,11 +43,12 @@ public class WorkflowTests : IDisposable
             Steps = { Step("rotate", ("angle", "90"), ("pages", "")), Step("remove-pages", ("pages", "2")) },
         };
 
-        var result = await WorkflowRunner.RunAsync(def, MakePdf(3), PdfEngine.PdfService);
+        var result = await WorkflowRunner.RunAsync(def, NumberedPdf(3), PdfEngine.PdfService);
 
         Assert.True(result.Success, result.Message);
+        // Page.Text rather than words: the word splitter reads rotated pages letter by letter.
         using var doc = PdfDocument.Open(result.Bytes!);
-        Assert.Equal(new[] { "Page 1", "Page 3" }, doc.GetPages().Select(p => p.Text.Trim()));
+        Assert.Equal(new[] { "Page 1", "Page 3" }, doc.GetPages().Select(p => p.Text));
         Assert.All(doc.GetPages(), p => Assert.Equal(90, p.Rotation.Value));
     }
 
@@ -78,7 +63,7 @@ public class WorkflowTests : IDisposable
         };
         var progress = new List<string>();
 
-        var result = await WorkflowRunner.RunAsync(def, MakePdf(2), PdfEngine.PdfService, progress.Add);
+        var result = await WorkflowRunner.RunAsync(def, NumberedPdf(2), PdfEngine.PdfService, progress.Add);
 
         Assert.False(result.Success);
         Assert.StartsWith("Step 2 (Reorder Pages) failed", result.Message);
@@ -91,7 +76,7 @@ public class WorkflowTests : IDisposable
         var def = new WorkflowDefinition { Name = "text first", Steps = { Step("extract-text"), Step("rotate") } };
         var progress = new List<string>();
 
-        var result = await WorkflowRunner.RunAsync(def, MakePdf(1), PdfEngine.PdfService, progress.Add);
+        var result = await WorkflowRunner.RunAsync(def, NumberedPdf(1), PdfEngine.PdfService, progress.Add);
 
         Assert.False(result.Success);
         Assert.StartsWith("Step 1 (Extract Text) does not produce a PDF", result.Message);

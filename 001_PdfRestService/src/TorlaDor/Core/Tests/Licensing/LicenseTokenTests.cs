@@ -2,7 +2,6 @@ using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using TorlaDor.Core.Licensing;
-using Xunit;
 
 namespace TorlaDor.Core.Tests.Licensing;
 
