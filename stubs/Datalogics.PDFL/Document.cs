@@ -35,6 +35,7 @@ namespace Datalogics.PDFL
         public Document()
         {
             _pdf = new PdfDocument();
+            PrepareForPdfSharp(_pdf);
         }
 
         /// <summary>Opens the PDF file at <paramref name="path"/>.</summary>
@@ -61,7 +62,16 @@ namespace Datalogics.PDFL
         private Document(byte[] bytes, string? password)
         {
             _password = password;
-            _pdf = Open(bytes, password, PdfDocumentOpenMode.Modify);
+            try
+            {
+                _pdf = Open(bytes, password, PdfDocumentOpenMode.Modify);
+            }
+            catch (LibraryException ex) when (password == null && ex.InnerException?.Message.Contains("owner password is required", StringComparison.Ordinal) == true)
+            {
+                // A file protected by an owner password alone opens for everyone, but PDFsharp
+                // changes it only with that password: it is opened for reading and copying pages.
+                _pdf = Open(bytes, null, PdfDocumentOpenMode.Import);
+            }
             _openedBytes = bytes;
         }
 
@@ -215,6 +225,10 @@ namespace Datalogics.PDFL
             var oldPages = new Dictionary<PdfPage, int>(ReferenceEqualityComparer.Instance);
             for (var i = 0; i < _pdf.PageCount; i++)
                 oldPages[_pdf.Pages[i]] = i;
+            // PDFsharp writes its own name as Producer (and as Creator when there is none): the
+            // document's own entries are put back by an update appended to the file.
+            // (PDFsharp's DictionaryElements cannot CopyTo, so ToList goes through Select.)
+            var info = _pdf.Info.Elements.Select(entry => entry).ToList();
             byte[] bytes;
             try
             {
@@ -225,6 +239,15 @@ namespace Datalogics.PDFL
             catch (Exception ex) when (ex is InvalidOperationException or PdfSharpException)
             {
                 throw new LibraryException($"The document cannot be saved: {ex.Message}", LibraryException.CannotSave, ex);
+            }
+            if (!SavedFileUpdate.IsEncrypted(bytes))
+            {
+                var replacements = new Dictionary<int, string>();
+                var infoNumber = SavedFileUpdate.InfoObjectNumber(bytes);
+                if (infoNumber > 0)
+                    replacements[infoNumber] = SavedFileUpdate.DictionaryText(info);
+                CollectSavedObjectReplacements(bytes, replacements);
+                bytes = SavedFileUpdate.Append(bytes, replacements);
             }
             stream.Write(bytes);
 
@@ -240,6 +263,12 @@ namespace Datalogics.PDFL
             _version++;
             _openedBytes = bytes;
         }
+
+        /// <summary>
+        /// Lets another part of the class replace objects of a file PDFsharp has just written
+        /// (object number to object text), through the update appended by <see cref="SaveFull"/>.
+        /// </summary>
+        partial void CollectSavedObjectReplacements(byte[] saved, Dictionary<int, string> replacements);
 
         /// <summary>Records a page handle, so that a save can point it at the re-read page.</summary>
         internal void TrackPage(Page page) => _pageHandles.Add(new WeakReference<Page>(page));
@@ -301,14 +330,24 @@ namespace Datalogics.PDFL
             MarkChanged();
         }
 
+        /// <summary>
+        /// Stops PDFsharp from adding a transparency group to every page it writes, which would
+        /// make every saved page look as if it used transparency.
+        /// </summary>
+        private static PdfDocument PrepareForPdfSharp(PdfDocument pdf)
+        {
+            pdf.Options.ColorMode = PdfColorMode.Undefined;
+            return pdf;
+        }
+
         private static PdfDocument Open(byte[] bytes, string? password, PdfDocumentOpenMode mode)
         {
             try
             {
                 using var stream = new MemoryStream(bytes, false);
-                return password == null
+                return PrepareForPdfSharp(password == null
                     ? PdfReader.Open(stream, mode)
-                    : PdfReader.Open(stream, password, mode);
+                    : PdfReader.Open(stream, password, mode));
             }
             catch (PdfReaderException ex) when (ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
             {

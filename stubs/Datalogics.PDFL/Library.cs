@@ -1,20 +1,17 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): the library session and
-// the exception every library failure is reported with. The stand-in needs no runtime set-up, so
-// a session only records its font folders.
+// the exception every library failure is reported with. The stand-in needs no runtime set-up.
 
 namespace Datalogics.PDFL
 {
     /// <summary>A library session; documents are worked on while one is open.</summary>
     public class Library : IDisposable
     {
-        private readonly List<string> _fontDirectories;
-        private readonly LibraryFlags _flags;
-
-        /// <summary>Starts a session with the folders fonts are looked up in.</summary>
+        /// <summary>
+        /// Starts a session. The stand-in writes text in the standard 14 fonts only, which need no
+        /// font file, so the font folders are not searched; no option changes what it does.
+        /// </summary>
         public Library(IList<string> fontDirectories, LibraryFlags flags)
         {
-            _fontDirectories = fontDirectories?.ToList() ?? new List<string>();
-            _flags = flags;
         }
 
         /// <summary>Ends the session.</summary>

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 
 namespace Datalogics.PDFL
 {
@@ -77,12 +78,14 @@ namespace Datalogics.PDFL
             var text = new StringBuilder("<<");
             foreach (var (key, item) in entries)
             {
-                var value = item switch
+                var value = (item is PdfReference reference ? reference.Value : item) switch
                 {
                     PdfString s => StringText(s.Value),
                     PdfDate d => StringText(d.ToString()),
                     PdfName n => n.Value,
-                    PdfInteger or PdfReal or PdfBoolean => Convert.ToString(item, CultureInfo.InvariantCulture)?.ToLowerInvariant(),
+                    PdfInteger i => i.Value.ToString(CultureInfo.InvariantCulture),
+                    PdfReal r => r.Value.ToString(CultureInfo.InvariantCulture),
+                    PdfBoolean b => b.Value ? "true" : "false",
                     _ => null
                 };
                 if (value != null)
