@@ -82,15 +82,18 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>The content operator that sets <paramref name="color"/> for filling or stroking.</summary>
-        internal static string ColorOperator(Color color, bool fill)
+        internal static string ColorOperator(Color color, bool fill) => ColorOperator(color.Components, fill);
+
+        /// <summary>The content operator that sets the gray, RGB or CMYK colour of <paramref name="components"/>.</summary>
+        internal static string ColorOperator(IReadOnlyList<double> components, bool fill)
         {
-            var op = color.Components.Count switch
+            var op = components.Count switch
             {
                 1 => "g",
                 4 => "k",
                 _ => "rg"
             };
-            return string.Join(" ", color.Components.Select(ContentOperand.Format)) + " " + (fill ? op : op.ToUpperInvariant());
+            return string.Join(" ", components.Select(ContentOperand.Format)) + " " + (fill ? op : op.ToUpperInvariant());
         }
 
         private int PageIndex(PdfPage page)

@@ -36,9 +36,6 @@ namespace Datalogics.PDFL
         /// <summary>The code used for a document that cannot be written.</summary>
         internal const int CannotSave = 4;
 
-        /// <summary>The code used for page content whose text cannot be redacted.</summary>
-        internal const int CannotRedact = 5;
-
         internal LibraryException(string message, int errorCode, Exception? inner = null)
             : base(message, inner)
         {
@@ -47,5 +44,8 @@ namespace Datalogics.PDFL
 
         /// <summary>The error code of the failure.</summary>
         public int ErrorCode { get; }
+
+        /// <summary>The code used for page content whose text cannot be redacted.</summary>
+        internal const int CannotRedact = 8;
     }
 }
