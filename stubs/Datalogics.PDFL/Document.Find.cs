@@ -67,6 +67,9 @@ namespace Datalogics.PDFL
             MarkChanged();
         }
 
+        /// <summary>A number that changes whenever the document does.</summary>
+        internal int Version => _version;
+
         /// <summary>Keeps <paramref name="redaction"/> until <see cref="ApplyRedactions"/>.</summary>
         internal void AddRedaction(Redaction redaction) => _redactions.Add(redaction);
 

@@ -68,6 +68,10 @@ namespace Datalogics.PDFL
     public class DocTextFinder : IDisposable
     {
         private readonly Document _document;
+        // The document as PdfPig read it, and the pages' letters read so far, while the document is unchanged.
+        private UglyToad.PdfPig.PdfDocument? _pdf;
+        private int _pdfVersion;
+        private readonly Dictionary<int, PageLetters> _pages = new();
 
         /// <summary>Creates a text finder for <paramref name="document"/>.</summary>
         public DocTextFinder(Document document, WordFinderConfig config)
@@ -89,10 +93,9 @@ namespace Datalogics.PDFL
                 throw new LibraryException($"Pages {firstPage}..{lastPage} are not in the document ({_document.NumPages} pages).", LibraryException.BadPageIndex);
             var expression = new Regex(regex, RegexOptions.None, TimeSpan.FromSeconds(10));
             var matches = new List<DocTextFinderMatch>();
-            using var pdf = _document.OpenWithPdfPig();
             for (var pageIndex = firstPage; pageIndex <= lastPage; pageIndex++)
             {
-                var page = PageLetters.Read(pdf.GetPage(pageIndex + 1));
+                var page = Letters(pageIndex);
                 foreach (Match match in expression.Matches(page.Text))
                 {
                     var letters = page.LettersOf(match.Index, match.Length);
@@ -106,7 +109,23 @@ namespace Datalogics.PDFL
         /// <summary>Releases the finder.</summary>
         public void Dispose()
         {
+            _pdf?.Dispose();
+            _pdf = null;
             GC.SuppressFinalize(this);
+        }
+
+        private PageLetters Letters(int pageIndex)
+        {
+            if (_pdf == null || _pdfVersion != _document.Version)
+            {
+                _pdf?.Dispose();
+                _pdf = _document.OpenWithPdfPig();
+                _pdfVersion = _document.Version;
+                _pages.Clear();
+            }
+            if (!_pages.TryGetValue(pageIndex, out var page))
+                _pages[pageIndex] = page = PageLetters.Read(_pdf.GetPage(pageIndex + 1));
+            return page;
         }
     }
 
