@@ -39,13 +39,13 @@ namespace Datalogics.PDFL
 
         /// <summary>Opens the PDF file at <paramref name="path"/>.</summary>
         public Document(string path)
-            : this(ReadFile(path), null)
+            : this(ReadFile(path), null, false)
         {
         }
 
         /// <summary>Opens a PDF read from <paramref name="stream"/> (from its current position).</summary>
         public Document(Stream stream)
-            : this(ReadStream(stream), null)
+            : this(ReadStream(stream), null, false)
         {
         }
 
@@ -54,15 +54,13 @@ namespace Datalogics.PDFL
         /// <paramref name="operation"/>; a wrong password throws <see cref="LibraryException"/>.
         /// </summary>
         public Document(string path, string password, PermissionRequestOperation operation, bool resultOnly)
-            : this(ReadFile(path), password ?? string.Empty)
+            : this(ReadFile(path), password ?? string.Empty, operation == PermissionRequestOperation.Modify)
         {
         }
 
-        private Document(byte[] bytes, string? password)
+        private Document(byte[] bytes, string? password, bool modify)
         {
-            _password = password;
-            _pdf = Open(bytes, password, PdfDocumentOpenMode.Modify);
-            _openedBytes = bytes;
+            Load(bytes, password, modify);
         }
 
         /// <summary>The PDFsharp document this one hands its work on to.</summary>
@@ -171,12 +169,10 @@ namespace Datalogics.PDFL
             MarkChanged();
         }
 
-        /// <summary>Writes the document to <paramref name="stream"/>; only <see cref="SaveFlags.Full"/> is written so far.</summary>
+        /// <summary>Writes the document to <paramref name="stream"/> as <paramref name="flags"/> ask (see Document.Saving.cs).</summary>
         public void Save(SaveFlags flags, Stream stream)
         {
-            if (flags != SaveFlags.Full)
-                throw new NotSupportedException("Document.Save: issue 4");
-            SaveFull(stream);
+            SaveWithFlags(flags, stream);
         }
 
         /// <summary>Closes the document; it is not used afterwards.</summary>
@@ -216,11 +212,12 @@ namespace Datalogics.PDFL
             for (var i = 0; i < _pdf.PageCount; i++)
                 oldPages[_pdf.Pages[i]] = i;
             byte[] bytes;
+            var infoToKeep = InfoToKeep();
             try
             {
                 using var buffer = new MemoryStream();
                 _pdf.Save(buffer, false);
-                bytes = buffer.ToArray();
+                bytes = RestoreInfo(buffer.ToArray(), infoToKeep);
             }
             catch (Exception ex) when (ex is InvalidOperationException or PdfSharpException)
             {
@@ -301,14 +298,17 @@ namespace Datalogics.PDFL
             MarkChanged();
         }
 
-        private static PdfDocument Open(byte[] bytes, string? password, PdfDocumentOpenMode mode)
+        private static PdfDocument Open(byte[] bytes, string? password, PdfDocumentOpenMode mode) => Open(bytes, password, mode, null)!;
+
+        /// <summary>Opens <paramref name="bytes"/> in PDFsharp; null when <paramref name="passwordProvider"/> aborts the opening.</summary>
+        private static PdfDocument? Open(byte[] bytes, string? password, PdfDocumentOpenMode mode, PdfPasswordProvider? passwordProvider)
         {
             try
             {
                 using var stream = new MemoryStream(bytes, false);
-                return password == null
+                return password == null && passwordProvider == null
                     ? PdfReader.Open(stream, mode)
-                    : PdfReader.Open(stream, password, mode);
+                    : PdfReader.Open(stream, password, mode, passwordProvider);
             }
             catch (PdfReaderException ex) when (ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
             {

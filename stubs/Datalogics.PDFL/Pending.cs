@@ -12,17 +12,8 @@ namespace Datalogics.PDFL
         /// <summary>The root of the bookmark tree (it has no title of its own).</summary>
         public Bookmark BookmarkRoot => throw new NotSupportedException("Document.BookmarkRoot: issue 4");
 
-        /// <summary>The permissions the document grants to whoever opened it.</summary>
-        public DocumentPermissions PermissionFlags => throw new NotSupportedException("Document.PermissionFlags: issue 4");
-
-        /// <summary>Whether the file is linearized.</summary>
-        public bool IsLinearized => throw new NotSupportedException("Document.IsLinearized: issue 4");
-
         /// <summary>The base URI of the document's links.</summary>
         public string BaseURI => throw new NotSupportedException("Document.BaseURI: issue 4");
-
-        /// <summary>The PDF version, such as "1.7".</summary>
-        public string VersionString => throw new NotSupportedException("Document.VersionString: issue 4");
 
         /// <summary>The XMP metadata packet.</summary>
         public string XMPMetadata
@@ -33,10 +24,6 @@ namespace Datalogics.PDFL
 
         /// <summary>Returns the name tree <paramref name="name"/> of the catalog's Names dictionary, or null.</summary>
         public NameTree? GetNameTree(string name) => throw new NotSupportedException("Document.GetNameTree: issue 4");
-
-        /// <summary>Encrypts the document with the given passwords and permissions.</summary>
-        public void Secure(PermissionFlags permissions, string ownerPassword, string userPassword, EncryptionType encryption, bool encryptMetadata) =>
-            throw new NotSupportedException("Document.Secure: issue 4");
 
         /// <summary>Turns XFA form fields into AcroForm fields.</summary>
         public void ConvertXFAFieldsToAcroFormFields() => throw new NotSupportedException("Document.ConvertXFAFieldsToAcroFormFields: issue 4");
