@@ -71,32 +71,9 @@ namespace Datalogics.PDFL
             return Qpdf.Run(bytes, arguments, LibraryException.CannotSave, _encryptArguments == null ? _keptEncryption : null);
         }
 
-        /// <summary>The Producer and Creator the document holds, which PDFsharp replaces with its own when it writes.</summary>
-        private List<KeyValuePair<string, PdfItem?>> InfoToKeep() =>
-            new[] { "/Producer", "/Creator" }
-                .Where(key => _pdf.Info.Elements.ContainsKey(key))
-                .Select(key => new KeyValuePair<string, PdfItem?>(key, _pdf.Info.Elements[key]))
-                .ToList();
-
         /// <summary>
-        /// Puts the entries of <paramref name="kept"/> back into the information dictionary of
-        /// <paramref name="saved"/> with an update, when PDFsharp wrote others in their place.
-        /// </summary>
-        private byte[] RestoreInfo(byte[] saved, List<KeyValuePair<string, PdfItem?>> kept)
-        {
-            var info = _pdf.Info.Elements;
-            if (kept.All(entry => Equals(entry.Value?.ToString(), info[entry.Key]?.ToString())))
-                return saved;
-            var number = SavedFileUpdate.InfoObjectNumber(saved);
-            if (number == 0 || SavedFileUpdate.IsEncrypted(saved))
-                return saved;
-            var entries = info.Where(entry => kept.All(k => k.Key != entry.Key)).Concat(kept);
-            return SavedFileUpdate.Append(saved, new Dictionary<int, string> { [number] = SavedFileUpdate.DictionaryText(entries) });
-        }
-
-        /// <summary>
-        /// Appends <paramref name="rewritten"/>, a whole document as PDFsharp writes it (a classic
-        /// cross-reference table, objects in number order), to <paramref name="original"/> as
+        /// Appends <paramref name="rewritten"/>, a whole document as PDFsharp writes it (classic
+        /// cross-reference tables, objects written in the clear), to <paramref name="original"/> as
         /// an incremental update: its objects are numbered on from the original's, so the
         /// original revision stays in the file untouched and the new trailer points at the new
         /// catalog. An original that cannot take an update (no trailer found) gets the rewrite.
@@ -114,31 +91,55 @@ namespace Datalogics.PDFL
                 return rewritten;
             var shift = int.Parse(sizeMatch.Groups[1].Value, CultureInfo.InvariantCulture) - 1;
 
+            // The newest offset of each object of the rewrite, through its chain of
+            // cross-reference tables (the update that keeps the information dictionary among
+            // them); an object runs up to the next object or table.
             var text = Encoding.Latin1.GetString(rewritten);
-            var xref = text.LastIndexOf("\nxref", StringComparison.Ordinal) + 1;
-            var trailerAt = text.IndexOf("trailer", xref, StringComparison.Ordinal);
-            // Entry n of PDFsharp's single subsection is object n; each object runs up to the next one.
-            var objects = Regex.Matches(text[xref..trailerAt], @"(\d{10}) \d{5} ([nf])")
-                .Select((m, number) => (Number: number, Offset: int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), InUse: m.Groups[2].Value == "n"))
-                .Where(o => o.InUse).OrderBy(o => o.Offset).ToList();
+            var newest = new SortedDictionary<int, int>();
+            var bounds = new SortedSet<int> { text.Length };
+            var lastTrailer = string.Empty;
+            var at = int.Parse(Regex.Match(text, @"startxref\s+(\d+)\s+%%EOF\s*$").Groups[1].Value, CultureInfo.InvariantCulture);
+            while (at > 0 && bounds.Add(at))
+            {
+                var trailerAt = text.IndexOf("trailer", at, StringComparison.Ordinal);
+                var number = 0;
+                foreach (Match entry in Regex.Matches(text[(at + 4)..trailerAt], @"(\d{10}) \d{5} ([nf])|(\d+) \d+"))
+                {
+                    if (entry.Groups[3].Success)
+                    {
+                        number = int.Parse(entry.Groups[3].Value, CultureInfo.InvariantCulture);
+                        continue;
+                    }
+                    var offset = int.Parse(entry.Groups[1].Value, CultureInfo.InvariantCulture);
+                    if (entry.Groups[2].Value == "n")
+                    {
+                        bounds.Add(offset);
+                        newest.TryAdd(number, offset);
+                    }
+                    number++;
+                }
+                var trailerText = text[trailerAt..text.IndexOf("startxref", trailerAt, StringComparison.Ordinal)];
+                if (lastTrailer.Length == 0)
+                    lastTrailer = trailerText;
+                var prevInRewrite = Regex.Match(trailerText, @"/Prev\s+(\d+)");
+                at = prevInRewrite.Success ? int.Parse(prevInRewrite.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+            }
 
             using var output = new MemoryStream();
             output.Write(original);
             if (original[^1] != '\n')
                 output.WriteByte((byte)'\n');
             var table = new StringBuilder("xref\n");
-            for (var i = 0; i < objects.Count; i++)
+            foreach (var (number, offset) in newest)
             {
-                var end = i + 1 < objects.Count ? objects[i + 1].Offset : xref;
-                table.Append(CultureInfo.InvariantCulture, $"{objects[i].Number + shift} 1\n{output.Position:D10} 00000 n\r\n");
-                WriteShifted(output, rewritten, objects[i].Offset, end, shift);
+                table.Append(CultureInfo.InvariantCulture, $"{number + shift} 1\n{output.Position:D10} 00000 n\r\n");
+                WriteShifted(output, rewritten, offset, bounds.GetViewBetween(offset + 1, text.Length).Min, shift);
             }
 
             var startXref = output.Position;
-            var trailer = text[trailerAt..];
-            var trailerDict = trailer[..(trailer.LastIndexOf(">>", StringComparison.Ordinal) + 2)];
+            var trailerDict = lastTrailer[lastTrailer.IndexOf("<<", StringComparison.Ordinal)..(lastTrailer.LastIndexOf(">>", StringComparison.Ordinal) + 2)];
             trailerDict = ShiftReferences(Regex.Replace(trailerDict, @"/(Size|Prev)\s+\d+", ""), shift);
-            var size = shift + 1 + (objects.Count == 0 ? 0 : objects.Max(o => o.Number));
+            var size = shift + 1 + (newest.Count == 0 ? 0 : newest.Keys.Max());
             table.Append(trailerDict[..^2]).Append(CultureInfo.InvariantCulture,
                 $"/Size {size}/Prev {prev}>>\nstartxref\n{startXref}\n%%EOF\n");
             output.Write(Encoding.Latin1.GetBytes(table.ToString()));
