@@ -67,7 +67,7 @@ namespace Datalogics.PDFL
             if (_encryptArguments != null)
                 arguments.AddRange(_encryptArguments);
             else if (_keptEncryption != null)
-                arguments.Add("--encryption-file-password=" + _keptEncryptionPassword);
+                arguments.AddRange(new[] { "--encryption-file-password=" + _keptEncryptionPassword, "--allow-weak-crypto" });
             return Qpdf.Run(bytes, arguments, LibraryException.CannotSave, _encryptArguments == null ? _keptEncryption : null);
         }
 
@@ -140,7 +140,7 @@ namespace Datalogics.PDFL
             var trailerDict = lastTrailer[lastTrailer.IndexOf("<<", StringComparison.Ordinal)..(lastTrailer.LastIndexOf(">>", StringComparison.Ordinal) + 2)];
             trailerDict = ShiftReferences(Regex.Replace(trailerDict, @"/(Size|Prev)\s+\d+", ""), shift);
             var size = shift + 1 + (newest.Count == 0 ? 0 : newest.Keys.Max());
-            table.Append(trailerDict[..^2]).Append(CultureInfo.InvariantCulture,
+            table.Append("trailer\n").Append(trailerDict[..^2]).Append(CultureInfo.InvariantCulture,
                 $"/Size {size}/Prev {prev}>>\nstartxref\n{startXref}\n%%EOF\n");
             output.Write(Encoding.Latin1.GetBytes(table.ToString()));
             return output.ToArray();

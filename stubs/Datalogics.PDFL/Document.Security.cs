@@ -38,9 +38,9 @@ namespace Datalogics.PDFL
         /// <summary>
         /// Encrypts the document when it is saved: <paramref name="userPassword"/> (may be empty)
         /// opens it, <paramref name="ownerPassword"/> grants every right, the others are
-        /// <paramref name="permissions"/>. Both AES-256 types write revision 6, the one of PDF 2.0;
-        /// PDF has no permission bit for form submission, so <see cref="Datalogics.PDFL.PermissionFlags.FormSubmit"/>
-        /// is not written, and PDF 2.0 writers always grant accessibility.
+        /// <paramref name="permissions"/>. Both AES-256 types write revision 6, the one of PDF 2.0,
+        /// whose readers always grant accessibility; PDF has no permission bit for form
+        /// submission, so <see cref="Datalogics.PDFL.PermissionFlags.FormSubmit"/> is not written.
         /// </summary>
         public void Secure(PermissionFlags permissions, string ownerPassword, string userPassword, EncryptionType encryption, bool encryptMetadata)
         {
@@ -56,11 +56,14 @@ namespace Datalogics.PDFL
                 "--annotate=" + YesNo(Datalogics.PDFL.PermissionFlags.EditNotes),
                 "--form=" + YesNo(Datalogics.PDFL.PermissionFlags.FillAndSign),
                 "--assemble=" + YesNo(Datalogics.PDFL.PermissionFlags.DocAssembly),
-                "--extract=" + YesNo(Datalogics.PDFL.PermissionFlags.Copy),
-                "--accessibility=" + YesNo(Datalogics.PDFL.PermissionFlags.Accessible)
+                "--extract=" + YesNo(Datalogics.PDFL.PermissionFlags.Copy)
             };
             if (encryption == EncryptionType.StandardRC4_128)
-                arguments.Add("--use-aes=n");
+            {
+                arguments.AddRange(new[] { "--use-aes=n", "--accessibility=" + YesNo(Datalogics.PDFL.PermissionFlags.Accessible) });
+                // RC4 is weak, and qpdf writes it only when told that it is asked for.
+                arguments.Insert(0, "--allow-weak-crypto");
+            }
             if (!encryptMetadata)
                 arguments.Add("--cleartext-metadata");
             // qpdf refuses an empty owner password unless told that it is meant.
