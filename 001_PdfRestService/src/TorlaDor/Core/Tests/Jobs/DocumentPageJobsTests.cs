@@ -316,7 +316,7 @@ public class DocumentPageJobsTests : DatalogicsTestBase
     }
 
     [Fact]
-    public async Task PageJobs_RefuseAnEmptyPageList()
+    public async Task PageJobs_RefuseAnEmptyPageList_OrAnEmptyResult()
     {
         var input = ThreePages();
 
