@@ -64,11 +64,11 @@ namespace Datalogics.PDFL
                 // RC4 is weak, and qpdf writes it only when told that it is asked for.
                 arguments.Insert(0, "--allow-weak-crypto");
             }
+            // qpdf refuses an empty owner password with 256-bit keys unless told that it is meant.
+            else if (string.IsNullOrEmpty(ownerPassword))
+                arguments.Add("--allow-insecure");
             if (!encryptMetadata)
                 arguments.Add("--cleartext-metadata");
-            // qpdf refuses an empty owner password unless told that it is meant.
-            if (string.IsNullOrEmpty(ownerPassword))
-                arguments.Add("--allow-insecure");
             arguments.Add("--");
             _encryptArguments = arguments;
             _keptEncryption = null;
