@@ -216,11 +216,12 @@ namespace Datalogics.PDFL
             for (var i = 0; i < _pdf.PageCount; i++)
                 oldPages[_pdf.Pages[i]] = i;
             byte[] bytes;
+            var heldMetadata = HeldMetadata();
             try
             {
                 using var buffer = new MemoryStream();
                 _pdf.Save(buffer, false);
-                bytes = buffer.ToArray();
+                bytes = PutBackMetadata(buffer.ToArray(), heldMetadata);
             }
             catch (Exception ex) when (ex is InvalidOperationException or PdfSharpException)
             {

@@ -39,6 +39,15 @@ namespace Datalogics.PDFL
         /// <summary>The code used for a document that cannot be written.</summary>
         internal const int CannotSave = 4;
 
+        /// <summary>The code used for an index outside a PDF array.</summary>
+        internal const int BadArrayIndex = 5;
+
+        /// <summary>The code used for an annotation index outside the page's annotations, or an entry that is no annotation.</summary>
+        internal const int BadAnnotation = 6;
+
+        /// <summary>The code used for a document without a readable XFA form.</summary>
+        internal const int NoXfaForm = 7;
+
         internal LibraryException(string message, int errorCode, Exception? inner = null)
             : base(message, inner)
         {

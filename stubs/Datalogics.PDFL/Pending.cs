@@ -6,40 +6,18 @@ namespace Datalogics.PDFL
 {
     public partial class Document
     {
-        /// <summary>The document catalog.</summary>
-        public PDFDict Root => throw new NotSupportedException("Document.Root: issue 4");
-
-        /// <summary>The root of the bookmark tree (it has no title of its own).</summary>
-        public Bookmark BookmarkRoot => throw new NotSupportedException("Document.BookmarkRoot: issue 4");
-
         /// <summary>The permissions the document grants to whoever opened it.</summary>
         public DocumentPermissions PermissionFlags => throw new NotSupportedException("Document.PermissionFlags: issue 4");
 
         /// <summary>Whether the file is linearized.</summary>
         public bool IsLinearized => throw new NotSupportedException("Document.IsLinearized: issue 4");
 
-        /// <summary>The base URI of the document's links.</summary>
-        public string BaseURI => throw new NotSupportedException("Document.BaseURI: issue 4");
-
         /// <summary>The PDF version, such as "1.7".</summary>
         public string VersionString => throw new NotSupportedException("Document.VersionString: issue 4");
-
-        /// <summary>The XMP metadata packet.</summary>
-        public string XMPMetadata
-        {
-            get => throw new NotSupportedException("Document.XMPMetadata: issue 4");
-            set => throw new NotSupportedException("Document.XMPMetadata: issue 4");
-        }
-
-        /// <summary>Returns the name tree <paramref name="name"/> of the catalog's Names dictionary, or null.</summary>
-        public NameTree? GetNameTree(string name) => throw new NotSupportedException("Document.GetNameTree: issue 4");
 
         /// <summary>Encrypts the document with the given passwords and permissions.</summary>
         public void Secure(PermissionFlags permissions, string ownerPassword, string userPassword, EncryptionType encryption, bool encryptMetadata) =>
             throw new NotSupportedException("Document.Secure: issue 4");
-
-        /// <summary>Turns XFA form fields into AcroForm fields.</summary>
-        public void ConvertXFAFieldsToAcroFormFields() => throw new NotSupportedException("Document.ConvertXFAFieldsToAcroFormFields: issue 4");
 
         /// <summary>Applies every redaction marked on the pages.</summary>
         public void ApplyRedactions() => throw new NotSupportedException("Document.ApplyRedactions: issue 5");
@@ -60,18 +38,6 @@ namespace Datalogics.PDFL
 
     public partial class Page
     {
-        /// <summary>The page dictionary.</summary>
-        public PDFDict PDFDict => throw new NotSupportedException("Page.PDFDict: issue 4");
-
-        /// <summary>Number of annotations on the page.</summary>
-        public int NumAnnotations => throw new NotSupportedException("Page.NumAnnotations: issue 4");
-
-        /// <summary>Returns the annotation at <paramref name="index"/>.</summary>
-        public Annotation GetAnnotation(int index) => throw new NotSupportedException("Page.GetAnnotation: issue 4");
-
-        /// <summary>Removes the annotation at <paramref name="index"/>.</summary>
-        public void RemoveAnnotation(int index) => throw new NotSupportedException("Page.RemoveAnnotation: issue 4");
-
         /// <summary>The page's content as elements.</summary>
         public Content Content => throw new NotSupportedException("Page.Content: issue 5");
 
