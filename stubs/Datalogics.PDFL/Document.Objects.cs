@@ -11,6 +11,9 @@ namespace Datalogics.PDFL
     {
         private const string MetadataKey = "/Metadata";
 
+        // The decoded metadata packet the catalog held when the last save began (PDFsharp replaces it while saving).
+        private byte[]? _metadataBeforeSave;
+
         /// <summary>The document catalog.</summary>
         public PDFDict Root => new(_pdf.Internals.Catalog, this);
 
@@ -63,19 +66,18 @@ namespace Datalogics.PDFL
 
         /// <summary>
         /// PDFsharp replaces the catalog's metadata stream with one it generates on every save.
-        /// This puts back, through an incremental update of <paramref name="saved"/>, the packet
-        /// the document held before the save (<paramref name="held"/>), or a null object where it
-        /// held none. An encrypted file is left as PDFsharp wrote it.
+        /// This puts back, in the update appended to the saved file, the packet the document held
+        /// before the save (<see cref="_metadataBeforeSave"/>), or a null object where it held none.
         /// </summary>
-        private byte[] PutBackMetadata(byte[] saved, byte[]? held)
+        partial void CollectSavedObjectReplacements(byte[] saved, Dictionary<int, string> replacements)
         {
             var number = _pdf.Internals.Catalog.Elements.GetReference(MetadataKey)?.ObjectNumber ?? 0;
-            if (number == 0 || SavedFileUpdate.IsEncrypted(saved))
-                return saved;
-            var body = held == null
+            if (number == 0)
+                return;
+            var held = _metadataBeforeSave;
+            replacements[number] = held == null
                 ? "null"
                 : $"<</Type/Metadata/Subtype/XML/Length {held.Length}>>\nstream\n{Encoding.Latin1.GetString(held)}\nendstream";
-            return SavedFileUpdate.Append(saved, new Dictionary<int, string> { [number] = body });
         }
 
         /// <summary>Follows an indirect reference to its object.</summary>

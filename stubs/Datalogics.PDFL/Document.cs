@@ -230,12 +230,12 @@ namespace Datalogics.PDFL
             // (PDFsharp's DictionaryElements cannot CopyTo, so ToList goes through Select.)
             var info = _pdf.Info.Elements.Select(entry => entry).ToList();
             byte[] bytes;
-            var heldMetadata = HeldMetadata();
+            _metadataBeforeSave = HeldMetadata();
             try
             {
                 using var buffer = new MemoryStream();
                 _pdf.Save(buffer, false);
-                bytes = PutBackMetadata(buffer.ToArray(), heldMetadata);
+                bytes = buffer.ToArray();
             }
             catch (Exception ex) when (ex is InvalidOperationException or PdfSharpException)
             {
