@@ -104,7 +104,7 @@ namespace PdfRestService.Services
                 // gives null, which leaves any existing PageMode untouched.
                 pageModeValue = request.InitialView?.Trim().ToLowerInvariant() switch
                 {
-                    "useoutlines" or "bookmarks" => "UseOutlines",
+                    "useoutlines" or "bookmarks" or "outline" => "UseOutlines",
                     "usethumbs" or "thumbnails" => "UseThumbs",
                     "useoc" or "layers" => "UseOC",
                     "attachments" or "useattachments" => "UseAttachments",
@@ -128,8 +128,8 @@ namespace PdfRestService.Services
                     "onecolumn" => "OneColumn",
                     "twocolumnleft" => "TwoColumnLeft",
                     "twocolumnright" => "TwoColumnRight",
-                    "twopageleft" => "TwoPageLeft",
-                    "twopageright" => "TwoPageRight",
+                    "twopageleft" or "twopagesleft" => "TwoPageLeft",
+                    "twopageright" or "twopagesright" => "TwoPageRight",
                     _ => null,
                 };
                 if (!string.IsNullOrEmpty(layoutValue))
