@@ -23,6 +23,9 @@ namespace Datalogics.PDFL
         /// <summary>The document the object belongs to; null for an object made outside one (an action's dictionary).</summary>
         internal Document? Document { get; }
 
+        /// <summary>What a container stores for this object: a reference to it when it is indirect (as a stream always is), else the item itself.</summary>
+        internal PdfItem Stored => Item is PdfObject { IsIndirect: true } indirect ? indirect.Reference! : Item;
+
         /// <summary>
         /// Wraps a PDFsharp item, following an indirect reference; null for a missing or null
         /// object and for the kinds the callers never meet (such as a bare operator).
@@ -89,7 +92,7 @@ namespace Datalogics.PDFL
         /// <summary>Sets the value under <paramref name="key"/>; an indirect value is stored as a reference to it.</summary>
         public void Put(string key, PDFObject value)
         {
-            Dictionary.Elements[Slash(key)] = value.Item;
+            Dictionary.Elements[Slash(key)] = value.Stored;
             Changed();
         }
 
@@ -137,7 +140,7 @@ namespace Datalogics.PDFL
         /// <summary>Appends <paramref name="value"/>; an indirect value is stored as a reference to it.</summary>
         public void Add(PDFObject value)
         {
-            Array.Elements.Add(value.Item is PdfObject { IsIndirect: true } indirect ? indirect.Reference! : value.Item);
+            Array.Elements.Add(value.Stored);
             Changed();
         }
 
@@ -179,7 +182,7 @@ namespace Datalogics.PDFL
                     stream.Elements[key] = value;
             }
             if (decodeParams is { Length: > 0 })
-                stream.Elements["/DecodeParms"] = decodeParams.Item;
+                stream.Elements["/DecodeParms"] = decodeParams.Stored;
             using var bytes = new MemoryStream();
             data.CopyTo(bytes);
             stream.CreateStream(bytes.ToArray());
