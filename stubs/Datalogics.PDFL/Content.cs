@@ -197,20 +197,21 @@ namespace Datalogics.PDFL
         public Matrix Matrix => throw new NotSupportedException("Image.Matrix: issue 5");
 
         /// <summary>Width in pixels.</summary>
-        public int Width => throw new NotSupportedException("Image.Width: issue 6");
+        public int Width => RequireBitmap().Width;
 
         /// <summary>Height in pixels.</summary>
-        public int Height => throw new NotSupportedException("Image.Height: issue 6");
+        public int Height => RequireBitmap().Height;
 
         /// <summary>Writes the image to <paramref name="path"/> as <paramref name="type"/>.</summary>
-        public void Save(string path, ImageType type) => throw new NotSupportedException("Image.Save: issue 6");
+        public void Save(string path, ImageType type) => SaveBitmap(path, type, null);
 
         /// <summary>Writes the image to <paramref name="path"/> as <paramref name="type"/> with the given compression.</summary>
-        public void Save(string path, ImageType type, ImageSaveParams parameters) => throw new NotSupportedException("Image.Save: issue 6");
+        public void Save(string path, ImageType type, ImageSaveParams parameters) => SaveBitmap(path, type, parameters);
 
         /// <summary>Releases the image.</summary>
         public void Dispose()
         {
+            Bitmap?.Dispose();
             GC.SuppressFinalize(this);
         }
     }

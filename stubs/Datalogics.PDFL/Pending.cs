@@ -80,8 +80,5 @@ namespace Datalogics.PDFL
 
         /// <summary>Whether the page uses transparency.</summary>
         public bool HasTransparency(bool includeAnnotations) => throw new NotSupportedException("Page.HasTransparency: issue 5");
-
-        /// <summary>Renders the <paramref name="area"/> of the page to an image.</summary>
-        public Image GetImage(Rect area, PageImageParams parameters) => throw new NotSupportedException("Page.GetImage: issue 6");
     }
 }

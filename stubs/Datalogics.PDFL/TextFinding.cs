@@ -28,40 +28,6 @@ namespace Datalogics.PDFL
         public bool PreserveSpaces { get; set; }
     }
 
-    /// <summary>Finds the words of a document's pages.</summary>
-    public class WordFinder : IDisposable
-    {
-        /// <summary>Creates a word finder for <paramref name="document"/>.</summary>
-        public WordFinder(Document document, WordFinderVersion version, WordFinderConfig config) =>
-            throw new NotSupportedException("WordFinder..ctor: issue 6");
-
-        /// <summary>The words of the page at the 0-based <paramref name="pageIndex"/>, in reading order.</summary>
-        public IList<Word> GetWordList(int pageIndex) => throw new NotSupportedException("WordFinder.GetWordList: issue 6");
-
-        /// <summary>Releases the finder.</summary>
-        public void Dispose()
-        {
-            GC.SuppressFinalize(this);
-        }
-    }
-
-    /// <summary>A word found on a page.</summary>
-    public class Word : IDisposable
-    {
-        private Word()
-        {
-        }
-
-        /// <summary>The word's text.</summary>
-        public string Text => throw new NotSupportedException("Word.Text: issue 6");
-
-        /// <summary>Releases the word.</summary>
-        public void Dispose()
-        {
-            GC.SuppressFinalize(this);
-        }
-    }
-
     /// <summary>Finds text matching a regular expression across a document's pages.</summary>
     public class DocTextFinder : IDisposable
     {
