@@ -1,5 +1,7 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): annotations. Actions,
-// view destinations and bookmarks sit in Actions.cs.
+// view destinations and bookmarks sit in Actions.cs, link annotations in LinkAnnotation.cs.
+
+using PdfSharp.Pdf;
 
 namespace Datalogics.PDFL
 {
@@ -17,7 +19,11 @@ namespace Datalogics.PDFL
         public AnnotationFlags Flags
         {
             get => (AnnotationFlags)Dictionary.Elements.GetInteger("/F");
-            set => throw new NotSupportedException("Annotation.Flags: issue 5");
+            set
+            {
+                Dictionary.Elements.SetInteger("/F", (int)value);
+                Document?.MarkChanged();
+            }
         }
 
         /// <summary>The annotation dictionary.</summary>
@@ -29,7 +35,11 @@ namespace Datalogics.PDFL
         /// <summary>The annotation's colour (a link's border colour).</summary>
         public Color Color
         {
-            set => throw new NotSupportedException("Annotation.Color: issue 5");
+            set
+            {
+                Dictionary.Elements["/C"] = new PdfArray(Document?.PdfDocument, value.Components.Select(c => (PdfItem)new PdfReal(c)).ToArray());
+                Document?.MarkChanged();
+            }
         }
 
         /// <summary>The appearance shown normally.</summary>
@@ -40,30 +50,5 @@ namespace Datalogics.PDFL
 
         /// <summary>Builds an appearance from the annotation's settings.</summary>
         public Form GenerateAppearance() => throw new NotSupportedException("Annotation.GenerateAppearance: issue 5");
-    }
-
-    /// <summary>A link annotation: an area of a page that runs an action.</summary>
-    public class LinkAnnotation : Annotation
-    {
-        /// <summary>Adds a link over <paramref name="rect"/> to <paramref name="page"/>.</summary>
-        public LinkAnnotation(Page page, Rect rect) => throw new NotSupportedException("LinkAnnotation..ctor: issue 5");
-
-        /// <summary>The action the link runs.</summary>
-        public Action Action
-        {
-            set => throw new NotSupportedException("LinkAnnotation.Action: issue 5");
-        }
-
-        /// <summary>Width of the border.</summary>
-        public double BorderStyleWidth
-        {
-            set => throw new NotSupportedException("LinkAnnotation.BorderStyleWidth: issue 5");
-        }
-
-        /// <summary>Style of the border, such as "Solid" or "Dashed".</summary>
-        public string BorderStyle
-        {
-            set => throw new NotSupportedException("LinkAnnotation.BorderStyle: issue 5");
-        }
     }
 }

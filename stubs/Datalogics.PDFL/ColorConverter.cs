@@ -24,7 +24,7 @@ namespace Datalogics.PDFL
         public void ConvertPage(PdfPage page)
         {
             var operations = ContentOperations.Parse(ContentOperations.ReadPage(page));
-            if (Convert(operations, GlyphWidths.Resolve(page.Elements["/Resources"]) as PdfDictionary))
+            if (Convert(operations, Document.Resolve(page.Elements["/Resources"]) as PdfDictionary))
                 ContentOperations.WritePage(page, ContentOperations.Write(operations));
         }
 
@@ -87,12 +87,12 @@ namespace Datalogics.PDFL
 
         private void ConvertForm(string name, PdfDictionary? resources)
         {
-            var xObjects = GlyphWidths.Resolve(resources?.Elements["/XObject"]) as PdfDictionary;
-            if (GlyphWidths.Resolve(xObjects?.Elements["/" + name]) is not PdfDictionary form
+            var xObjects = Document.Resolve(resources?.Elements["/XObject"]) as PdfDictionary;
+            if (Document.Resolve(xObjects?.Elements["/" + name]) is not PdfDictionary form
                 || form.Elements.GetName("/Subtype") != "/Form" || form.Stream == null || !_formsDone.Add(form))
                 return;
             var operations = ContentOperations.Parse(form.Stream.UnfilteredValue);
-            if (Convert(operations, GlyphWidths.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources))
+            if (Convert(operations, Document.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources))
                 ContentOperations.SetStreamData(form, ContentOperations.Write(operations));
         }
 
@@ -149,18 +149,18 @@ namespace Datalogics.PDFL
                 var device = name switch { "DeviceGray" or "G" => 1, "DeviceRGB" or "RGB" => 3, "DeviceCMYK" or "CMYK" => 4, _ => 0 };
                 if (device != 0)
                     return Device(device);
-                var spaces = GlyphWidths.Resolve(resources?.Elements["/ColorSpace"]) as PdfDictionary;
-                var entry = GlyphWidths.Resolve(spaces?.Elements["/" + name]);
+                var spaces = Document.Resolve(resources?.Elements["/ColorSpace"]) as PdfDictionary;
+                var entry = Document.Resolve(spaces?.Elements["/" + name]);
                 if (entry is PdfName alias)
                     return Named(alias.Value.TrimStart('/'), null);
                 if (entry is not PdfArray array || array.Elements.Count < 2)
                     return null;
-                var family = (GlyphWidths.Resolve(array.Elements[0]) as PdfName)?.Value;
+                var family = (Document.Resolve(array.Elements[0]) as PdfName)?.Value;
                 var components = family switch
                 {
                     "/CalGray" => 1,
                     "/CalRGB" => 3,
-                    "/ICCBased" => (GlyphWidths.Resolve(array.Elements[1]) as PdfDictionary)?.Elements.GetInteger("/N") ?? 0,
+                    "/ICCBased" => (Document.Resolve(array.Elements[1]) as PdfDictionary)?.Elements.GetInteger("/N") ?? 0,
                     _ => 0
                 };
                 return components is 1 or 3 or 4 ? new Space(name, components, false) : null;

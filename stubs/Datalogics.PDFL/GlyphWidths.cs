@@ -26,16 +26,16 @@ namespace Datalogics.PDFL
             {
                 // Composite fonts are read with two-byte codes, as Identity-H and most CMaps give them.
                 CodeLength = 2;
-                var descendant = Resolve(font.Elements.GetArray("/DescendantFonts")?.Elements.FirstOrDefault()) as PdfDictionary;
+                var descendant = Document.Resolve(font.Elements.GetArray("/DescendantFonts")?.Elements.FirstOrDefault()) as PdfDictionary;
                 _defaultWidth = descendant?.Elements.ContainsKey("/DW") == true ? descendant.Elements.GetReal("/DW") : 1000;
-                ReadCidWidths(Resolve(descendant?.Elements["/W"]) as PdfArray);
+                ReadCidWidths(Document.Resolve(descendant?.Elements["/W"]) as PdfArray);
                 return;
             }
 
-            if (font.Elements.GetName("/Subtype") == "/Type3" && Resolve(font.Elements["/FontMatrix"]) is PdfArray matrix && matrix.Elements.Count > 0)
+            if (font.Elements.GetName("/Subtype") == "/Type3" && Document.Resolve(font.Elements["/FontMatrix"]) is PdfArray matrix && matrix.Elements.Count > 0)
                 _scale = Number(matrix.Elements[0]) * 1000;
-            _defaultWidth = (Resolve(font.Elements["/FontDescriptor"]) as PdfDictionary)?.Elements.GetReal("/MissingWidth") ?? 0;
-            if (Resolve(font.Elements["/Widths"]) is PdfArray widths)
+            _defaultWidth = (Document.Resolve(font.Elements["/FontDescriptor"]) as PdfDictionary)?.Elements.GetReal("/MissingWidth") ?? 0;
+            if (Document.Resolve(font.Elements["/Widths"]) is PdfArray widths)
             {
                 var firstChar = font.Elements.GetInteger("/FirstChar");
                 for (var i = 0; i < widths.Elements.Count; i++)
@@ -63,13 +63,10 @@ namespace Datalogics.PDFL
             }
         }
 
-        /// <summary>Follows a reference to the object it points at.</summary>
-        internal static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
-
         private void ReadCidWidths(PdfArray? w)
         {
             // W holds runs "c [w1 w2 ...]" (widths from c on) and "cFirst cLast w" (one width for the range).
-            var items = w?.Elements.Select(Resolve).ToList() ?? [];
+            var items = w?.Elements.Select(Document.Resolve).ToList() ?? [];
             for (var i = 0; i + 1 < items.Count;)
             {
                 var first = (int)Number(items[i]);
@@ -101,7 +98,7 @@ namespace Datalogics.PDFL
                 return;
 
             var names = new Dictionary<int, string>();
-            var encodingItem = Resolve(font.Elements["/Encoding"]);
+            var encodingItem = Document.Resolve(font.Elements["/Encoding"]);
             var baseEncoding = encodingItem is PdfDictionary encodingDict ? encodingDict.Elements.GetName("/BaseEncoding") : (encodingItem as PdfName)?.Value;
             Encoding? encoding = baseEncoding switch
             {
@@ -115,10 +112,10 @@ namespace Datalogics.PDFL
                 for (var code = 0; code < 256; code++)
                     names[code] = encoding.GetName(code);
             }
-            if (encodingItem is PdfDictionary withDifferences && Resolve(withDifferences.Elements["/Differences"]) is PdfArray differences)
+            if (encodingItem is PdfDictionary withDifferences && Document.Resolve(withDifferences.Elements["/Differences"]) is PdfArray differences)
             {
                 var code = 0;
-                foreach (var item in differences.Elements.Select(Resolve))
+                foreach (var item in differences.Elements.Select(Document.Resolve))
                 {
                     if (item is PdfName name)
                         names[code++] = name.Value.TrimStart('/');
@@ -141,7 +138,7 @@ namespace Datalogics.PDFL
             }
         }
 
-        private static double Number(PdfItem? item) => Resolve(item) switch
+        private static double Number(PdfItem? item) => Document.Resolve(item) switch
         {
             PdfInteger i => i.Value,
             PdfReal r => r.Value,

@@ -123,21 +123,21 @@ namespace Datalogics.PDFL
 
         private void DrawForm(string name, PdfDictionary? resources, TextState state)
         {
-            var xObjects = GlyphWidths.Resolve(resources?.Elements["/XObject"]) as PdfDictionary;
-            if (GlyphWidths.Resolve(xObjects?.Elements["/" + name]) is not PdfDictionary form
+            var xObjects = Document.Resolve(resources?.Elements["/XObject"]) as PdfDictionary;
+            if (Document.Resolve(xObjects?.Elements["/" + name]) is not PdfDictionary form
                 || form.Elements.GetName("/Subtype") != "/Form" || form.Stream == null || !_formsOpen.Add(form))
                 return;
             var operations = _streams.TryGetValue(form, out var plan)
                 ? plan.Operations
                 : ContentOperations.Parse(form.Stream.UnfilteredValue);
-            Walk(form, operations, GlyphWidths.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources, state);
+            Walk(form, operations, Document.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources, state);
             _formsOpen.Remove(form);
         }
 
         private GlyphWidths Font(PdfDictionary? resources, string name)
         {
-            var fonts = GlyphWidths.Resolve(resources?.Elements["/Font"]) as PdfDictionary;
-            if (GlyphWidths.Resolve(fonts?.Elements["/" + name]) is not PdfDictionary font)
+            var fonts = Document.Resolve(resources?.Elements["/Font"]) as PdfDictionary;
+            if (Document.Resolve(fonts?.Elements["/" + name]) is not PdfDictionary font)
                 return new GlyphWidths(null);
             if (!_fonts.TryGetValue(font, out var widths))
                 _fonts[font] = widths = new GlyphWidths(font);

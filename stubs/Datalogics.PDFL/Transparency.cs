@@ -20,21 +20,21 @@ namespace Datalogics.PDFL
             var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
             if (remove && IsTransparencyGroup(page))
                 page.Elements.Remove("/Group");
-            var found = VisitResources(GlyphWidths.Resolve(page.Elements["/Resources"]) as PdfDictionary, remove, seen);
-            if (!includeAnnotations || GlyphWidths.Resolve(page.Elements["/Annots"]) is not PdfArray annotations)
+            var found = VisitResources(Document.Resolve(page.Elements["/Resources"]) as PdfDictionary, remove, seen);
+            if (!includeAnnotations || Document.Resolve(page.Elements["/Annots"]) is not PdfArray annotations)
                 return found;
 
-            foreach (var annotation in annotations.Elements.Select(GlyphWidths.Resolve).OfType<PdfDictionary>())
+            foreach (var annotation in annotations.Elements.Select(Document.Resolve).OfType<PdfDictionary>())
             {
                 found |= Opacity(annotation, "/CA", remove);
-                if (GlyphWidths.Resolve(annotation.Elements["/AP"]) is not PdfDictionary appearances)
+                if (Document.Resolve(annotation.Elements["/AP"]) is not PdfDictionary appearances)
                     continue;
                 // Each appearance is a form, or a dictionary of forms by state.
-                foreach (var appearance in appearances.Elements.Values.Select(GlyphWidths.Resolve).OfType<PdfDictionary>())
+                foreach (var appearance in appearances.Elements.Values.Select(Document.Resolve).OfType<PdfDictionary>())
                 {
                     var forms = appearance.Stream != null
                         ? [appearance]
-                        : appearance.Elements.Values.Select(GlyphWidths.Resolve).OfType<PdfDictionary>().ToList();
+                        : appearance.Elements.Values.Select(Document.Resolve).OfType<PdfDictionary>().ToList();
                     foreach (var form in forms)
                         found |= VisitForm(form, remove, seen);
                 }
@@ -67,8 +67,8 @@ namespace Datalogics.PDFL
             foreach (var pattern in Entries(resources, "/Pattern"))
             {
                 // A tiling pattern has resources of its own, a shading pattern may carry a graphics state.
-                found |= VisitResources(GlyphWidths.Resolve(pattern.Elements["/Resources"]) as PdfDictionary, remove, seen);
-                if (GlyphWidths.Resolve(pattern.Elements["/ExtGState"]) is PdfDictionary state)
+                found |= VisitResources(Document.Resolve(pattern.Elements["/Resources"]) as PdfDictionary, remove, seen);
+                if (Document.Resolve(pattern.Elements["/ExtGState"]) is PdfDictionary state)
                     found |= VisitState(state, remove);
             }
             return found;
@@ -81,21 +81,21 @@ namespace Datalogics.PDFL
             var found = IsTransparencyGroup(form);
             if (found && remove)
                 form.Elements.Remove("/Group");
-            return VisitResources(GlyphWidths.Resolve(form.Elements["/Resources"]) as PdfDictionary, remove, seen) | found;
+            return VisitResources(Document.Resolve(form.Elements["/Resources"]) as PdfDictionary, remove, seen) | found;
         }
 
         private static bool VisitState(PdfDictionary state, bool remove)
         {
             var found = Opacity(state, "/CA", remove) | Opacity(state, "/ca", remove);
-            var softMask = GlyphWidths.Resolve(state.Elements["/SMask"]);
+            var softMask = Document.Resolve(state.Elements["/SMask"]);
             if (softMask != null && (softMask as PdfName)?.Value != "/None")
             {
                 found = true;
                 if (remove)
                     state.Elements.SetName("/SMask", "/None");
             }
-            var blend = GlyphWidths.Resolve(state.Elements["/BM"]);
-            var mode = blend is PdfArray modes ? GlyphWidths.Resolve(modes.Elements.FirstOrDefault()) : blend;
+            var blend = Document.Resolve(state.Elements["/BM"]);
+            var mode = blend is PdfArray modes ? Document.Resolve(modes.Elements.FirstOrDefault()) : blend;
             if (mode is PdfName name && name.Value is not ("/Normal" or "/Compatible"))
             {
                 found = true;
@@ -115,10 +115,10 @@ namespace Datalogics.PDFL
         }
 
         private static bool IsTransparencyGroup(PdfDictionary dictionary) =>
-            (GlyphWidths.Resolve(dictionary.Elements["/Group"]) as PdfDictionary)?.Elements.GetName("/S") == "/Transparency";
+            (Document.Resolve(dictionary.Elements["/Group"]) as PdfDictionary)?.Elements.GetName("/S") == "/Transparency";
 
         private static IEnumerable<PdfDictionary> Entries(PdfDictionary resources, string key) =>
-            (GlyphWidths.Resolve(resources.Elements[key]) as PdfDictionary)?.Elements.Values.Select(GlyphWidths.Resolve).OfType<PdfDictionary>()
+            (Document.Resolve(resources.Elements[key]) as PdfDictionary)?.Elements.Values.Select(Document.Resolve).OfType<PdfDictionary>()
             ?? [];
     }
 }

@@ -5,7 +5,11 @@ using TorlaDor.Core.Tests.Services;
 using TorlaDor.Local.Operations;
 using TorlaDor.Local.Services;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Actions;
+using UglyToad.PdfPig.Annotations;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Outline;
+using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
@@ -54,6 +58,53 @@ public class FindAndColourJobsTests : DatalogicsTestBase
             Assert.All(LettersOf(before, match), letter => Assert.Contains(boxes, box => Covers(box, letter)));
         // The words after a redacted one stay where they were.
         Assert.Equal(LettersOf(before, "today")[0].StartBaseLine.X, LettersOf(result.Bytes!, "today")[0].StartBaseLine.X, 3);
+    }
+
+    [Fact]
+    public async Task UrlsToLinks_PutsALinkOverEachUrl()
+    {
+        var input = WritePdf("links.pdf", ["See https://example.org/docs for details", "or mail info@example.com today"]);
+
+        var result = await Run("urls-to-links", input);
+
+        Assert.True(result.Success, result.Message);
+        using var output = PdfDocument.Open(result.Bytes!);
+        var links = output.GetPage(1).GetAnnotations().Where(a => a.Type == AnnotationType.Link).ToList();
+        foreach (var (text, uri) in new[] { ("https://example.org/docs", "https://example.org/docs"), ("info@example.com", "mailto:info@example.com") })
+            Assert.Contains(links, link => (link.Action as UriAction)?.Uri == uri
+                && LettersOf(result.Bytes!, text).All(letter => Covers(link.Rectangle, letter)));
+    }
+
+    [Fact]
+    public async Task GenerateToc_ListsTheBookmarksOnAContentsPage_LinkedToTheirPages()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        foreach (var body in new[] { "Intro body", "Methods body", "Details body" })
+            builder.AddPage(PageSize.A4).AddText(body, 12, new PdfPoint(72, 770), font);
+        ExplicitDestination To(int page) => new(page, ExplicitDestinationType.FitPage, ExplicitDestinationCoordinates.Empty);
+        builder.Bookmarks = new Bookmarks(new BookmarkNode[]
+        {
+            new DocumentBookmarkNode("Introduction", 0, To(1), []),
+            new DocumentBookmarkNode("Methods", 0, To(2), [new DocumentBookmarkNode("Details", 1, To(3), [])])
+        });
+        var input = Path.Combine(TempDir, "book.pdf");
+        File.WriteAllBytes(input, builder.Build());
+
+        var result = await Run("generate-toc", input, ("title", "Contents"));
+
+        Assert.True(result.Success, result.Message);
+        using var output = PdfDocument.Open(result.Bytes!);
+        Assert.Equal(4, output.NumberOfPages);
+        var contents = output.GetPage(1);
+        Assert.StartsWith("Contents", contents.Text);
+        var links = contents.GetAnnotations().Where(a => a.Type == AnnotationType.Link).ToList();
+        foreach (var (title, body) in new[] { ("Introduction", "Intro body"), ("Methods", "Methods body"), ("Details", "Details body") })
+        {
+            var link = Assert.Single(links, l => LettersOf(result.Bytes!, title).All(letter => Covers(l.Rectangle, letter)));
+            var target = ((GoToAction)link.Action!).Destination.PageNumber;
+            Assert.Equal(body, output.GetPage(target).Text);
+        }
     }
 
     [Fact]
