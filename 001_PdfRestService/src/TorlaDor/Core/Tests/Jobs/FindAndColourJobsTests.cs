@@ -212,10 +212,13 @@ public class FindAndColourJobsTests : DatalogicsTestBase
 
         var profile = await Run("convert-colors", input, ("profile", "no-such-profile"));
         var pattern = await Run("redact", input, ("patterns", "(unclosed"));
+        var toc = await Run("generate-toc", input);
 
         Assert.False(profile.Success);
         Assert.Contains("Unsupported color profile", profile.Message);
         Assert.False(pattern.Success);
         Assert.Contains("Failed to redact PDF", pattern.Message);
+        Assert.False(toc.Success);
+        Assert.Contains("No valid bookmarks", toc.Message);
     }
 }
