@@ -11,13 +11,13 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>Number of elements.</summary>
-        public int NumElements => throw new NotSupportedException("Content.NumElements: issue 5");
+        public int NumElements => _elements.Count;
 
         /// <summary>The element at <paramref name="index"/>.</summary>
-        public Element GetElement(int index) => throw new NotSupportedException("Content.GetElement: issue 5");
+        public Element GetElement(int index) => _elements[index];
 
         /// <summary>Appends <paramref name="element"/>; it is drawn last.</summary>
-        public void AddElement(Element element) => throw new NotSupportedException("Content.AddElement: issue 5");
+        public void AddElement(Element element) => _elements.Add(element);
     }
 
     /// <summary>A drawable element of page content.</summary>
@@ -28,10 +28,10 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>Scales the element in page space (its position included).</summary>
-        public void Scale(double sx, double sy) => throw new NotSupportedException("Element.Scale: issue 5");
+        public void Scale(double sx, double sy) => Transform = Transform.Concat(new Matrix(sx, 0, 0, sy, 0, 0));
 
         /// <summary>Moves the element by h, v in page space.</summary>
-        public void Translate(double h, double v) => throw new NotSupportedException("Element.Translate: issue 5");
+        public void Translate(double h, double v) => Transform = Transform.Concat(new Matrix(1, 0, 0, 1, h, v));
     }
 
     /// <summary>A text element made of runs.</summary>
@@ -129,8 +129,11 @@ namespace Datalogics.PDFL
         /// <summary>The creation options.</summary>
         internal FontCreateFlags Flags { get; }
 
+        /// <summary>The standard font the name maps to, such as Helvetica-Bold.</summary>
+        internal string BaseFont => StandardFonts.BaseFontFor(Name);
+
         /// <summary>Width of <paramref name="text"/> at <paramref name="fontSize"/>, in points.</summary>
-        public double MeasureTextWidth(string text, double fontSize) => throw new NotSupportedException("Font.MeasureTextWidth: issue 5");
+        public double MeasureTextWidth(string text, double fontSize) => StandardFonts.Measure(BaseFont, text ?? string.Empty, fontSize);
     }
 
     /// <summary>A path element: segments, and how they are painted.</summary>
@@ -170,7 +173,7 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>The form's own content.</summary>
-        public Content Content => throw new NotSupportedException("Form.Content: issue 5");
+        public Content Content => _content ??= ParseContent();
     }
 
     /// <summary>A group of elements.</summary>
@@ -181,20 +184,20 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>The group's content.</summary>
-        public Content Content => throw new NotSupportedException("Group.Content: issue 5");
+        public Content Content => _content;
     }
 
     /// <summary>An image: an image element of page content, or a rendered page.</summary>
     public partial class Image : Element, IDisposable
     {
         /// <summary>Loads the image file at <paramref name="path"/> for use in <paramref name="document"/>, placed at the origin in its own size.</summary>
-        public Image(string path, Document document) => throw new NotSupportedException("Image..ctor: issue 5");
+        public Image(string path, Document document) => LoadFile(path);
 
         /// <summary>The image's colour space.</summary>
-        public ColorSpace ColorSpace => throw new NotSupportedException("Image.ColorSpace: issue 5");
+        public ColorSpace ColorSpace => _colorSpace;
 
         /// <summary>Where the image is placed: A and D are its width and height on the page.</summary>
-        public Matrix Matrix => throw new NotSupportedException("Image.Matrix: issue 5");
+        public Matrix Matrix => _placement.Concat(Transform);
 
         /// <summary>Width in pixels.</summary>
         public int Width => throw new NotSupportedException("Image.Width: issue 6");

@@ -47,15 +47,8 @@ namespace Datalogics.PDFL
         /// <summary>Converts the colours of every page.</summary>
         public void ColorConvertPages(ColorConvertParams parameters) => throw new NotSupportedException("Document.ColorConvertPages: issue 5");
 
-        /// <summary>Embeds the fonts the document uses.</summary>
-        public void EmbedFonts() => throw new NotSupportedException("Document.EmbedFonts: issue 5");
-
         /// <summary>Flattens transparency on every page.</summary>
         public void FlattenTransparency() => throw new NotSupportedException("Document.FlattenTransparency: issue 5");
-
-        /// <summary>Adds a text watermark to every page.</summary>
-        public void Watermark(WatermarkTextParams textParams, WatermarkParams watermarkParams) =>
-            throw new NotSupportedException("Document.Watermark: issue 5");
     }
 
     public partial class Page
@@ -71,12 +64,6 @@ namespace Datalogics.PDFL
 
         /// <summary>Removes the annotation at <paramref name="index"/>.</summary>
         public void RemoveAnnotation(int index) => throw new NotSupportedException("Page.RemoveAnnotation: issue 4");
-
-        /// <summary>The page's content as elements.</summary>
-        public Content Content => throw new NotSupportedException("Page.Content: issue 5");
-
-        /// <summary>Writes the elements of <see cref="Content"/> back into the page's content stream.</summary>
-        public void UpdateContent() => throw new NotSupportedException("Page.UpdateContent: issue 5");
 
         /// <summary>Whether the page uses transparency.</summary>
         public bool HasTransparency(bool includeAnnotations) => throw new NotSupportedException("Page.HasTransparency: issue 5");

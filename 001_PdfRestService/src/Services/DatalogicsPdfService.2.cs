@@ -75,10 +75,10 @@ namespace PdfRestService.Services
                                 wmParams.Rotation = 45;
                                 break;
                         }
-                        // Opacity is a percentage, so the default 100 gives 1.0 and 50 gives 0.5.
-                        // It replaces the 0.8 set in the initializer.
-                        var opacity = request.Opacity ?? 100;
-                        wmParams.Opacity = (float)(opacity / 100.0);
+                        // Opacity runs from 0 (clear) to 1 (solid), as the request model and the
+                        // catalog give it; null gives 0.5. It replaces the 0.8 set in the initializer.
+                        var opacity = request.Opacity ?? 0.5;
+                        wmParams.Opacity = (float)opacity;
                         doc.Watermark(watermarkParams, wmParams);
                         using (var outputStream = new MemoryStream())
                         {
