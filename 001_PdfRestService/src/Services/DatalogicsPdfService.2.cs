@@ -48,7 +48,8 @@ namespace PdfRestService.Services
                             Font = new Font("Helvetica-Bold"),
                             FontSize = (float)(request.FontSize ?? 36),
                             TextAlign = HorizontalAlignment.Center,
-                            Color = new Color(Clamp01((double)request.Color.R / 255), Clamp01((double)request.Color.G / 255), Clamp01((double)request.Color.B / 255))
+                            // The desktop gives components from 0 to 1; PdfColor reads either scale.
+                            Color = PdfColor(request.Color)
                         };
                         var wmParams = new WatermarkParams
                         {
