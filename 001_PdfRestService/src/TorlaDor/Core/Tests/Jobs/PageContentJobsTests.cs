@@ -45,6 +45,26 @@ public class PageContentJobsTests : DatalogicsTestBase
         return path;
     }
 
+    /// <summary>
+    /// An A4 PDF: page 1 with text, a filled green rectangle and a 200×100 PNG, page 2 empty,
+    /// page 3 with text.
+    /// </summary>
+    private string MixedPdf()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var first = builder.AddPage(PageSize.A4);
+        first.AddText("hello world", 12, new PdfPoint(72, 770), font);
+        first.SetTextAndFillColor(0, 128, 0);
+        first.DrawRectangle(new PdfPoint(100, 100), 200, 100, 1, true);
+        first.AddPng(File.ReadAllBytes(ImageFile("pic.png", 200, 100, ImageFormat.Png)), new PdfRectangle(300, 300, 500, 400));
+        builder.AddPage(PageSize.A4);
+        builder.AddPage(PageSize.A4).AddText("third page", 12, new PdfPoint(72, 770), font);
+        var path = Path.Combine(TempDir, "mixed.pdf");
+        File.WriteAllBytes(path, builder.Build());
+        return path;
+    }
+
     [Fact]
     public async Task TextToPdf_LaysTheTextOnAsManyPagesAsItNeeds_UnderItsTitle()
     {
@@ -124,5 +144,109 @@ public class PageContentJobsTests : DatalogicsTestBase
             Assert.Equal(page.Width / 2, (footer.Min(l => l.GlyphRectangle.Left) + footer.Max(l => l.GlyphRectangle.Right)) / 2, 1d);
             Assert.All(footer, l => Assert.Equal("Times-Bold", l.FontName));
         }
+    }
+
+    [Fact]
+    public async Task ImageToPdf_FitsTheImageInsideTheMarginsOfTheChosenPage()
+    {
+        var image = ImageFile("wide.png", 2000, 1000, ImageFormat.Png);
+
+        var pdf = Output(await Run("image-to-pdf", new[] { image }, ("pageSize", "Letter"), ("orientation", "Landscape"), ("margin", "Large")));
+
+        using var document = PdfDocument.Open(pdf);
+        var page = Assert.Single(document.GetPages());
+        Assert.Equal((792d, 612d), (page.Width, page.Height));
+        var placed = Assert.Single(page.GetImages());
+        Assert.Equal((2000, 1000), (placed.WidthInSamples, placed.HeightInSamples));
+        // 2000 × 1000 shrinks to the 648 points between the 72-point margins and is centred.
+        Assert.Equal(72, placed.Bounds.Left, 0.01);
+        Assert.Equal(648, placed.Bounds.Width, 0.01);
+        Assert.Equal(306, placed.Bounds.Centroid.Y, 0.01);
+    }
+
+    [Fact]
+    public async Task ScanToPdf_MakesOnePagePerImage_InTheirOrder()
+    {
+        var images = new[]
+        {
+            ImageFile("1.jpg", 300, 400, ImageFormat.Jpeg),
+            ImageFile("2.png", 500, 300, ImageFormat.Png),
+            ImageFile("3.jpg", 200, 200, ImageFormat.Jpeg)
+        };
+
+        var pdf = Output(await Run("scan-to-pdf", images, ("pageSize", "A4"), ("margin", "None")));
+
+        using var document = PdfDocument.Open(pdf);
+        Assert.Equal(new[] { (300, 400), (500, 300), (200, 200) }, document.GetPages().Select(page =>
+        {
+            var image = Assert.Single(page.GetImages());
+            Assert.Equal((595d, 842d), (page.Width, page.Height));
+            return (image.WidthInSamples, image.HeightInSamples);
+        }));
+    }
+
+    [Fact]
+    public async Task Sign_PlacesTheSignatureImageOnItsPage_AtTheAskedPlaceAndWidth()
+    {
+        var input = WritePdf("contract.pdf", new[] { "terms" }, new[] { "signatures" });
+        var signature = ImageFile("signature.png", 200, 100, ImageFormat.Png);
+
+        var pdf = Output(await Run("sign", new[] { input }, ("image", signature), ("page", 2), ("x", 50d), ("y", 85d), ("w", 25d)));
+
+        using var document = PdfDocument.Open(pdf);
+        Assert.Empty(document.GetPage(1).GetImages());
+        var page = document.GetPage(2);
+        var placed = Assert.Single(page.GetImages()).Bounds;
+        // A quarter of the page wide, centred at half the width and 85 % down the page.
+        Assert.Equal(page.Width / 4, placed.Width, 0.01);
+        Assert.Equal(page.Width / 8, placed.Height, 0.01);
+        Assert.Equal(page.Width / 2, placed.Centroid.X, 0.01);
+        Assert.Equal(page.Height * 0.15, placed.Centroid.Y, 0.01);
+        Assert.Contains("signatures", page.Text);
+    }
+
+    [Fact]
+    public async Task RemoveBlankPages_DropsTheEmptyPage_AndKeepsTheOthers()
+    {
+        var pdf = Output(await Run("remove-blank-pages", new[] { MixedPdf() }));
+
+        Assert.Equal(new[] { "hello world", "third page" }, ReadPageTexts(pdf));
+        using var document = PdfDocument.Open(pdf);
+        Assert.Single(document.GetPage(1).GetImages());
+    }
+
+    [Fact]
+    public async Task Resize_GivesTheNewSize_WithTheContentFittedInside()
+    {
+        var pdf = Output(await Run("resize", new[] { MixedPdf() }, ("width", 300d), ("height", 400d), ("scaling", "Fit")));
+
+        using var document = PdfDocument.Open(pdf);
+        Assert.All(document.GetPages(), page => Assert.Equal((300d, 400d), (page.Width, page.Height)));
+        var first = document.GetPage(1);
+        // A4 shrinks by 400 / 842 to fit the height and is centred across the width.
+        var scale = 400 / 842d;
+        var image = Assert.Single(first.GetImages()).Bounds;
+        Assert.Equal(200 * scale, image.Width, 0.01);
+        Assert.Equal((300 - 595 * scale) / 2 + 300 * scale, image.Left, 0.01);
+        Assert.Equal("hello world", string.Join(" ", first.GetWords().Select(w => w.Text)));
+        Assert.All(first.Letters, l => Assert.InRange(l.GlyphRectangle.Right, 0, 300));
+        Assert.All(first.Letters, l => Assert.InRange(l.GlyphRectangle.Top, 0, 400));
+        Assert.All(first.Letters, l => Assert.Equal(12 * scale, l.PointSize, 0.01));
+    }
+
+    [Fact]
+    public async Task DetectPageOrientations_SuggestsTurningALandscapeScan_NotAPortraitTextPage()
+    {
+        var builder = new PdfDocumentBuilder();
+        var scan = builder.AddPage(PageSize.A4, isPortrait: false);
+        scan.AddJpeg(File.ReadAllBytes(ImageFile("scan.jpg", 842, 595, ImageFormat.Jpeg)), new PdfRectangle(0, 0, 842, 595));
+        builder.AddPage(PageSize.A4).AddText("typed page", 12, new PdfPoint(72, 770), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var path = Path.Combine(TempDir, "scans.pdf");
+        File.WriteAllBytes(path, builder.Build());
+        await using var stream = File.OpenRead(path);
+
+        var pages = await PdfEngine.PdfService.DetectPageOrientationsAsync(new Microsoft.AspNetCore.Http.FormFile(stream, 0, stream.Length, "file", "scans.pdf"));
+
+        Assert.Equal(new[] { (1, true, 90), (2, false, 0) }, pages.Select(p => (p.Page, p.IsScanned, p.SuggestedRotation)));
     }
 }
