@@ -1,5 +1,9 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using TorlaDor.Core.Tests.Services;
 using TorlaDor.Local.Operations;
 using TorlaDor.Local.Services;
@@ -63,6 +67,35 @@ public class PageContentJobsTests : DatalogicsTestBase
         var path = Path.Combine(TempDir, "mixed.pdf");
         File.WriteAllBytes(path, builder.Build());
         return path;
+    }
+
+    /// <summary>
+    /// <paramref name="pdf"/> with a detached PKCS#7 signature of <paramref name="signer"/>'s
+    /// self-signed certificate appended, over every byte but its /Contents, as signing tools write it.
+    /// </summary>
+    private static byte[] SignWithNewCertificate(byte[] pdf, string signer)
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest($"CN={signer}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        byte[] Cms(byte[] content)
+        {
+            var cms = new SignedCms(new ContentInfo(content), detached: true);
+            cms.ComputeSignature(new CmsSigner(certificate) { IncludeOption = X509IncludeOption.EndCertOnly });
+            return cms.Encode();
+        }
+        // The signature's length does not depend on the bytes signed, so /ByteRange can be set first.
+        var hexLength = Cms(new byte[1]).Length * 2;
+        var head = "\n99 0 obj\n<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /adbe.pkcs7.detached /ByteRange [0 {0,10} {1,10} {2,10}] /Contents <";
+        var contentsAt = pdf.Length + string.Format(head, 0, 0, 0).Length - 1;
+        var after = contentsAt + hexLength + 2;
+        // The second range starts after the '>' that closes /Contents.
+        var tail = "> >>\nendobj\n";
+        var text = string.Format(head, contentsAt, after, tail.Length - 1) + new string('0', hexLength) + tail;
+        var signed = pdf.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+        var hex = Encoding.ASCII.GetBytes(Convert.ToHexString(Cms(signed[..contentsAt].Concat(signed[after..]).ToArray())));
+        hex.CopyTo(signed, contentsAt + 1);
+        return signed;
     }
 
     [Fact]
@@ -248,5 +281,25 @@ public class PageContentJobsTests : DatalogicsTestBase
         var pages = await PdfEngine.PdfService.DetectPageOrientationsAsync(new Microsoft.AspNetCore.Http.FormFile(stream, 0, stream.Length, "file", "scans.pdf"));
 
         Assert.Equal(new[] { (1, true, 90), (2, false, 0) }, pages.Select(p => (p.Page, p.IsScanned, p.SuggestedRotation)));
+    }
+
+    [Fact]
+    public async Task ValidateSignature_ReportsEachFile_ForOneFileOrABatch()
+    {
+        var unsigned = WritePdf("unsigned.pdf", new[] { "no signature here" });
+        var signed = Path.Combine(TempDir, "signed.pdf");
+        File.WriteAllBytes(signed, SignWithNewCertificate(File.ReadAllBytes(unsigned), "Ada Lovelace"));
+
+        var single = await Run("validate-signature", new[] { signed });
+        var batch = await Run("validate-signature", new[] { unsigned, signed });
+
+        var report = string.Join(" ", ReadPageTexts(Output(single)));
+        Assert.Contains("Ada Lovelace", report);
+        Assert.Contains("signed.pdf", report);
+        Assert.Contains("1 signature(s), 1 cryptographically intact", batch.Message);
+        var batchReport = string.Join(" ", ReadPageTexts(Output(batch)));
+        Assert.Contains("Batch summary — 2 documents", batchReport);
+        Assert.Contains("no signatures", batchReport);
+        Assert.Contains("1 signature, 1 intact, 0 trusted", batchReport);
     }
 }
