@@ -35,10 +35,10 @@ public class PageContentJobsTests : DatalogicsTestBase
         return result.Bytes!;
     }
 
-    /// <summary>A <paramref name="width"/>×<paramref name="height"/> image file, red with a blue top-left quarter.</summary>
+    /// <summary>An opaque <paramref name="width"/>×<paramref name="height"/> image file, red with a blue top-left quarter.</summary>
     private string ImageFile(string name, int width, int height, ImageFormat format)
     {
-        using var bitmap = new Bitmap(width, height);
+        using var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(bitmap))
         {
             g.Clear(System.Drawing.Color.Red);
@@ -301,5 +301,71 @@ public class PageContentJobsTests : DatalogicsTestBase
         Assert.Contains("Batch summary — 2 documents", batchReport);
         Assert.Contains("no signatures", batchReport);
         Assert.Contains("1 signature, 1 intact, 0 trusted", batchReport);
+    }
+
+    [Fact]
+    public async Task Analyze_ReportsWhatThePdfHolds()
+    {
+        var input = MixedPdf();
+
+        var result = await Run("analyze", new[] { input });
+
+        Assert.True(result.Success, result.Message);
+        var report = result.TextData!;
+        Assert.Contains("Pages:       3", report);
+        Assert.Contains("Image only:        False", report);
+        Assert.Contains("Embedded fonts:    False", report);
+        Assert.Contains("Transparency:      False", report);
+        Assert.Contains("Has annotations:   False", report);
+        Assert.Matches(@"Permissions: .*Print.*Copy", report);
+        // Colour spaces: the rectangle's RGB fill and the RGB image are RGB; the rectangle's
+        // stroke and the fill and stroke of the four text runs (PdfPig shows each word with its
+        // own operator) stay in the default grey.
+        using var document = new Datalogics.PDFL.Document(input);
+        var spaces = ((PdfRestService.Services.DatalogicsPdfService)PdfEngine.PdfService).AnalyzeColorSpace(document);
+        Assert.Equal((2, 0, 9), (spaces.RgbCount, spaces.CmykCount, spaces.OtherCount));
+    }
+
+    [Fact]
+    public async Task ExtractImages_GivesBackEachImageOfThePages_AsImageFiles()
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        page.AddPng(File.ReadAllBytes(ImageFile("a.png", 120, 80, ImageFormat.Png)), new PdfRectangle(50, 50, 170, 130));
+        page.AddJpeg(File.ReadAllBytes(ImageFile("b.jpg", 64, 48, ImageFormat.Jpeg)), new PdfRectangle(300, 300, 364, 348));
+        var input = Path.Combine(TempDir, "pictures.pdf");
+        File.WriteAllBytes(input, builder.Build());
+
+        var zip = Output(await Run("extract-images", new[] { input }));
+
+        using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip));
+        var sizes = archive.Entries.OrderBy(e => e.Name).Select(entry =>
+        {
+            using var image = System.Drawing.Image.FromStream(entry.Open());
+            // The PNG's blue top-left quarter comes back in place.
+            if (image.Width == 120)
+                Assert.Equal(System.Drawing.Color.Blue.ToArgb(), ((Bitmap)image).GetPixel(10, 10).ToArgb());
+            return (entry.Name, image.Width, image.Height);
+        });
+        Assert.Equal(new[] { ("pictures-images_p1_img1.png", 120, 80), ("pictures-images_p1_img2.png", 64, 48) }, sizes);
+    }
+
+    [Fact]
+    public async Task Jobs_RefuseInputTheyCannotUse()
+    {
+        var input = WritePdf("one.pdf", new[] { "only page" });
+        var notAnImage = Path.Combine(TempDir, "notes.png");
+        File.WriteAllText(notAnImage, "plain text, not a picture");
+
+        var sign = await Run("sign", new[] { input }, ("image", ImageFile("s.png", 20, 10, ImageFormat.Png)), ("page", 2));
+        var image = await Run("image-to-pdf", new[] { notAnImage });
+        var extract = await Run("extract-images", new[] { input });
+
+        Assert.False(sign.Success);
+        Assert.Equal("Invalid page number. The document has 1 page(s).", sign.Message);
+        Assert.False(image.Success);
+        Assert.Contains("cannot be read", image.Message);
+        Assert.False(extract.Success);
+        Assert.StartsWith("No embedded images were found in pages 1-1.", extract.Message);
     }
 }
