@@ -38,6 +38,9 @@ namespace Datalogics.PDFL
             _source = source;
         }
 
+        /// <summary>The elements, in drawing order.</summary>
+        internal List<Element> Elements => _elements;
+
         /// <summary>Adds an element drawn before everything else, such as a watermark behind the page.</summary>
         internal void AddUnderlay(Element element) => _underlays.Add(element);
 

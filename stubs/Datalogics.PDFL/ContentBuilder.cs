@@ -63,9 +63,15 @@ namespace Datalogics.PDFL
                 Line(op);
         }
 
-        /// <summary>Writes <paramref name="m"/> with the operator <paramref name="op"/> (cm or Tm).</summary>
-        internal void Matrix(Matrix m, string op) =>
-            Line($"{Number(m.A)} {Number(m.B)} {Number(m.C)} {Number(m.D)} {Number(m.H)} {Number(m.V)} {op}");
+        /// <summary>
+        /// Writes <paramref name="m"/> with the operator <paramref name="op"/> (cm or Tm), to ten
+        /// places, so that a page of many elements each moved and moved back does not drift.
+        /// </summary>
+        internal void Matrix(Matrix m, string op)
+        {
+            static string Precise(double v) => v.ToString("0.##########", CultureInfo.InvariantCulture);
+            Line($"{Precise(m.A)} {Precise(m.B)} {Precise(m.C)} {Precise(m.D)} {Precise(m.H)} {Precise(m.V)} {op}");
+        }
 
         /// <summary>Concatenates <paramref name="m"/> to the transformation.</summary>
         internal void Cm(Matrix m) => Matrix(m, "cm");

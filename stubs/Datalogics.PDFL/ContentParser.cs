@@ -3,7 +3,8 @@
 // follows the graphics state (transformation, colours, font) to make Text (a BT…ET block, a run
 // per text-showing operator), Path (construction up to a painting operator), Image (an image
 // XObject or an inline image), Form (a form XObject) and Group (a q…Q block of several
-// elements; a q…Q block around a single element is that element) elements.
+// elements; a q…Q block around a single element is that element, and one around the whole
+// content leaves its elements at the top) elements.
 
 using System.Globalization;
 using System.Text;
@@ -333,7 +334,12 @@ namespace Datalogics.PDFL
                 _source.OpenSaves++;
                 CloseFrame(end);
             }
-            return new Content(_frames.Peek().Elements, _source);
+            // A q…Q block around the whole content, as many writers put one, is no group: its
+            // elements are the content's own.
+            var elements = _frames.Peek().Elements;
+            if (elements is [Group whole])
+                elements = whole.Content.Elements;
+            return new Content(elements, _source);
         }
 
         private void Execute(string op, List<object> operands, int opStart, int start, ContentLexer lexer)
