@@ -217,6 +217,7 @@ namespace Datalogics.PDFL
             // (PDFsharp's DictionaryElements cannot CopyTo, so ToList goes through Select.)
             var info = _pdf.Info.Elements.Select(entry => entry).ToList();
             byte[] bytes;
+            _metadataBeforeSave = HeldMetadata();
             try
             {
                 using var buffer = new MemoryStream();

@@ -317,7 +317,9 @@ public class PageContentJobsTests : DatalogicsTestBase
         Assert.Contains("Embedded fonts:    False", report);
         Assert.Contains("Transparency:      False", report);
         Assert.Contains("Has annotations:   False", report);
-        Assert.Matches(@"Permissions: .*Print.*Copy", report);
+        // An unencrypted file has no security handler: no password, and no permission bits listed.
+        Assert.Contains("Open password:     False", report);
+        Assert.Contains("Permissions: " + Environment.NewLine, report);
         // Colour spaces: the rectangle's RGB fill and the RGB image are RGB; the rectangle's
         // stroke and the fill and stroke of the four text runs (PdfPig shows each word with its
         // own operator) stay in the default grey.
