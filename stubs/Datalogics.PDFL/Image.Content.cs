@@ -2,6 +2,7 @@
 // elements, made from a PNG or JPEG file (embedded through PDFsharp) or read from a page (an image
 // XObject or an inline image), with their placement and colour space.
 
+using System.Runtime.InteropServices;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -37,16 +38,27 @@ namespace Datalogics.PDFL
 
         /// <summary>
         /// Reads the image file: one pixel becomes one point, so the image starts at the origin
-        /// in its own size. A file that is not a readable PNG, JPEG or BMP image throws
-        /// <see cref="LibraryException"/>.
+        /// in its own size. PDFsharp embeds PNG, JPEG and BMP files; the other formats the desktop
+        /// offers (TIFF, GIF) are turned into PNG through System.Drawing first, a multi-page TIFF
+        /// by its first page. A file that is no readable image throws <see cref="LibraryException"/>.
         /// </summary>
         private void LoadFile(string path)
         {
             try
             {
                 _file = File.ReadAllBytes(path);
-                using var image = XImage.FromStream(new MemoryStream(_file, false));
-                _placement = new Matrix(image.PixelWidth, 0, 0, image.PixelHeight, 0, 0);
+                XImage image;
+                try
+                {
+                    image = XImage.FromStream(new MemoryStream(_file, false));
+                }
+                catch (Exception) when (AsPng(_file) is { } png)
+                {
+                    _file = png;
+                    image = XImage.FromStream(new MemoryStream(_file, false));
+                }
+                using (image)
+                    _placement = new Matrix(image.PixelWidth, 0, 0, image.PixelHeight, 0, 0);
             }
             catch (Exception ex) when (ex is not LibraryException)
             {
@@ -69,6 +81,22 @@ namespace Datalogics.PDFL
             }
             builder.Cm(_placement);
             builder.Line($"/{builder.ImageResource(_embedded)} Do");
+        }
+
+        /// <summary>The image file as PNG, or null when System.Drawing cannot read it either.</summary>
+        private static byte[]? AsPng(byte[] file)
+        {
+            try
+            {
+                using var image = System.Drawing.Image.FromStream(new MemoryStream(file, false));
+                using var png = new MemoryStream();
+                image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                return png.ToArray();
+            }
+            catch (Exception ex) when (ex is ArgumentException or ExternalException or TypeInitializationException or PlatformNotSupportedException)
+            {
+                return null;
+            }
         }
 
         /// <summary>

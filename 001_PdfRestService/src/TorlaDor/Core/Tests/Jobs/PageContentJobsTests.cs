@@ -204,7 +204,8 @@ public class PageContentJobsTests : DatalogicsTestBase
         {
             ImageFile("1.jpg", 300, 400, ImageFormat.Jpeg),
             ImageFile("2.png", 500, 300, ImageFormat.Png),
-            ImageFile("3.jpg", 200, 200, ImageFormat.Jpeg)
+            // A TIFF, as scanners write, is one of the image types the catalog takes.
+            ImageFile("3.tif", 200, 200, ImageFormat.Tiff)
         };
 
         var pdf = Output(await Run("scan-to-pdf", images, ("pageSize", "A4"), ("margin", "None")));
