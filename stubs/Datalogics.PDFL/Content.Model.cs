@@ -29,17 +29,22 @@ namespace Datalogics.PDFL
     public partial class Content
     {
         private readonly List<Element> _elements = new();
+        private readonly List<Element> _clips = new();
         private readonly List<Element> _underlays = new();
         private readonly ContentSource? _source;
 
-        internal Content(List<Element> elements, ContentSource? source)
+        internal Content(List<Element> elements, List<Element> clips, ContentSource? source)
         {
             _elements = elements;
+            _clips = clips;
             _source = source;
         }
 
         /// <summary>The elements, in drawing order.</summary>
         internal List<Element> Elements => _elements;
+
+        /// <summary>The paths read that only clip: kept out of the elements, written back in place.</summary>
+        internal List<Element> Clips => _clips;
 
         /// <summary>Adds an element drawn before everything else, such as a watermark behind the page.</summary>
         internal void AddUnderlay(Element element) => _underlays.Add(element);
@@ -76,18 +81,20 @@ namespace Datalogics.PDFL
         private void Splice(ContentBuilder builder, int from, int to)
         {
             var data = _source!.Data;
+            var read = _elements.Where(e => e.Source == _source).ToList();
+            // A clip moves with the elements it clips when they all moved alike (a page resized).
+            var shared = read.Count > 0 && read.All(e => SameMatrix(e.Transform, read[0].Transform)) ? read[0].Transform : null;
             var cursor = from;
-            foreach (var element in _elements)
+            foreach (var element in read.Concat(_clips).OrderBy(e => e.SourceStart))
             {
-                if (element.Source != _source)
-                    continue;
                 builder.Raw(data, cursor, element.SourceStart - cursor);
+                var transform = element is ClipPath ? shared ?? new Matrix() : element.Transform;
                 // In page space the element must end up drawn with SourceCtm × Transform; a
                 // cm of SourceCtm × Transform × SourceCtm⁻¹ placed before it does that.
                 // (A CTM with no inverse draws nothing, so its elements need no change.)
                 var inverse = ContentBuilder.Invert(element.SourceCtm);
-                var change = inverse != null && !ContentBuilder.IsIdentity(element.Transform)
-                    ? element.SourceCtm.Concat(element.Transform).Concat(inverse)
+                var change = inverse != null && !ContentBuilder.IsIdentity(transform)
+                    ? element.SourceCtm.Concat(transform).Concat(inverse)
                     : null;
                 var undo = change == null ? null : ContentBuilder.Invert(change);
                 if (change != null)
@@ -112,6 +119,14 @@ namespace Datalogics.PDFL
             }
             builder.Raw(data, cursor, to - cursor);
         }
+
+        private static bool SameMatrix(Matrix a, Matrix b) =>
+            Math.Abs(a.A - b.A) + Math.Abs(a.B - b.B) + Math.Abs(a.C - b.C) + Math.Abs(a.D - b.D) + Math.Abs(a.H - b.H) + Math.Abs(a.V - b.V) < 1e-9;
+    }
+
+    /// <summary>A path read from a content stream that only sets the clip (W n).</summary>
+    internal sealed class ClipPath : Element
+    {
     }
 
     public abstract partial class Element
@@ -193,7 +208,7 @@ namespace Datalogics.PDFL
 
     public partial class Group
     {
-        private readonly Content _content = new(new List<Element>(), null);
+        private readonly Content _content = new(new List<Element>(), new List<Element>(), null);
 
         /// <summary>A q…Q block read from a content stream, holding <paramref name="content"/>.</summary>
         internal Group(Content content)
@@ -227,7 +242,7 @@ namespace Datalogics.PDFL
         /// </summary>
         private Content ParseContent() =>
             _stream == null || _depth > ContentParser.MaxFormDepth
-                ? new Content(new List<Element>(), null)
+                ? new Content(new List<Element>(), new List<Element>(), null)
                 : ContentParser.Parse(ContentParser.StreamBytes(_stream), _resources, _placement, _depth);
     }
 }

@@ -266,6 +266,7 @@ namespace Datalogics.PDFL
         private readonly Stack<Frame> _frames = new();
         private State _state;
         private int _pathStart = -1;
+        private bool _clips;
         private Text? _text;
         private int _textStart;
         private Matrix _textCtm = new();
@@ -336,10 +337,10 @@ namespace Datalogics.PDFL
             }
             // A q…Q block around the whole content, as many writers put one, is no group: its
             // elements are the content's own.
-            var elements = _frames.Peek().Elements;
-            if (elements is [Group whole])
-                elements = whole.Content.Elements;
-            return new Content(elements, _source);
+            var root = _frames.Peek();
+            if (root.Elements is [Group whole])
+                return new Content(whole.Content.Elements, root.Clips.Concat(whole.Content.Clips).ToList(), _source);
+            return new Content(root.Elements, root.Clips, _source);
         }
 
         private void Execute(string op, List<object> operands, int opStart, int start, ContentLexer lexer)
@@ -432,10 +433,22 @@ namespace Datalogics.PDFL
                         AddElement(path, _pathStart, end, _state.Ctm);
                     }
                     _pathStart = -1;
+                    _clips = false;
+                    break;
+                case "W" or "W*":
+                    _clips = true;
                     break;
                 case "n":
-                    // A path that is only a clip stays part of the graphics state, not an element.
+                    // A path that only clips is no element the caller sees; the content keeps it
+                    // to move it with the elements it clips.
+                    if (_pathStart >= 0 && _clips)
+                    {
+                        var clip = new ClipPath();
+                        clip.SetSource(_source, _pathStart, end, _state.Ctm);
+                        _frames.Peek().Clips.Add(clip);
+                    }
                     _pathStart = -1;
+                    _clips = false;
                     break;
                 case "Do":
                     if (operands.LastOrDefault() is ContentName xobjectName)
@@ -525,7 +538,7 @@ namespace Datalogics.PDFL
 
         /// <summary>
         /// Ends a q…Q block: one element inside it becomes that element, reaching over the whole
-        /// block; several become a group; none leave only graphics state behind.
+        /// block (its clips with it); several become a group; none leave only graphics state behind.
         /// </summary>
         private void CloseFrame(int end)
         {
@@ -533,7 +546,7 @@ namespace Datalogics.PDFL
             if (frame.Elements.Count == 1)
                 AddElement(frame.Elements[0], frame.Start, end, frame.Ctm);
             else if (frame.Elements.Count > 1)
-                AddElement(new Group(new Content(frame.Elements, _source)), frame.Start, end, frame.Ctm);
+                AddElement(new Group(new Content(frame.Elements, frame.Clips, _source)), frame.Start, end, frame.Ctm);
         }
 
         private PdfDictionary? Subdictionary(string key) => _resources?.Elements.GetDictionary(key);
@@ -624,10 +637,12 @@ namespace Datalogics.PDFL
             public State Clone() => (State)MemberwiseClone();
         }
 
-        /// <summary>An open q…Q block: where it starts, the transformation there, and the elements in it.</summary>
+        /// <summary>An open q…Q block: where it starts, the transformation there, and the elements and clips in it.</summary>
         private sealed record Frame(int Start, Matrix Ctm)
         {
             public List<Element> Elements { get; } = new();
+
+            public List<Element> Clips { get; } = new();
         }
     }
 }
