@@ -191,9 +191,6 @@ namespace Datalogics.PDFL
 
     public partial class Path
     {
-        /// <summary>The painting operator of a path read from a content stream.</summary>
-        internal string? ReadPaintOperator { get; init; }
-
         private protected override void WriteBody(ContentBuilder builder)
         {
             builder.FillColor(GraphicState.FillColor);

@@ -428,8 +428,7 @@ namespace Datalogics.PDFL
                 case "S" or "s" or "f" or "F" or "f*" or "B" or "B*" or "b" or "b*":
                     if (_pathStart >= 0)
                     {
-                        var path = new Path { ReadPaintOperator = op };
-                        path.GraphicState = new GraphicState { FillColor = _state.Fill, StrokeColor = _state.Stroke };
+                        var path = new Path { GraphicState = new GraphicState { FillColor = _state.Fill, StrokeColor = _state.Stroke } };
                         AddElement(path, _pathStart, end, _state.Ctm);
                     }
                     _pathStart = -1;
