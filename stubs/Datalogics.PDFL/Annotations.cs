@@ -45,10 +45,10 @@ namespace Datalogics.PDFL
         /// <summary>The appearance shown normally.</summary>
         public Form NormalAppearance
         {
-            set => throw new NotSupportedException("Annotation.NormalAppearance: issue 5");
+            set => SetNormalAppearance(value);
         }
 
         /// <summary>Builds an appearance from the annotation's settings.</summary>
-        public Form GenerateAppearance() => throw new NotSupportedException("Annotation.GenerateAppearance: issue 5");
+        public Form GenerateAppearance() => BuildAppearance();
     }
 }

@@ -1,6 +1,8 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): link annotations made on a
-// page, their action, border and colour.
+// page, their action, border and colour, and an annotation's appearance built from them.
 
+using System.Text;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 
@@ -110,5 +112,65 @@ namespace Datalogics.PDFL
                     throw new LibraryException("The go-to action has no destination.", LibraryException.BadAnnotation);
             }
         }
+    }
+
+    public partial class Annotation
+    {
+        /// <summary>
+        /// A form drawing the annotation's border as its BS entry (width, style) and C entry
+        /// (colour) give it, the size of its rectangle; empty when it has no border.
+        /// </summary>
+        private Form BuildAppearance()
+        {
+            var pdf = Document!.PdfDocument;
+            var rect = Dictionary.Elements.GetRectangle("/Rect");
+            var style = Dictionary.Elements.GetDictionary("/BS");
+            var width = style?.Elements.ContainsKey("/W") == true ? style.Elements.GetReal("/W") : 0;
+            var colour = Document.Resolve(Dictionary.Elements["/C"]) as PdfArray;
+            var content = new StringBuilder();
+            if (width > 0 && colour != null && colour.Elements.Count > 0)
+            {
+                var components = colour.Elements.Select(c => c switch { PdfInteger i => i.Value, PdfReal r => r.Value, _ => 0d }).ToArray();
+                content.Append(Document.ColorOperator(components, fill: false)).Append('\n');
+                content.Append(ContentOperand.Format(width)).Append(" w\n");
+                var half = width / 2;
+                var (w, h) = (rect.Width, rect.Height);
+                switch (style!.Elements.GetName("/S"))
+                {
+                    case "/U":
+                        content.Append($"0 {ContentOperand.Format(half)} m {ContentOperand.Format(w)} {ContentOperand.Format(half)} l S\n");
+                        break;
+                    case "/D":
+                        content.Append("[3] 0 d\n");
+                        goto default;
+                    default:
+                        content.Append($"{ContentOperand.Format(half)} {ContentOperand.Format(half)} {ContentOperand.Format(w - width)} {ContentOperand.Format(h - width)} re S\n");
+                        break;
+                }
+            }
+
+            var stream = new PdfDictionary(pdf);
+            stream.Elements.SetName("/Type", "/XObject");
+            stream.Elements.SetName("/Subtype", "/Form");
+            stream.Elements["/BBox"] = new PdfRectangle(new XPoint(0, 0), new XPoint(rect.Width, rect.Height));
+            stream.CreateStream(Encoding.ASCII.GetBytes(content.ToString()));
+            pdf.Internals.AddObject(stream);
+            return new Form(stream, null, new Matrix(), 0);
+        }
+
+        /// <summary>Makes <paramref name="form"/> the annotation's normal appearance.</summary>
+        private void SetNormalAppearance(Form form)
+        {
+            var appearances = new PdfDictionary(Document!.PdfDocument);
+            appearances.Elements["/N"] = form.XObject.Reference ?? (PdfItem)form.XObject;
+            Dictionary.Elements["/AP"] = appearances;
+            Document.MarkChanged();
+        }
+    }
+
+    public partial class Form
+    {
+        /// <summary>The form XObject's stream dictionary.</summary>
+        internal PdfDictionary XObject => _stream ?? throw new InvalidOperationException("The form has no stream.");
     }
 }
