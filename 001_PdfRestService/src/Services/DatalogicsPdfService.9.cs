@@ -407,6 +407,9 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             WorkingDirectory = workingDir
         };
         psi.ArgumentList.Add("--headless");
+        // Without Writer as the start module, LibreOffice imports HTML as a web page and its PDF
+        // loses the first paragraph behind a blank first page; other formats keep their own module.
+        psi.ArgumentList.Add("--writer");
         psi.ArgumentList.Add($"-env:UserInstallation={profileUri}");
         psi.ArgumentList.Add("--convert-to");
         psi.ArgumentList.Add("pdf");
