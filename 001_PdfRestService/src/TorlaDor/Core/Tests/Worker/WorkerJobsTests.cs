@@ -90,7 +90,7 @@ public class WorkerJobsTests : DatalogicsTestBase
             return path;
         }).ToArray();
 
-        var result = await Run("scan-to-pdf", images, ("pageSize", "SameAsImage"), ("ocr", true));
+        var result = await Run("scan-to-pdf", images, ("ocr", true));
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(Pages.Select(lines => string.Join(" ", lines)), ReadPageTexts(result.Bytes!));
