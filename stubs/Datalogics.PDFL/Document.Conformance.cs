@@ -4,8 +4,7 @@
 // rewritten with the conformance it was asked for: the identification in its XMP metadata
 // (pdfaid:part and pdfaid:conformance, or pdfxid:GTS_PDFXVersion), an output intent (GTS_PDFA1 or
 // GTS_PDFX) naming its output condition, without an ICC profile, and the PDF version the standard
-// is based on. PDFsharp writes an XMP packet of its own on every save, so the packet asked for is
-// written in its place in the saved file, padded to the same length.
+// is based on.
 
 using System.Security;
 using System.Text;
@@ -16,8 +15,8 @@ namespace Datalogics.PDFL
 {
     public partial class Document
     {
-        /// <summary>Writes the document to <paramref name="path"/> marked as PDF/A of the part, conformance level and colour model named by <paramref name="type"/>.</summary>
-        public void SaveAsPdfA(PDFAConvertType type, string path)
+        /// <summary>Marks the document as PDF/A of the part, conformance level and colour model named by <paramref name="type"/>.</summary>
+        public void ConvertToPdfA(PDFAConvertType type)
         {
             // The names read PDFA<part><level><RGB|CMYK>, PDF/A-4 without the A: PDFA2BRGB, PDF4ERGB.
             var name = Regex.Match(type.ToString(), "^PDFA?(?<part>[1-4])(?<level>[ABUEF]?)(?<model>RGB|CMYK)$");
@@ -27,12 +26,12 @@ namespace Datalogics.PDFL
                 + (level.Length > 0 ? $"<pdfaid:conformance>{level}</pdfaid:conformance>" : string.Empty)
                 + (part == 4 ? "<pdfaid:rev>2020</pdfaid:rev>" : string.Empty);
             var rgb = name.Groups["model"].Value == "RGB";
-            SaveWithConformance(path, part switch { 1 => 14, 4 => 20, _ => 17 }, "pdfaid", "http://www.aiim.org/pdfa/ns/id/", identification,
+            SetConformance(part switch { 1 => 14, 4 => 20, _ => 17 }, "pdfaid", "http://www.aiim.org/pdfa/ns/id/", identification,
                 "/GTS_PDFA1", rgb ? "sRGB IEC61966-2.1" : "FOGRA39", rgb ? "sRGB IEC61966-2.1" : "Coated FOGRA39 (ISO 12647-2:2004)");
         }
 
-        /// <summary>Writes the document to <paramref name="path"/> marked as PDF/X of the version <paramref name="type"/>, printed to the coated FOGRA39 condition.</summary>
-        public void SaveAsPdfX(PDFXConvertType type, string path)
+        /// <summary>Marks the document as PDF/X of the version <paramref name="type"/>, printed to the coated FOGRA39 condition.</summary>
+        public void ConvertToPdfX(PDFXConvertType type)
         {
             var (version, pdfVersion) = type switch
             {
@@ -44,17 +43,17 @@ namespace Datalogics.PDFL
             // Readers of the older versions look for the version in the information dictionary.
             _pdf.Info.Elements.SetString("/GTS_PDFXVersion", version);
             _pdf.Info.Elements.SetName("/Trapped", "/False");
-            SaveWithConformance(path, pdfVersion, "pdfxid", "http://www.npes.org/pdfx/ns/id/", $"<pdfxid:GTS_PDFXVersion>{version}</pdfxid:GTS_PDFXVersion>",
+            SetConformance(pdfVersion, "pdfxid", "http://www.npes.org/pdfx/ns/id/", $"<pdfxid:GTS_PDFXVersion>{version}</pdfxid:GTS_PDFXVersion>",
                 "/GTS_PDFX", "FOGRA39", "Coated FOGRA39 (ISO 12647-2:2004)");
         }
 
         /// <summary>
         /// Sets the PDF version, replaces the output intents with one of subtype
-        /// <paramref name="intentSubtype"/>, and writes the document to <paramref name="path"/>
-        /// with an XMP packet holding its title, author and producer and the identification
-        /// <paramref name="identification"/> in the schema <paramref name="prefix"/>.
+        /// <paramref name="intentSubtype"/>, and sets an XMP packet holding the document's title,
+        /// author and producer and the identification <paramref name="identification"/> in the
+        /// schema <paramref name="prefix"/>.
         /// </summary>
-        private void SaveWithConformance(string path, int pdfVersion, string prefix, string schema, string identification,
+        private void SetConformance(int pdfVersion, string prefix, string schema, string identification,
             string intentSubtype, string outputCondition, string conditionInfo)
         {
             _pdf.Version = pdfVersion;
@@ -64,9 +63,8 @@ namespace Datalogics.PDFL
             intent.Elements.SetString("/OutputConditionIdentifier", outputCondition);
             intent.Elements.SetString("/Info", conditionInfo);
             _pdf.Internals.Catalog.Elements["/OutputIntents"] = new PdfArray(_pdf, intent);
-            MarkChanged();
 
-            var xmp = new StringBuilder()
+            var xmp = new StringBuilder("<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>")
                 .Append("<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">")
                 .Append($"<rdf:Description rdf:about=\"\" xmlns:{prefix}=\"{schema}\">{identification}</rdf:Description>")
                 .Append("<rdf:Description rdf:about=\"\" xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\">")
@@ -75,33 +73,8 @@ namespace Datalogics.PDFL
                 xmp.Append($"<dc:title><rdf:Alt><rdf:li xml:lang=\"x-default\">{SecurityElement.Escape(_pdf.Info.Title)}</rdf:li></rdf:Alt></dc:title>");
             if (!string.IsNullOrEmpty(_pdf.Info.Author))
                 xmp.Append($"<dc:creator><rdf:Seq><rdf:li>{SecurityElement.Escape(_pdf.Info.Author)}</rdf:li></rdf:Seq></dc:creator>");
-            xmp.Append("</rdf:Description></rdf:RDF></x:xmpmeta>");
-
-            using var buffer = new MemoryStream();
-            SaveFull(buffer);
-            var bytes = buffer.ToArray();
-            ReplaceXmpPacket(bytes, xmp.ToString());
-            File.WriteAllBytes(path, bytes);
-        }
-
-        /// <summary>
-        /// Writes <paramref name="xmp"/> over the last XMP packet of a file PDFsharp saved, which
-        /// is the catalog's, written uncompressed by its save; the packet keeps its length, so
-        /// every offset in the file stays right.
-        /// </summary>
-        private static void ReplaceXmpPacket(byte[] file, string xmp)
-        {
-            const string begin = "<?xpacket begin=", end = "<?xpacket end=\"w\"?>";
-            var text = Encoding.Latin1.GetString(file);
-            var start = text.LastIndexOf(begin, StringComparison.Ordinal);
-            var stop = start < 0 ? -1 : text.IndexOf(end, start, StringComparison.Ordinal);
-            var packet = Encoding.UTF8.GetBytes($"<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>{xmp}");
-            var room = stop - start;
-            if (stop < 0 || packet.Length > room)
-                throw new LibraryException("The conformance metadata cannot be written into the saved document.", LibraryException.CannotSave);
-            packet.CopyTo(file, start);
-            // XMP packets are meant to be padded with white space up to their end marker.
-            Array.Fill(file, (byte)' ', start + packet.Length, room - packet.Length);
+            xmp.Append("</rdf:Description></rdf:RDF></x:xmpmeta><?xpacket end=\"w\"?>");
+            XMPMetadata = xmp.ToString();
         }
     }
 }

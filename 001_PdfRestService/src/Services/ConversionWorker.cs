@@ -154,11 +154,11 @@ public static class ConversionWorker
                     ?? throw new ArgumentException($"OCR is not available for the language '{name}'.")).ToList());
                 break;
             case OfficeConversionKind.PdfTo:
-                document.SaveAsPdfA(Enum.Parse<PDFAConvertType>(argument ?? string.Empty), outputPath);
-                return;
+                document.ConvertToPdfA(Enum.Parse<PDFAConvertType>(argument ?? string.Empty));
+                break;
             case OfficeConversionKind.PdfX:
-                document.SaveAsPdfX(Enum.Parse<PDFXConvertType>(argument ?? string.Empty), outputPath);
-                return;
+                document.ConvertToPdfX(Enum.Parse<PDFXConvertType>(argument ?? string.Empty));
+                break;
         }
         using var output = File.Create(outputPath);
         document.Save(SaveFlags.Full, output);

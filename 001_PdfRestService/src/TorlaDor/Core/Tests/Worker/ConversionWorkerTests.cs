@@ -55,18 +55,16 @@ public class ConversionWorkerTests : DatalogicsTestBase
     [Fact]
     public async Task RunAsync_ConversionFailingInTheChild_IsUnsuccessfulWithTheChildsMessage()
     {
-        var notAPdf = Path.Combine(TempDir, "letter.pdf");
-        File.WriteAllText(notAPdf, "Dear reader, this is plain text.");
-        var output = Path.Combine(TempDir, "letter.docx");
+        // The child can't write its output into a folder that isn't there.
+        var output = Path.Combine(TempDir, "no-such-folder", "report.docx");
 
-        var result = await ConversionWorker.RunAsync(OfficeConversionKind.Word, notAPdf, output,
+        var result = await ConversionWorker.RunAsync(OfficeConversionKind.Word, WritePdf("report.pdf", new[] { "Hello" }), output,
             TimeSpan.FromMinutes(2), NullLogger.Instance);
 
         Assert.False(result.Success);
         Assert.False(result.Crashed);
         Assert.False(result.TimedOut);
-        Assert.Contains("cannot be opened", result.Detail);
-        Assert.False(File.Exists(output));
+        Assert.Contains(output, result.Detail);
     }
 
     [Fact]
