@@ -167,13 +167,12 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>Windows-1252, the WinAnsi encoding of the text layer; characters outside it become '?'.</summary>
-        private static Encoding WinAnsi
+        private static readonly Encoding WinAnsi = CreateWinAnsi();
+
+        private static Encoding CreateWinAnsi()
         {
-            get
-            {
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                return Encoding.GetEncoding(1252, new EncoderReplacementFallback("?"), DecoderFallback.ReplacementFallback);
-            }
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return Encoding.GetEncoding(1252, new EncoderReplacementFallback("?"), DecoderFallback.ReplacementFallback);
         }
 
         /// <summary>The width in pixels written in a PNG file's header.</summary>

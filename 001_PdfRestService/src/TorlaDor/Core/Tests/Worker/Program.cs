@@ -8,5 +8,6 @@ namespace TorlaDor.Core.Tests.Worker;
 /// </summary>
 public static class Program
 {
+    /// <summary>Runs a worker request and returns its exit code; any other start returns 0.</summary>
     public static int Main(string[] args) => ConversionWorker.TryRunAsWorker(args) ?? 0;
 }
