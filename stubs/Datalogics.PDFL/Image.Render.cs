@@ -22,9 +22,9 @@ namespace Datalogics.PDFL
         /// </summary>
         internal SKBitmap? Bitmap { get; set; }
 
-        /// <summary>The pixels, or a failure when the image has none.</summary>
+        /// <summary>The pixels (an image read from a page decodes them when first asked), or a failure when the image has none.</summary>
         private SKBitmap RequireBitmap() =>
-            Bitmap ?? throw new LibraryException("The image has no pixels to read.", LibraryException.CannotSave);
+            Bitmap ??= DecodePixels() ?? throw new LibraryException("The image has no pixels to read.", LibraryException.CannotSave);
 
         /// <summary>Writes the pixels to <paramref name="path"/> as <paramref name="type"/>; JPEG takes its quality from <paramref name="parameters"/> (75 without them).</summary>
         private void SaveBitmap(string path, ImageType type, ImageSaveParams? parameters)
