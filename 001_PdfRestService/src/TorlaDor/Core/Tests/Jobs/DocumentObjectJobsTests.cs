@@ -30,10 +30,6 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         "<xfa:datasets xmlns:xfa=\"http://www.xfa.org/schema/xfa-data/1.0/\"><xfa:data><form1><Applicant><Surname>Lovelace</Surname>" +
         "<Agreed>1</Agreed></Applicant></form1></xfa:data></xfa:datasets></xdp:xdp>";
 
-    private static Task<OperationResult> Run(string id, string input, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(new[] { input }, PdfEngine.PdfService,
-            parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     /// <summary>A one-page PDF reading <paramref name="text"/>, completed by <paramref name="change"/> through PDFsharp.</summary>
     private string Pdf(string name, string text, Action<PdfSharp.Pdf.PdfDocument>? change = null)
     {

@@ -23,12 +23,6 @@ public class DocumentPageJobsTests : DatalogicsTestBase
     /// <summary>A PDF whose pages read "one", "two", "three".</summary>
     private string ThreePages(string name = "in.pdf") => WritePdf(name, new[] { "one" }, new[] { "two" }, new[] { "three" });
 
-    private static Task<OperationResult> Run(string id, string input, params (string Key, object? Value)[] parameters) =>
-        Run(id, new[] { input }, parameters);
-
-    private static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, Pdf, parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     private string Save(byte[] bytes, string name)
     {
         var path = Path.Combine(TempDir, name);

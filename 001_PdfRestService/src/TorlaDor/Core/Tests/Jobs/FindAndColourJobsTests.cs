@@ -23,10 +23,6 @@ namespace TorlaDor.Core.Tests.Jobs;
 [Collection("DatalogicsSerialTests")]
 public class FindAndColourJobsTests : DatalogicsTestBase
 {
-    private static async Task<OperationResult> Run(string id, string input, params (string Key, object? Value)[] parameters) =>
-        await WorkflowOps.Find(id)!.Execute(new OperationContext([input], PdfEngine.PdfService,
-            parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     /// <summary>The letters of <paramref name="text"/> where it first stands on page 1 of <paramref name="pdf"/>.</summary>
     private static List<Letter> LettersOf(byte[] pdf, string text)
     {

@@ -24,10 +24,6 @@ namespace TorlaDor.Core.Tests.Jobs;
 public class PageContentJobsTests : DatalogicsTestBase
 {
     /// <summary>Runs the catalog operation <paramref name="id"/> on <paramref name="inputs"/>, as the app does.</summary>
-    private static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,
-            parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     /// <summary>The output of a run that must have succeeded.</summary>
     private static byte[] Output(OperationResult result)
     {

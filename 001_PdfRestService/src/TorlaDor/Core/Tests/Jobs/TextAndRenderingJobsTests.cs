@@ -21,9 +21,6 @@ public class TextAndRenderingJobsTests : DatalogicsTestBase
     // PdfPig's A4 page, in points.
     private const int A4Width = 595, A4Height = 842;
 
-    private static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService, parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     private string ThreePages() => WritePdf("three.pdf", new[] { "alpha one" }, new[] { "bravo two" }, new[] { "charlie three" });
 
     /// <summary>Number of dark pixels in the image's rectangle [x0, x1) × [y0, y1).</summary>

@@ -4,6 +4,8 @@ using Microsoft.Extensions.Options;
 using Moq;
 using PdfRestService.Models;
 using PdfRestService.Services;
+using TorlaDor.Local.Operations;
+using TorlaDor.Local.Services;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -47,6 +49,15 @@ public abstract class DatalogicsTestBase : IDisposable
         return new DatalogicsPdfService(logger ?? NullLogger<DatalogicsPdfService>.Instance,
             Options.Create(settings), new Mock<IHttpClientFactory>().Object);
     }
+
+    /// <summary>Runs catalog operation <paramref name="id"/> on one input, as the app runs it.</summary>
+    protected static Task<OperationResult> Run(string id, string input, params (string Key, object? Value)[] parameters) =>
+        Run(id, new[] { input }, parameters);
+
+    /// <summary>Runs catalog operation <paramref name="id"/> on <paramref name="inputs"/>, through the app's engine.</summary>
+    protected static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
+        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,
+            parameters.ToDictionary(p => p.Key, p => p.Value)));
 
     /// <summary>
     /// Writes an A4 PDF under <see cref="TempDir"/>, one page per entry of

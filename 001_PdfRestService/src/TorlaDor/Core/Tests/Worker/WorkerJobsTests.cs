@@ -25,9 +25,6 @@ public class WorkerJobsTests : DatalogicsTestBase
 
     public WorkerJobsTests() => TestWorker.Use();
 
-    private static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService, parameters.ToDictionary(p => p.Key, p => p.Value)));
-
     [Fact]
     public async Task PdfToWord_EachPagesLinesBecomeParagraphs()
     {
