@@ -69,10 +69,16 @@ public enum PdfEncryptionLevel
     AES256_AcroX
 }
 
-/// <summary>The angle a text watermark is drawn at: 45, 0 or 90 degrees.</summary>
+/// <summary>
+/// The angle a text watermark is drawn at: 45, 0 or 90 degrees. The desktop also offers Left, Right
+/// and Center, which the engine draws level.
+/// </summary>
 public enum WatermarkDirection
 {
     Diagonal,
     Horizontal,
-    Vertical
+    Vertical,
+    Left,
+    Right,
+    Center
 }

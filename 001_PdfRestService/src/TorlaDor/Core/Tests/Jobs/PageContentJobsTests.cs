@@ -136,6 +136,19 @@ public class PageContentJobsTests : DatalogicsTestBase
     }
 
     [Fact]
+    public async Task Watermark_DirectionsBeyondTheThreeAngles_AreDrawnLevel()
+    {
+        var input = WritePdf("in.pdf", new[] { "first page" });
+
+        var pdf = Output(await Run("watermark", new[] { input }, ("text", "LEVEL"), ("size", 40d), ("direction", "Center")));
+
+        using var document = PdfDocument.Open(pdf);
+        var mark = document.GetPage(1).Letters.Where(l => l.FontSize == 40).ToList();
+        Assert.Equal("LEVEL", string.Concat(mark.Select(l => l.Value)));
+        Assert.All(mark, l => Assert.Equal(0, l.GlyphRectangle.Rotation, 1));
+    }
+
+    [Fact]
     public async Task PageNumbers_BatesNumbersEveryPage_BottomRight()
     {
         var input = WritePdf("in.pdf", new[] { "one" }, new[] { "two" }, new[] { "three" });
