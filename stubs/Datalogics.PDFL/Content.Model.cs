@@ -58,7 +58,7 @@ namespace Datalogics.PDFL
         {
             foreach (var element in _underlays)
                 element.WriteAdded(builder);
-            if (_source != null && _source.Data.Any(b => !ContentLexer.IsWhite(b)))
+            if (_source != null && _source.Data.Any(b => !ContentOperations.IsWhite(b)))
             {
                 // Extra q's for the stream's own unmatched Q's, extra Q's for its open q's.
                 builder.Repeat("q", 1 + _source.UnmatchedRestores);

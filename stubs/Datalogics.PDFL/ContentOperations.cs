@@ -1,6 +1,7 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): a page content stream read
 // into its operations and written back. Operands keep the bytes they were read from, so that every
-// operation the caller leaves alone is written back exactly as it was (inline images included).
+// operation the caller leaves alone is written back exactly as it was (inline images included), and
+// each operation keeps its place in those bytes (ContentParser reads a page into elements by it).
 
 using System.Globalization;
 using System.Text;
@@ -71,6 +72,9 @@ namespace Datalogics.PDFL
             raw.Add((byte)']');
             return new ContentOperand(OperandKind.Array, raw.ToArray()) { Items = items };
         }
+
+        /// <summary>Whether the operand is the keyword true.</summary>
+        public bool IsTrue => Kind == OperandKind.Other && Raw.AsSpan().SequenceEqual("true"u8);
 
         /// <summary>Formats a number the way content streams write it.</summary>
         public static string Format(double value) => Math.Round(value, 5).ToString("0.#####", CultureInfo.InvariantCulture);
@@ -241,8 +245,42 @@ namespace Datalogics.PDFL
         /// <summary>The whole operation as read, for an inline image (BI … ID … EI).</summary>
         public byte[]? Raw { get; }
 
+        /// <summary>Where the operation was read from: its first operand, or its operator when it has none.</summary>
+        public int Start { get; init; }
+
+        /// <summary>Where its operator was read from.</summary>
+        public int OperatorStart { get; init; }
+
+        /// <summary>Just past its operator (past the EI of an inline image).</summary>
+        public int End { get; init; }
+
         /// <summary>The numeric operands; a non-number counts as 0.</summary>
         public double[] Numbers => Operands.Select(o => o.Kind == OperandKind.Number ? o.Number : 0).ToArray();
+
+        /// <summary>
+        /// An inline image's dictionary (the entries up to ID) and data (the bytes from there up
+        /// to an EI that stands between white spaces).
+        /// </summary>
+        public (Dictionary<string, ContentOperand> Dict, byte[] Data) InlineImage()
+        {
+            var raw = Raw ?? [];
+            var dict = new Dictionary<string, ContentOperand>();
+            var pos = Math.Min(2, raw.Length);
+            while (true)
+            {
+                if (!ContentOperations.SkipWhite(raw, ref pos))
+                    return (dict, []);
+                var key = ContentOperand.Read(raw, ref pos, raw[pos]);
+                if (key.Kind == OperandKind.Other && key.Raw is [(byte)'I', (byte)'D'])
+                    break;
+                if (key.Kind == OperandKind.Name && ContentOperations.SkipWhite(raw, ref pos))
+                    dict[key.Name] = ContentOperand.Read(raw, ref pos, raw[pos]);
+            }
+            var dataStart = Math.Min(pos + 1, raw.Length);
+            var end = ContentOperations.EndOfInlineData(raw, dataStart);
+            var dataEnd = end < 0 ? raw.Length : end - 1;
+            return (dict, raw[dataStart..Math.Max(dataStart, dataEnd)]);
+        }
     }
 
     /// <summary>Reads and writes content streams as lists of <see cref="ContentOperation"/>.</summary>
@@ -254,11 +292,14 @@ namespace Datalogics.PDFL
             var operations = new List<ContentOperation>();
             var operands = new List<ContentOperand>();
             var pos = 0;
+            var operandStart = 0;
             while (SkipWhite(data, ref pos))
             {
                 var b = data[pos];
                 var isOperand = b is (byte)'/' or (byte)'(' or (byte)'<' or (byte)'[' or (byte)'+' or (byte)'-' or (byte)'.' or (byte)')'
                     || (b >= '0' && b <= '9');
+                if (operands.Count == 0)
+                    operandStart = pos;
                 if (isOperand)
                 {
                     operands.Add(ContentOperand.Read(data, ref pos, b));
@@ -279,12 +320,12 @@ namespace Datalogics.PDFL
                 if (op == "BI")
                 {
                     var end = InlineImageEnd(data, pos);
-                    operations.Add(new ContentOperation(op, [], data[start..end]));
+                    operations.Add(new ContentOperation(op, [], data[start..end]) { Start = operandStart, OperatorStart = start, End = end });
                     pos = end;
                 }
                 else
                 {
-                    operations.Add(new ContentOperation(op, operands.ToArray()));
+                    operations.Add(new ContentOperation(op, operands.ToArray()) { Start = operandStart, OperatorStart = start, End = pos });
                 }
                 operands.Clear();
             }
@@ -382,14 +423,19 @@ namespace Datalogics.PDFL
             // The image data starts after "ID" and one white-space byte, and may hold any byte:
             // the image ends at an "EI" with white space (or the end) on both sides.
             var id = IndexOf(data, "ID", pos);
-            var i = id < 0 ? pos : id + 3;
-            while (i + 1 < data.Length)
+            var end = EndOfInlineData(data, id < 0 ? pos : id + 3);
+            return end < 0 ? data.Length : end + 2;
+        }
+
+        /// <summary>Where the EI that ends an inline image's data stands, searching from <paramref name="from"/>; -1 if none.</summary>
+        internal static int EndOfInlineData(byte[] data, int from)
+        {
+            for (var i = from; i + 1 < data.Length; i++)
             {
                 if (data[i] == 'E' && data[i + 1] == 'I' && IsWhite(data[i - 1]) && (i + 2 == data.Length || IsWhite(data[i + 2])))
-                    return i + 2;
-                i++;
+                    return i;
             }
-            return data.Length;
+            return -1;
         }
 
         private static int IndexOf(byte[] data, string token, int from)

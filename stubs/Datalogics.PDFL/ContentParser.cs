@@ -1,6 +1,6 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): reading a content stream
-// into elements. A small tokenizer keeps each operator's place in the bytes, and an interpreter
-// follows the graphics state (transformation, colours, font) to make Text (a BT…ET block, a run
+// into elements. The operations ContentOperations reads keep their place in the bytes, and an
+// interpreter follows the graphics state (transformation, colours, font) to make Text (a BT…ET block, a run
 // per text-showing operator), Path (construction up to a painting operator), Image (an image
 // XObject or an inline image), Form (a form XObject) and Group (a q…Q block of several
 // elements; a q…Q block around a single element is that element, and one around the whole
@@ -13,246 +13,6 @@ using PdfSharp.Pdf.Advanced;
 
 namespace Datalogics.PDFL
 {
-    /// <summary>An operator of a content stream.</summary>
-    internal readonly record struct ContentOperator(string Name);
-
-    /// <summary>A name operand, without its slash.</summary>
-    internal readonly record struct ContentName(string Value);
-
-    /// <summary>Splits content stream bytes into operands and operators.</summary>
-    internal sealed class ContentLexer
-    {
-        private readonly byte[] _data;
-        private int _pos;
-
-        internal ContentLexer(byte[] data)
-        {
-            _data = data;
-        }
-
-        /// <summary>Where the lexer stands: just after the last token read.</summary>
-        internal int Position => _pos;
-
-        /// <summary>Whether <paramref name="b"/> is PDF white space.</summary>
-        internal static bool IsWhite(byte b) => b is 0 or 9 or 10 or 12 or 13 or 32;
-
-        private static bool IsDelimiter(byte b) => b is (byte)'(' or (byte)')' or (byte)'<' or (byte)'>' or (byte)'[' or (byte)']'
-            or (byte)'{' or (byte)'}' or (byte)'/' or (byte)'%';
-
-        /// <summary>
-        /// Reads the next token: a number (double), <see cref="ContentName"/>, string (byte[]),
-        /// array (List&lt;object&gt;), dictionary or <see cref="ContentOperator"/>; false at the end.
-        /// </summary>
-        internal bool Next(out object token, out int start)
-        {
-            SkipWhite();
-            start = _pos;
-            token = null!;
-            if (_pos >= _data.Length)
-                return false;
-            token = ReadObject();
-            return true;
-        }
-
-        /// <summary>
-        /// Reads an inline image after its BI operator: the dictionary up to ID, then the data up
-        /// to an EI that stands between white spaces.
-        /// </summary>
-        internal (Dictionary<string, object> Dict, byte[] Data) ReadInlineImage()
-        {
-            var dict = new Dictionary<string, object>();
-            while (true)
-            {
-                SkipWhite();
-                if (_pos >= _data.Length)
-                    return (dict, Array.Empty<byte>());
-                var key = ReadObject();
-                if (key is ContentOperator { Name: "ID" })
-                    break;
-                SkipWhite();
-                if (key is ContentName name && _pos < _data.Length)
-                    dict[name.Value] = ReadObject();
-            }
-            var dataStart = Math.Min(_pos + 1, _data.Length);
-            var end = dataStart;
-            while (end + 1 < _data.Length
-                   && !(_data[end] == 'E' && _data[end + 1] == 'I' && IsWhite(_data[end - 1])
-                        && (end + 2 == _data.Length || IsWhite(_data[end + 2]))))
-                end++;
-            var dataEnd = end + 1 < _data.Length ? end - 1 : _data.Length;
-            _pos = Math.Min(end + 2, _data.Length);
-            return (dict, _data[dataStart..Math.Max(dataStart, dataEnd)]);
-        }
-
-        private void SkipWhite()
-        {
-            while (_pos < _data.Length)
-            {
-                if (_data[_pos] == '%')
-                {
-                    while (_pos < _data.Length && _data[_pos] != '\n' && _data[_pos] != '\r')
-                        _pos++;
-                }
-                else if (IsWhite(_data[_pos]))
-                    _pos++;
-                else
-                    break;
-            }
-        }
-
-        private object ReadObject()
-        {
-            var b = _data[_pos];
-            switch (b)
-            {
-                case (byte)'/':
-                    return ReadName();
-                case (byte)'(':
-                    return ReadLiteral();
-                case (byte)'<' when _pos + 1 < _data.Length && _data[_pos + 1] == '<':
-                    _pos += 2;
-                    return ReadDictionary();
-                case (byte)'<':
-                    return ReadHex();
-                case (byte)'[':
-                    _pos++;
-                    return ReadArray();
-                case (byte)']' or (byte)'>' or (byte)')' or (byte)'{' or (byte)'}':
-                    // A stray delimiter reads as an operator nothing knows, which drops its operands.
-                    _pos++;
-                    return new ContentOperator(((char)b).ToString());
-            }
-            var start = _pos;
-            while (_pos < _data.Length && !IsWhite(_data[_pos]) && !IsDelimiter(_data[_pos]))
-                _pos++;
-            var word = Encoding.ASCII.GetString(_data, start, _pos - start);
-            if (word.Length > 0 && (char.IsDigit(word[0]) || word[0] is '+' or '-' or '.')
-                && double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
-                return number;
-            return new ContentOperator(word);
-        }
-
-        private ContentName ReadName()
-        {
-            _pos++;
-            var bytes = new List<byte>();
-            while (_pos < _data.Length && !IsWhite(_data[_pos]) && !IsDelimiter(_data[_pos]))
-            {
-                if (_data[_pos] == '#' && _pos + 2 < _data.Length
-                    && byte.TryParse(Encoding.ASCII.GetString(_data, _pos + 1, 2), NumberStyles.HexNumber, null, out var code))
-                {
-                    bytes.Add(code);
-                    _pos += 3;
-                    continue;
-                }
-                bytes.Add(_data[_pos++]);
-            }
-            return new ContentName(Encoding.Latin1.GetString(bytes.ToArray()));
-        }
-
-        private byte[] ReadLiteral()
-        {
-            _pos++;
-            var bytes = new List<byte>();
-            var depth = 1;
-            while (_pos < _data.Length)
-            {
-                var c = _data[_pos++];
-                if (c == '\\' && _pos < _data.Length)
-                {
-                    var e = _data[_pos++];
-                    switch (e)
-                    {
-                        case (byte)'n': bytes.Add(10); break;
-                        case (byte)'r': bytes.Add(13); break;
-                        case (byte)'t': bytes.Add(9); break;
-                        case (byte)'b': bytes.Add(8); break;
-                        case (byte)'f': bytes.Add(12); break;
-                        case (byte)'\r':
-                            if (_pos < _data.Length && _data[_pos] == '\n')
-                                _pos++;
-                            break;
-                        case (byte)'\n':
-                            break;
-                        case >= (byte)'0' and <= (byte)'7':
-                            var value = e - '0';
-                            for (var i = 0; i < 2 && _pos < _data.Length && _data[_pos] is >= (byte)'0' and <= (byte)'7'; i++)
-                                value = value * 8 + (_data[_pos++] - '0');
-                            bytes.Add((byte)value);
-                            break;
-                        default:
-                            bytes.Add(e);
-                            break;
-                    }
-                    continue;
-                }
-                if (c == '(')
-                    depth++;
-                else if (c == ')' && --depth == 0)
-                    break;
-                bytes.Add(c);
-            }
-            return bytes.ToArray();
-        }
-
-        private byte[] ReadHex()
-        {
-            _pos++;
-            var digits = new StringBuilder();
-            while (_pos < _data.Length && _data[_pos] != '>')
-            {
-                var c = (char)_data[_pos++];
-                if (Uri.IsHexDigit(c))
-                    digits.Append(c);
-            }
-            _pos++;
-            if (digits.Length % 2 == 1)
-                digits.Append('0');
-            return Convert.FromHexString(digits.ToString());
-        }
-
-        private List<object> ReadArray()
-        {
-            var items = new List<object>();
-            while (true)
-            {
-                SkipWhite();
-                if (_pos >= _data.Length)
-                    return items;
-                if (_data[_pos] == ']')
-                {
-                    _pos++;
-                    return items;
-                }
-                items.Add(ReadObject());
-            }
-        }
-
-        private Dictionary<string, object> ReadDictionary()
-        {
-            var dict = new Dictionary<string, object>();
-            while (true)
-            {
-                SkipWhite();
-                if (_pos >= _data.Length)
-                    return dict;
-                if (_data[_pos] == '>')
-                {
-                    _pos = Math.Min(_pos + 2, _data.Length);
-                    return dict;
-                }
-                var key = ReadObject();
-                SkipWhite();
-                if (_pos < _data.Length && _data[_pos] != '>')
-                {
-                    var value = ReadObject();
-                    if (key is ContentName name)
-                        dict[name.Value] = value;
-                }
-            }
-        }
-    }
-
     /// <summary>Follows a content stream's operators and builds its elements.</summary>
     internal sealed class ContentParser
     {
@@ -311,22 +71,8 @@ namespace Datalogics.PDFL
 
         private Content Run()
         {
-            var lexer = new ContentLexer(_source.Data);
-            var operands = new List<object>();
-            var operandStart = -1;
-            while (lexer.Next(out var token, out var start))
-            {
-                if (token is not ContentOperator op)
-                {
-                    if (operandStart < 0)
-                        operandStart = start;
-                    operands.Add(token);
-                    continue;
-                }
-                Execute(op.Name, operands, start, operandStart < 0 ? start : operandStart, lexer);
-                operands.Clear();
-                operandStart = -1;
-            }
+            foreach (var operation in ContentOperations.Parse(_source.Data))
+                Execute(operation);
             var end = _source.Data.Length;
             if (_text != null)
                 EndText(end);
@@ -343,9 +89,9 @@ namespace Datalogics.PDFL
             return new Content(root.Elements, root.Clips, _source);
         }
 
-        private void Execute(string op, List<object> operands, int opStart, int start, ContentLexer lexer)
+        private void Execute(ContentOperation operation)
         {
-            var end = lexer.Position;
+            var (op, operands, opStart, start, end) = (operation.Operator, operation.Operands, operation.OperatorStart, operation.Start, operation.End);
             switch (op)
             {
                 case "q":
@@ -367,18 +113,18 @@ namespace Datalogics.PDFL
                     break;
                 case "g" or "G" or "rg" or "RG" or "k" or "K":
                     var space = op.ToLowerInvariant() switch { "g" => "DeviceGray", "rg" => "DeviceRGB", _ => "DeviceCMYK" };
-                    SetColor(char.IsUpper(op[0]), Space(space), operands.OfType<double>().ToArray());
+                    SetColor(char.IsUpper(op[0]), Space(space), NumbersOf(operands));
                     break;
                 case "cs" or "CS":
-                    if (operands.LastOrDefault() is ContentName csName)
+                    if (operands.LastOrDefault() is { Kind: OperandKind.Name } csName)
                     {
-                        var named = ResolveColorSpace(csName.Value);
+                        var named = ResolveColorSpace(csName.Name);
                         SetColor(op == "CS", named, InitialComponents(named));
                     }
                     break;
                 case "sc" or "scn" or "SC" or "SCN":
                     var stroke = char.IsUpper(op[0]);
-                    SetColor(stroke, stroke ? _state.StrokeSpace : _state.FillSpace, operands.OfType<double>().ToArray());
+                    SetColor(stroke, stroke ? _state.StrokeSpace : _state.FillSpace, NumbersOf(operands));
                     break;
                 case "BT":
                     _text = new Text();
@@ -391,10 +137,10 @@ namespace Datalogics.PDFL
                         EndText(end);
                     break;
                 case "Tf":
-                    if (operands.Count >= 2 && operands[0] is ContentName fontName && operands[1] is double size)
+                    if (operands.Count >= 2 && operands[0] is { Kind: OperandKind.Name } fontName && operands[1] is { Kind: OperandKind.Number } size)
                     {
-                        _state.FontName = FontNameOf(fontName.Value);
-                        _state.FontSize = size;
+                        _state.FontName = FontNameOf(fontName.Name);
+                        _state.FontSize = size.Number;
                     }
                     break;
                 case "TL":
@@ -450,13 +196,13 @@ namespace Datalogics.PDFL
                     _clips = false;
                     break;
                 case "Do":
-                    if (operands.LastOrDefault() is ContentName xobjectName)
-                        DrawXObject(xobjectName.Value, start, end);
+                    if (operands.LastOrDefault() is { Kind: OperandKind.Name } xobjectName)
+                        DrawXObject(xobjectName.Name, start, end);
                     break;
                 case "BI":
-                    var (dict, data) = lexer.ReadInlineImage();
+                    var (dict, data) = operation.InlineImage();
                     var image = Image.FromInline(dict, data, _state.Ctm, InlineColorSpace(dict));
-                    AddElement(image, opStart, lexer.Position, _state.Ctm);
+                    AddElement(image, opStart, end, _state.Ctm);
                     break;
             }
         }
@@ -481,17 +227,17 @@ namespace Datalogics.PDFL
             _tm = _tlm = new Matrix(1, 0, 0, 1, tx, ty).Concat(_tlm);
         }
 
-        private void AddRun(List<object> operands)
+        private void AddRun(IReadOnlyList<ContentOperand> operands)
         {
             if (_text == null)
                 return;
             var bytes = new List<byte>();
             foreach (var operand in operands)
             {
-                if (operand is byte[] s)
-                    bytes.AddRange(s);
-                else if (operand is List<object> array)
-                    bytes.AddRange(array.OfType<byte[]>().SelectMany(part => part));
+                if (operand.Kind == OperandKind.String)
+                    bytes.AddRange(operand.Bytes);
+                else if (operand.Kind == OperandKind.Array)
+                    bytes.AddRange(operand.Items.Where(part => part.Kind == OperandKind.String).SelectMany(part => part.Bytes));
             }
             var matrix = new Matrix(_state.FontSize, 0, 0, _state.FontSize, 0, 0).Concat(_tm).Concat(_textCtm);
             var graphicState = new GraphicState { FillColor = _state.Fill, StrokeColor = _state.Stroke };
@@ -583,21 +329,21 @@ namespace Datalogics.PDFL
             return item is PdfName name ? ResolveColorSpace(name.Value.TrimStart('/')) : FamilyOf(item) ?? Space("DeviceGray");
         }
 
-        private ColorSpace InlineColorSpace(Dictionary<string, object> dict)
+        private ColorSpace InlineColorSpace(Dictionary<string, ContentOperand> dict)
         {
-            if (dict.TryGetValue("IM", out var mask) && mask is ContentOperator { Name: "true" })
+            if (dict.TryGetValue("IM", out var mask) && mask.IsTrue)
                 return _state.FillSpace;
             var value = dict.GetValueOrDefault("CS") ?? dict.GetValueOrDefault("ColorSpace");
-            if (value is List<object> { Count: > 0 } array && array[0] is ContentName family)
+            if (value is { Kind: OperandKind.Array, Items: [{ Kind: OperandKind.Name } family, ..] })
                 value = family;
-            return value is ContentName name
-                ? name.Value switch
+            return value is { Kind: OperandKind.Name } name
+                ? name.Name switch
                 {
                     "G" => Space("DeviceGray"),
                     "RGB" => Space("DeviceRGB"),
                     "CMYK" => Space("DeviceCMYK"),
                     "I" => Space("Indexed"),
-                    _ => ResolveColorSpace(name.Value)
+                    _ => ResolveColorSpace(name.Name)
                 }
                 : Space("DeviceGray");
         }
@@ -613,13 +359,16 @@ namespace Datalogics.PDFL
             _ => new double[] { 0 }
         };
 
-        private static double[]? Numbers(List<object> operands, int count)
+        private static double[]? Numbers(IReadOnlyList<ContentOperand> operands, int count)
         {
             if (operands.Count < count)
                 return null;
             var tail = operands.Skip(operands.Count - count).ToList();
-            return tail.All(o => o is double) ? tail.Cast<double>().ToArray() : null;
+            return tail.All(o => o.Kind == OperandKind.Number) ? NumbersOf(tail) : null;
         }
+
+        private static double[] NumbersOf(IEnumerable<ContentOperand> operands) =>
+            operands.Where(o => o.Kind == OperandKind.Number).Select(o => o.Number).ToArray();
 
         /// <summary>The graphics state the parser follows.</summary>
         private sealed class State

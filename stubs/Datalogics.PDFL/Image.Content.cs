@@ -19,7 +19,7 @@ namespace Datalogics.PDFL
         private PdfImage? _embedded;
         // An image read from a page: its XObject, or an inline image's dictionary and data.
         private PdfDictionary? _xobject;
-        private Dictionary<string, object>? _inlineDict;
+        private Dictionary<string, ContentOperand>? _inlineDict;
         private byte[]? _inlineData;
 
         /// <summary>An image XObject drawn by a page under <paramref name="ctm"/>.</summary>
@@ -27,7 +27,7 @@ namespace Datalogics.PDFL
             new(ctm, colorSpace) { _xobject = xobject };
 
         /// <summary>An inline image drawn by a page under <paramref name="ctm"/>.</summary>
-        internal static Image FromInline(Dictionary<string, object> dict, byte[] data, Matrix ctm, ColorSpace colorSpace) =>
+        internal static Image FromInline(Dictionary<string, ContentOperand> dict, byte[] data, Matrix ctm, ColorSpace colorSpace) =>
             new(ctm, colorSpace) { _inlineDict = dict, _inlineData = data };
 
         private Image(Matrix placement, ColorSpace colorSpace)

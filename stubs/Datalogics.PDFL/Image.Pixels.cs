@@ -95,7 +95,7 @@ namespace Datalogics.PDFL
         private sealed class ImageDict
         {
             private readonly PdfDictionary? _xobject;
-            private readonly Dictionary<string, object>? _inline;
+            private readonly Dictionary<string, ContentOperand>? _inline;
             private readonly byte[]? _inlineData;
 
             internal ImageDict(PdfDictionary xobject)
@@ -103,7 +103,7 @@ namespace Datalogics.PDFL
                 _xobject = xobject;
             }
 
-            internal ImageDict(Dictionary<string, object> inline, byte[] data)
+            internal ImageDict(Dictionary<string, ContentOperand> inline, byte[] data)
             {
                 _inline = inline;
                 _inlineData = data;
@@ -116,11 +116,11 @@ namespace Datalogics.PDFL
             internal int BitsPerComponent => IsMask ? 1 : Math.Max(1, (int)Number("BitsPerComponent", "BPC", 8));
 
             internal bool IsMask => _xobject?.Elements.GetBoolean("/ImageMask")
-                ?? _inline!.GetValueOrDefault("IM", _inline.GetValueOrDefault("ImageMask")) is ContentOperator { Name: "true" };
+                ?? _inline!.GetValueOrDefault("IM", _inline.GetValueOrDefault("ImageMask")) is { IsTrue: true };
 
             internal bool DecodeInverted => _xobject != null
                 ? _xobject.Elements.GetArray("/Decode") is { Elements.Count: > 0 } decode && decode.Elements.GetReal(0) == 1
-                : _inline!.GetValueOrDefault("D", _inline.GetValueOrDefault("Decode")) is List<object> { Count: > 0 } d && d[0] is 1d;
+                : _inline!.GetValueOrDefault("D", _inline.GetValueOrDefault("Decode")) is { Kind: OperandKind.Array, Items: [{ Kind: OperandKind.Number, Number: 1 }, ..] };
 
             internal byte[] RawData => _xobject?.Stream?.Value ?? _inlineData ?? Array.Empty<byte>();
 
@@ -139,8 +139,8 @@ namespace Datalogics.PDFL
                     }
                     return _inline!.GetValueOrDefault("F", _inline.GetValueOrDefault("Filter")) switch
                     {
-                        ContentName name => new List<string> { name.Value },
-                        List<object> array => array.OfType<ContentName>().Select(n => n.Value).ToList(),
+                        { Kind: OperandKind.Name } name => new List<string> { name.Name },
+                        { Kind: OperandKind.Array } array => array.Items.Where(n => n.Kind == OperandKind.Name).Select(n => n.Name).ToList(),
                         _ => new List<string>()
                     };
                 }
@@ -179,8 +179,8 @@ namespace Datalogics.PDFL
                     if (_xobject != null)
                         return SampleSpace.Of(ContentParser.Resolve(_xobject.Elements["/ColorSpace"]));
                     var value = _inline!.GetValueOrDefault("CS", _inline.GetValueOrDefault("ColorSpace"));
-                    return value is ContentName name
-                        ? SampleSpace.Named(name.Value switch { "G" => "DeviceGray", "RGB" => "DeviceRGB", "CMYK" => "DeviceCMYK", _ => name.Value })
+                    return value is { Kind: OperandKind.Name } name
+                        ? SampleSpace.Named(name.Name switch { "G" => "DeviceGray", "RGB" => "DeviceRGB", "CMYK" => "DeviceCMYK", _ => name.Name })
                         : SampleSpace.Named("DeviceGray");
                 }
             }
@@ -189,7 +189,7 @@ namespace Datalogics.PDFL
             {
                 if (_xobject != null)
                     return _xobject.Elements.ContainsKey("/" + key) ? _xobject.Elements.GetReal("/" + key) : fallback;
-                return _inline!.GetValueOrDefault(abbreviation, _inline.GetValueOrDefault(key)) is double d ? d : fallback;
+                return _inline!.GetValueOrDefault(abbreviation, _inline.GetValueOrDefault(key)) is { Kind: OperandKind.Number } d ? d.Number : fallback;
             }
 
             private static byte[] Inflate(byte[] data)
