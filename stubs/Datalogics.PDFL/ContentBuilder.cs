@@ -155,7 +155,7 @@ namespace Datalogics.PDFL
             }
             foreach (var key in entries.Elements.Keys)
             {
-                if (ReferenceEquals(ContentParser.Resolve(entries.Elements[key]), obj))
+                if (ReferenceEquals(PDFL.Document.Resolve(entries.Elements[key]), obj))
                     return key.TrimStart('/');
             }
             var n = 1;

@@ -6,10 +6,8 @@
 // elements; a q…Q block around a single element is that element, and one around the whole
 // content leaves its elements at the top) elements.
 
-using System.Globalization;
 using System.Text;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 
 namespace Datalogics.PDFL
 {
@@ -65,9 +63,6 @@ namespace Datalogics.PDFL
                 throw new LibraryException($"A content stream cannot be decoded: {ex.Message}", LibraryException.CannotOpenFile, ex);
             }
         }
-
-        /// <summary>The value of a PDF object, with an indirect reference followed.</summary>
-        internal static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
 
         private Content Run()
         {
@@ -254,7 +249,7 @@ namespace Datalogics.PDFL
 
         private void DrawXObject(string name, int start, int end)
         {
-            var xobject = Resolve(Subdictionary("/XObject")?.Elements["/" + name]) as PdfDictionary;
+            var xobject = Document.Resolve(Subdictionary("/XObject")?.Elements["/" + name]) as PdfDictionary;
             if (xobject == null)
                 return;
             var subtype = xobject.Elements.GetName("/Subtype");
@@ -298,7 +293,7 @@ namespace Datalogics.PDFL
 
         private string FontNameOf(string resourceName)
         {
-            var font = Resolve(Subdictionary("/Font")?.Elements["/" + resourceName]) as PdfDictionary;
+            var font = Document.Resolve(Subdictionary("/Font")?.Elements["/" + resourceName]) as PdfDictionary;
             var baseFont = font?.Elements.GetName("/BaseFont").TrimStart('/') ?? string.Empty;
             // A subset font's name starts with six capitals and a plus sign.
             var plus = baseFont.IndexOf('+');
@@ -309,14 +304,14 @@ namespace Datalogics.PDFL
         {
             if (name is "DeviceGray" or "DeviceRGB" or "DeviceCMYK" or "Pattern")
                 return Space(name);
-            return FamilyOf(Resolve(Subdictionary("/ColorSpace")?.Elements["/" + name])) ?? Space(name);
+            return FamilyOf(Document.Resolve(Subdictionary("/ColorSpace")?.Elements["/" + name])) ?? Space(name);
         }
 
         /// <summary>The family of a colour space object: its name, or the name its array starts with.</summary>
-        private static ColorSpace? FamilyOf(PdfItem? item) => Resolve(item) switch
+        private static ColorSpace? FamilyOf(PdfItem? item) => Document.Resolve(item) switch
         {
             PdfName name => Space(name.Value.TrimStart('/')),
-            PdfArray { Elements.Count: > 0 } array when Resolve(array.Elements[0]) is PdfName family => Space(family.Value.TrimStart('/')),
+            PdfArray { Elements.Count: > 0 } array when Document.Resolve(array.Elements[0]) is PdfName family => Space(family.Value.TrimStart('/')),
             _ => null
         };
 
@@ -325,7 +320,7 @@ namespace Datalogics.PDFL
             // A stencil mask paints in the fill colour, so it is in the fill colour's space.
             if (xobject.Elements.GetBoolean("/ImageMask"))
                 return _state.FillSpace;
-            var item = Resolve(xobject.Elements["/ColorSpace"]);
+            var item = Document.Resolve(xobject.Elements["/ColorSpace"]);
             return item is PdfName name ? ResolveColorSpace(name.Value.TrimStart('/')) : FamilyOf(item) ?? Space("DeviceGray");
         }
 

@@ -130,10 +130,10 @@ namespace Datalogics.PDFL
                 {
                     if (_xobject != null)
                     {
-                        return ContentParser.Resolve(_xobject.Elements["/Filter"]) switch
+                        return Document.Resolve(_xobject.Elements["/Filter"]) switch
                         {
                             PdfName name => new List<string> { name.Value.TrimStart('/') },
-                            PdfArray array => array.Elements.Select(e => (ContentParser.Resolve(e) as PdfName)?.Value.TrimStart('/') ?? string.Empty).ToList(),
+                            PdfArray array => array.Elements.Select(e => (Document.Resolve(e) as PdfName)?.Value.TrimStart('/') ?? string.Empty).ToList(),
                             _ => new List<string>()
                         };
                     }
@@ -177,7 +177,7 @@ namespace Datalogics.PDFL
                 get
                 {
                     if (_xobject != null)
-                        return SampleSpace.Of(ContentParser.Resolve(_xobject.Elements["/ColorSpace"]));
+                        return SampleSpace.Of(Document.Resolve(_xobject.Elements["/ColorSpace"]));
                     var value = _inline!.GetValueOrDefault("CS", _inline.GetValueOrDefault("ColorSpace"));
                     return value is { Kind: OperandKind.Name } name
                         ? SampleSpace.Named(name.Name switch { "G" => "DeviceGray", "RGB" => "DeviceRGB", "CMYK" => "DeviceCMYK", _ => name.Name })
@@ -229,16 +229,16 @@ namespace Datalogics.PDFL
             {
                 if (item is PdfName name)
                     return Named(name.Value.TrimStart('/'));
-                if (item is not PdfArray { Elements.Count: > 0 } array || ContentParser.Resolve(array.Elements[0]) is not PdfName family)
+                if (item is not PdfArray { Elements.Count: > 0 } array || Document.Resolve(array.Elements[0]) is not PdfName family)
                     return Named("DeviceGray");
                 switch (family.Value.TrimStart('/'))
                 {
                     case "ICCBased":
-                        var n = (ContentParser.Resolve(array.Elements[1]) as PdfDictionary)?.Elements.GetInteger("/N") ?? 3;
+                        var n = (Document.Resolve(array.Elements[1]) as PdfDictionary)?.Elements.GetInteger("/N") ?? 3;
                         return Named(n switch { 1 => "DeviceGray", 4 => "DeviceCMYK", _ => "DeviceRGB" });
                     case "Indexed" when array.Elements.Count >= 4:
-                        var baseSpace = Of(ContentParser.Resolve(array.Elements[1]));
-                        var lookup = ContentParser.Resolve(array.Elements[3]) switch
+                        var baseSpace = Of(Document.Resolve(array.Elements[1]));
+                        var lookup = Document.Resolve(array.Elements[3]) switch
                         {
                             PdfString s => s.Value.Select(ch => (byte)ch).ToArray(),
                             PdfDictionary stream => stream.Stream?.UnfilteredValue ?? Array.Empty<byte>(),
@@ -248,7 +248,7 @@ namespace Datalogics.PDFL
                     case "Separation":
                         // One colourant: a full tint is dark.
                         return new SampleSpace("Tint", 1);
-                    case "DeviceN" when array.Elements.Count > 1 && ContentParser.Resolve(array.Elements[1]) is PdfArray names:
+                    case "DeviceN" when array.Elements.Count > 1 && Document.Resolve(array.Elements[1]) is PdfArray names:
                         return names.Elements.Count == 4 ? new SampleSpace("CMYK", 4) : new SampleSpace("Tint", names.Elements.Count);
                     default:
                         return Named(family.Value.TrimStart('/'));

@@ -29,10 +29,10 @@ namespace Datalogics.PDFL
         /// <summary>The page's content streams, filters undone, joined by line ends.</summary>
         private byte[] ContentBytes()
         {
-            var contents = ContentParser.Resolve(PdfPage.Elements["/Contents"]);
+            var contents = Document.Resolve(PdfPage.Elements["/Contents"]);
             var streams = contents switch
             {
-                PdfArray array => array.Elements.Select(item => ContentParser.Resolve(item) as PdfDictionary),
+                PdfArray array => array.Elements.Select(item => Document.Resolve(item) as PdfDictionary),
                 PdfDictionary stream => new[] { stream },
                 _ => Enumerable.Empty<PdfDictionary?>()
             };

@@ -314,7 +314,7 @@ namespace Datalogics.PDFL
         /// <summary>Walks one node: its own Names pairs, then its Kids in order. Returns false once the callback stops.</summary>
         private bool Walk(PdfDictionary node, PDFObjectEnumProc proc, int depth)
         {
-            if (Resolve(node.Elements["/Names"]) is PdfArray names)
+            if (Document.Resolve(node.Elements["/Names"]) is PdfArray names)
             {
                 for (var i = 0; i + 1 < names.Elements.Count; i += 2)
                 {
@@ -324,18 +324,16 @@ namespace Datalogics.PDFL
                         return false;
                 }
             }
-            if (depth < MaxDepth && Resolve(node.Elements["/Kids"]) is PdfArray kids)
+            if (depth < MaxDepth && Document.Resolve(node.Elements["/Kids"]) is PdfArray kids)
             {
                 foreach (var kid in kids.Elements)
                 {
-                    if (Resolve(kid) is PdfDictionary child && !Walk(child, proc, depth + 1))
+                    if (Document.Resolve(kid) is PdfDictionary child && !Walk(child, proc, depth + 1))
                         return false;
                 }
             }
             return true;
         }
-
-        private static PdfItem? Resolve(PdfItem? item) => item is PdfReference reference ? reference.Value : item;
     }
 
     /// <summary>A callback handed each entry of an enumeration; derived by the caller.</summary>
