@@ -27,8 +27,9 @@ public static class BookmarkRenderer
         {
             var title = HtmlRenderer.Encode(bookmark.Title ?? string.Empty);
             // The page anchors are those HtmlRenderer gives each page's div.
-            html.Append(bookmark.Action is GoToAction goTo
-                ? $"<li><a href=\"#page-{goTo.Destination.PageNumber + 1}\">{title}</a>"
+            // A go-to whose destination can't be resolved leaves the title unlinked.
+            html.Append(bookmark.Action is GoToAction { Destination: { } destination }
+                ? $"<li><a href=\"#page-{destination.PageNumber + 1}\">{title}</a>"
                 : $"<li>{title}");
             if (bookmark.FirstChild != null)
             {

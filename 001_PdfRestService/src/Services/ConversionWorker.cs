@@ -7,8 +7,11 @@ public enum OfficeConversionKind
 {
     /// <summary>PDF to PDF/A; the target type names the PDF/A conversion, e.g. "PDFA2BRGB".</summary>
     PdfTo,
+    /// <summary>PDF to Word (.docx).</summary>
     Word,
+    /// <summary>PDF to Excel (.xlsx).</summary>
     Excel,
+    /// <summary>PDF to PowerPoint (.pptx).</summary>
     PowerPoint,
     /// <summary>OCR; the argument holds the comma-joined language names.</summary>
     Ocr,

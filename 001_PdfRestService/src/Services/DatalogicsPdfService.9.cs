@@ -314,14 +314,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                         scaleY = targetHeight / oldRect.Height;
                         scaleX = scaleY;
                         break;
-                    // The desktop catalog offers None, Fit (this case) and Fill (stretched to the page).
+                    // The desktop catalog names this case Fit.
                     case "Fit":
                     case "ScaleProportionally":
                         scaleX = scaleY = Math.Min(targetWidth / oldRect.Width, targetHeight / oldRect.Height);
-                        break;
-                    case "Fill":
-                        scaleX = targetWidth / oldRect.Width;
-                        scaleY = targetHeight / oldRect.Height;
                         break;
                 }
 
