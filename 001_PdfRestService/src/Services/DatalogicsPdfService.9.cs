@@ -319,6 +319,11 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                     case "ScaleProportionally":
                         scaleX = scaleY = Math.Min(targetWidth / oldRect.Width, targetHeight / oldRect.Height);
                         break;
+                    // The desktop catalog's Fill: the larger of the two margin-preserving scales,
+                    // so the content covers the new page.
+                    case "Fill":
+                        scaleX = scaleY = Math.Max(targetWidth / oldRect.Width, targetHeight / oldRect.Height);
+                        break;
                 }
 
                 var scaledWidth = oldRect.Width * scaleX;

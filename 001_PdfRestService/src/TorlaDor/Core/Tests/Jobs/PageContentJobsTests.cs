@@ -278,6 +278,16 @@ public class PageContentJobsTests : DatalogicsTestBase
     }
 
     [Fact]
+    public async Task Resize_Fill_ScalesTheContentToCoverTheNewPage()
+    {
+        var pdf = Output(await Run("resize", new[] { MixedPdf() }, ("width", 300d), ("height", 400d), ("scaling", "Fill")));
+
+        using var document = PdfDocument.Open(pdf);
+        // A4 shrinks by 300 / 595, so its width covers the page and its height overflows it.
+        Assert.All(document.GetPage(1).Letters, l => Assert.Equal(12 * 300 / 595d, l.PointSize, 0.01));
+    }
+
+    [Fact]
     public async Task DetectPageOrientations_SuggestsTurningALandscapeScan_NotAPortraitTextPage()
     {
         var builder = new PdfDocumentBuilder();
