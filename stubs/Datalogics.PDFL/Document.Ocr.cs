@@ -22,9 +22,6 @@ namespace Datalogics.PDFL
         /// <summary>Resource name of the text layer's font, chosen not to clash with a page's own.</summary>
         private const string OcrFontName = "/OcrHelvetica";
 
-        /// <summary>Error code of a recognition that tesseract could not run.</summary>
-        private const int OcrFailed = 5;
-
         /// <summary>
         /// Recognises the text of every page in <paramref name="languages"/> (tesseract's codes,
         /// such as "eng") and lays the words over the page as invisible text. A missing language's
@@ -32,9 +29,7 @@ namespace Datalogics.PDFL
         /// </summary>
         public void AddOcrTextLayer(IReadOnlyList<string> languages)
         {
-            if (_openedBytes == null)
-                SaveFull(Stream.Null);
-            var bytes = _openedBytes!;
+            var bytes = FileBytesForReading();
             var folder = Directory.CreateTempSubdirectory("pdfl-ocr-");
             try
             {
@@ -42,7 +37,7 @@ namespace Datalogics.PDFL
                 for (var i = 0; i < _pdf.PageCount; i++)
                 {
                     var png = System.IO.Path.Combine(folder.FullName, $"page{i}.png");
-                    Conversion.SavePng(png, bytes, i, _password, new RenderOptions { Dpi = OcrDpi });
+                    Conversion.SavePng(png, bytes, i, PasswordForReading, new RenderOptions { Dpi = OcrDpi });
                     var words = RecognizeWords(png, languages);
                     if (words.Count == 0)
                         continue;
@@ -85,10 +80,10 @@ namespace Datalogics.PDFL
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                throw new LibraryException($"The OCR engine (tesseract) could not be started: {ex.Message}", OcrFailed, ex);
+                throw new LibraryException($"The OCR engine (tesseract) could not be started: {ex.Message}", LibraryException.OcrFailed, ex);
             }
             if (exitCode != 0)
-                throw new LibraryException($"OCR failed for language(s) {string.Join(", ", languages)}: {errors.Trim()}", OcrFailed);
+                throw new LibraryException($"OCR failed for language(s) {string.Join(", ", languages)}: {errors.Trim()}", LibraryException.OcrFailed);
 
             // Columns: level, page, block, paragraph, line, word, left, top, width, height, confidence, text.
             // A line (level 4) comes before its words (level 5).

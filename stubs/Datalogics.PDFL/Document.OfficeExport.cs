@@ -120,9 +120,7 @@ namespace Datalogics.PDFL
         /// </summary>
         private List<List<string>> PageLines()
         {
-            if (_openedBytes == null)
-                SaveFull(Stream.Null);
-            using var pdf = PigDocument.Open(_openedBytes!, new ParsingOptions { Password = _password ?? string.Empty });
+            using var pdf = PigDocument.Open(FileBytesForReading(), new ParsingOptions { Password = PasswordForReading ?? string.Empty });
             var pages = new List<List<string>>();
             foreach (var page in pdf.GetPages())
             {

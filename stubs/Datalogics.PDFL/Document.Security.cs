@@ -85,7 +85,6 @@ namespace Datalogics.PDFL
         private void Load(byte[] bytes, string? password, bool modify)
         {
             _isLinearized = IsLinearizedFile(bytes);
-            _baseBytes = bytes;
             PdfDocument? pdf;
             try
             {
@@ -98,6 +97,7 @@ namespace Datalogics.PDFL
                 bytes = Qpdf.Run(bytes, arguments, LibraryException.CannotOpenFile);
                 pdf = OpenAsOwner(bytes, password);
             }
+            _baseBytes = bytes;
 
             if (pdf != null)
             {

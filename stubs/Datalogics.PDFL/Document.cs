@@ -271,9 +271,7 @@ namespace Datalogics.PDFL
             if (_importCopy != null && _importCopyVersion == _version)
                 return _importCopy;
             _importCopy?.Dispose();
-            if (_openedBytes == null)
-                SaveFull(Stream.Null);
-            _importCopy = Open(_openedBytes!, _password, PdfDocumentOpenMode.Import);
+            _importCopy = Open(FileBytesForReading(), _password, PdfDocumentOpenMode.Import);
             _importCopyVersion = _version;
             return _importCopy;
         }

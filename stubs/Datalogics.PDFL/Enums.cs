@@ -7,8 +7,6 @@ namespace Datalogics.PDFL
     [Flags]
     public enum LibraryFlags
     {
-        /// <summary>No option.</summary>
-        None = 0
     }
 
     /// <summary>How a document is written by <see cref="Document.Save(SaveFlags, System.IO.Stream)"/>.</summary>

@@ -45,6 +45,12 @@ namespace Datalogics.PDFL
         /// <summary>The code used for a document without a readable XFA form.</summary>
         internal const int NoXfaForm = 7;
 
+        /// <summary>The code used for page content whose text cannot be redacted.</summary>
+        internal const int CannotRedact = 8;
+
+        /// <summary>The code used for a recognition that tesseract could not run.</summary>
+        internal const int OcrFailed = 9;
+
         internal LibraryException(string message, int errorCode, Exception? inner = null)
             : base(message, inner)
         {
@@ -53,8 +59,5 @@ namespace Datalogics.PDFL
 
         /// <summary>The error code of the failure.</summary>
         public int ErrorCode { get; }
-
-        /// <summary>The code used for page content whose text cannot be redacted.</summary>
-        internal const int CannotRedact = 8;
     }
 }

@@ -133,17 +133,13 @@ namespace Datalogics.PDFL
     /// <summary>An OCR language and whether recognised text is verified.</summary>
     public class LanguageSetting
     {
-        /// <summary>Creates the setting.</summary>
+        /// <summary>Creates the setting; tesseract's words are laid over the page as found, so <paramref name="verifyText"/> changes nothing.</summary>
         public LanguageSetting(Language language, bool verifyText)
         {
             Language = language;
-            VerifyText = verifyText;
         }
 
         /// <summary>The language.</summary>
         public Language Language { get; }
-
-        /// <summary>Whether recognised text is verified.</summary>
-        internal bool VerifyText { get; }
     }
 }

@@ -22,7 +22,7 @@ namespace Datalogics.PDFL
         /// </summary>
         internal static byte[] Run(byte[] input, IEnumerable<string> arguments, int errorCode, byte[]? encryptionSource = null)
         {
-            var folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pdfl-qpdf-" + Guid.NewGuid().ToString("N"))).FullName;
+            var folder = Directory.CreateTempSubdirectory("pdfl-qpdf-").FullName;
             try
             {
                 var inputPath = System.IO.Path.Combine(folder, "in.pdf");
@@ -34,16 +34,23 @@ namespace Datalogics.PDFL
                     RedirectStandardOutput = true,
                     UseShellExecute = false
                 };
-                foreach (var argument in arguments)
-                    start.ArgumentList.Add(argument);
+                var lines = arguments.ToList();
                 if (encryptionSource != null)
                 {
                     var sourcePath = System.IO.Path.Combine(folder, "encrypted.pdf");
                     File.WriteAllBytes(sourcePath, encryptionSource);
-                    start.ArgumentList.Add("--copy-encryption=" + sourcePath);
+                    lines.Add("--copy-encryption=" + sourcePath);
                 }
-                start.ArgumentList.Add(inputPath);
-                start.ArgumentList.Add(outputPath);
+                lines.Add(inputPath);
+                lines.Add(outputPath);
+                // qpdf reads an argument that begins with @ (a password may) as a file of further
+                // arguments. Handed over in such a file, one a line, each argument is taken as it
+                // stands, and no password shows in the process list.
+                if (lines.Any(line => line.Contains('\n') || line.Contains('\r')))
+                    throw new LibraryException("qpdf cannot be given a password that holds a line break.", errorCode);
+                var argumentsPath = System.IO.Path.Combine(folder, "arguments");
+                File.WriteAllText(argumentsPath, string.Join('\n', lines) + "\n");
+                start.ArgumentList.Add("@" + argumentsPath);
 
                 string messages;
                 int exitCode;

@@ -22,9 +22,8 @@ namespace Datalogics.PDFL
         /// </summary>
         internal static byte[] Append(byte[] saved, IReadOnlyDictionary<int, string> replacements)
         {
-            var tail = Encoding.Latin1.GetString(saved, Math.Max(0, saved.Length - 4096), Math.Min(4096, saved.Length));
-            var trailer = tail[tail.LastIndexOf("trailer", StringComparison.Ordinal)..];
-            var prev = Regex.Match(tail, @"startxref\s+(\d+)\s+%%EOF\s*$").Groups[1].Value;
+            var trailer = LastTrailer(saved);
+            var prev = Regex.Match(trailer, @"startxref\s+(\d+)\s+%%EOF\s*$").Groups[1].Value;
             var size = Regex.Match(trailer, @"/Size\s+(\d+)").Groups[1].Value;
             var root = Regex.Match(trailer, @"/Root\s+(\d+\s+\d+\s+R)").Groups[1].Value;
             var info = Regex.Match(trailer, @"/Info\s+(\d+\s+\d+\s+R)").Groups[1].Value;
@@ -57,16 +56,18 @@ namespace Datalogics.PDFL
         /// <summary>The object number of the information dictionary in the trailer of <paramref name="saved"/>, or 0.</summary>
         internal static int InfoObjectNumber(byte[] saved)
         {
-            var tail = Encoding.Latin1.GetString(saved, Math.Max(0, saved.Length - 4096), Math.Min(4096, saved.Length));
-            var match = Regex.Match(tail[tail.LastIndexOf("trailer", StringComparison.Ordinal)..], @"/Info\s+(\d+)\s+\d+\s+R");
+            var match = Regex.Match(LastTrailer(saved), @"/Info\s+(\d+)\s+\d+\s+R");
             return match.Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
         }
 
         /// <summary>Whether the trailer of <paramref name="saved"/> names an encryption dictionary.</summary>
-        internal static bool IsEncrypted(byte[] saved)
+        internal static bool IsEncrypted(byte[] saved) => LastTrailer(saved).Contains("/Encrypt", StringComparison.Ordinal);
+
+        /// <summary>The text of the last trailer of <paramref name="saved"/> (within its last 4096 bytes) up to the end of the file.</summary>
+        private static string LastTrailer(byte[] saved)
         {
             var tail = Encoding.Latin1.GetString(saved, Math.Max(0, saved.Length - 4096), Math.Min(4096, saved.Length));
-            return tail[tail.LastIndexOf("trailer", StringComparison.Ordinal)..].Contains("/Encrypt", StringComparison.Ordinal);
+            return tail[tail.LastIndexOf("trailer", StringComparison.Ordinal)..];
         }
 
         /// <summary>
