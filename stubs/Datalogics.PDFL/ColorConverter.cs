@@ -91,7 +91,7 @@ namespace Datalogics.PDFL
             if (Document.Resolve(xObjects?.Elements["/" + name]) is not PdfDictionary form
                 || form.Elements.GetName("/Subtype") != "/Form" || form.Stream == null || !_formsDone.Add(form))
                 return;
-            var operations = ContentOperations.Parse(form.Stream.UnfilteredValue);
+            var operations = ContentOperations.Parse(ContentParser.StreamBytes(form));
             if (Convert(operations, Document.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources))
                 ContentOperations.SetStreamData(form, ContentOperations.Write(operations));
         }

@@ -28,8 +28,8 @@ namespace Datalogics.PDFL
 
     public partial class Content
     {
-        private readonly List<Element> _elements = new();
-        private readonly List<Element> _clips = new();
+        private readonly List<Element> _elements;
+        private readonly List<Element> _clips;
         private readonly List<Element> _underlays = new();
         private readonly ContentSource? _source;
 
@@ -197,7 +197,7 @@ namespace Datalogics.PDFL
             builder.StrokeColor(GraphicState.StrokeColor);
             foreach (var (op, point) in _segments)
             {
-                builder.Line(point == null ? op.ToString() : $"{ContentBuilder.Number(point.H)} {ContentBuilder.Number(point.V)} {op}");
+                builder.Line(point == null ? op.ToString() : $"{ContentOperand.Format(point.H)} {ContentOperand.Format(point.V)} {op}");
             }
             builder.Line((PaintOp & PathPaintOpFlags.Fill) != 0 ? "f" : "n");
         }
@@ -205,7 +205,7 @@ namespace Datalogics.PDFL
 
     public partial class Group
     {
-        private readonly Content _content = new(new List<Element>(), new List<Element>(), null);
+        private readonly Content _content;
 
         /// <summary>A q…Q block read from a content stream, holding <paramref name="content"/>.</summary>
         internal Group(Content content)
@@ -216,9 +216,9 @@ namespace Datalogics.PDFL
 
     public partial class Form
     {
-        private readonly PdfDictionary? _stream;
+        private readonly PdfDictionary _stream;
         private readonly PdfDictionary? _resources;
-        private readonly Matrix _placement = new();
+        private readonly Matrix _placement;
         private readonly int _depth;
         private Content? _content;
 
@@ -238,7 +238,7 @@ namespace Datalogics.PDFL
         /// Reads the form's own content; a form nested too deep (one that draws itself) has none.
         /// </summary>
         private Content ParseContent() =>
-            _stream == null || _depth > ContentParser.MaxFormDepth
+            _depth > ContentParser.MaxFormDepth
                 ? new Content(new List<Element>(), new List<Element>(), null)
                 : ContentParser.Parse(ContentParser.StreamBytes(_stream), _resources, _placement, _depth);
     }

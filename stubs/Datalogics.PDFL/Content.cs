@@ -6,10 +6,6 @@ namespace Datalogics.PDFL
     /// <summary>The elements of a page, form or group, in drawing order.</summary>
     public partial class Content
     {
-        private Content()
-        {
-        }
-
         /// <summary>Number of elements.</summary>
         public int NumElements => _elements.Count;
 
@@ -116,18 +112,14 @@ namespace Datalogics.PDFL
         {
         }
 
-        /// <summary>Creates the font <paramref name="name"/> with creation options.</summary>
+        /// <summary>Creates the font <paramref name="name"/>; the creation options change nothing for a standard font.</summary>
         public Font(string name, FontCreateFlags flags)
         {
             Name = name;
-            Flags = flags;
         }
 
         /// <summary>The name the font was created with.</summary>
         internal string Name { get; }
-
-        /// <summary>The creation options.</summary>
-        internal FontCreateFlags Flags { get; }
 
         /// <summary>The standard font the name maps to, such as Helvetica-Bold.</summary>
         internal string BaseFont => StandardFonts.BaseFontFor(Name);
@@ -152,9 +144,6 @@ namespace Datalogics.PDFL
         /// <summary>How the path is painted.</summary>
         public PathPaintOpFlags PaintOp { internal get; set; }
 
-        /// <summary>The segments: 'm' move, 'l' line, 'h' close (with no point).</summary>
-        internal IReadOnlyList<(char Op, Point? Point)> Segments => _segments;
-
         /// <summary>Starts a new subpath at <paramref name="point"/>.</summary>
         public void MoveTo(Point point) => _segments.Add(('m', point));
 
@@ -168,10 +157,6 @@ namespace Datalogics.PDFL
     /// <summary>A form XObject placed on the page.</summary>
     public partial class Form : Element
     {
-        private Form()
-        {
-        }
-
         /// <summary>The form's own content.</summary>
         public Content Content => _content ??= ParseContent();
     }
@@ -179,10 +164,6 @@ namespace Datalogics.PDFL
     /// <summary>A group of elements.</summary>
     public partial class Group : Element
     {
-        private Group()
-        {
-        }
-
         /// <summary>The group's content.</summary>
         public Content Content => _content;
     }

@@ -39,9 +39,6 @@ namespace Datalogics.PDFL
             return new Matrix(m.D / det, -m.B / det, -m.C / det, m.A / det, (m.C * m.V - m.D * m.H) / det, (m.B * m.H - m.A * m.V) / det);
         }
 
-        /// <summary>A number as content operators write it.</summary>
-        internal static string Number(double value) => value.ToString("0.######", CultureInfo.InvariantCulture);
-
         /// <summary>Writes <paramref name="text"/> and a line end.</summary>
         internal void Line(string text)
         {
@@ -96,7 +93,7 @@ namespace Datalogics.PDFL
         }));
 
         /// <summary>The resource name of a graphics state that fills and strokes at <paramref name="opacity"/>.</summary>
-        internal string OpacityResource(double opacity) => AddResource("/ExtGState", "GS", Shared("gs:" + Number(opacity), state =>
+        internal string OpacityResource(double opacity) => AddResource("/ExtGState", "GS", Shared("gs:" + ContentOperand.Format(opacity), state =>
         {
             state.Elements.SetName("/Type", "/ExtGState");
             state.Elements.SetReal("/ca", opacity);
@@ -119,12 +116,7 @@ namespace Datalogics.PDFL
             _page.Elements.SetReference("/Contents", stream);
         }
 
-        private void SetColor(Color color, bool stroke)
-        {
-            var values = string.Join(" ", color.Components.Select(Number));
-            var op = color.Components.Count switch { 1 => "g", 4 => "k", _ => "rg" };
-            Line($"{values} {(stroke ? op.ToUpperInvariant() : op)}");
-        }
+        private void SetColor(Color color, bool stroke) => Line(PDFL.Document.ColorOperator(color.Components, !stroke));
 
         /// <summary>The object <paramref name="key"/> of the document, made by <paramref name="fill"/> the first time.</summary>
         private PdfDictionary Shared(string key, Action<PdfDictionary> fill)

@@ -356,16 +356,23 @@ namespace Datalogics.PDFL
             return output.ToArray();
         }
 
-        /// <summary>The decoded content of <paramref name="page"/>: its content streams joined.</summary>
+        /// <summary>The decoded content of <paramref name="page"/>: its content streams, filters undone, joined by line ends.</summary>
         public static byte[] ReadPage(PdfPage page)
         {
-            using var output = new MemoryStream();
-            foreach (var content in page.Contents)
+            var contents = Document.Resolve(page.Elements["/Contents"]);
+            var streams = contents switch
             {
-                output.Write(content.Stream?.UnfilteredValue ?? []);
-                output.WriteByte((byte)'\n');
+                PdfArray array => array.Elements.Select(item => Document.Resolve(item) as PdfDictionary),
+                PdfDictionary stream => new[] { stream },
+                _ => Enumerable.Empty<PdfDictionary?>()
+            };
+            using var joined = new MemoryStream();
+            foreach (var stream in streams.OfType<PdfDictionary>())
+            {
+                joined.Write(ContentParser.StreamBytes(stream));
+                joined.WriteByte((byte)'\n');
             }
-            return output.ToArray();
+            return joined.ToArray();
         }
 
         /// <summary>Replaces the content of <paramref name="page"/> with <paramref name="data"/>, in one stream.</summary>

@@ -2,7 +2,6 @@
 // page content: reading the pages with PdfPig for the text finder, applying redactions,
 // converting colours and flattening transparency.
 
-using System.Text;
 using PdfSharp.Pdf;
 using UglyToad.PdfPig;
 
@@ -84,9 +83,6 @@ namespace Datalogics.PDFL
             return UglyToad.PdfPig.PdfDocument.Open(_openedBytes!, new ParsingOptions { Password = _password ?? string.Empty });
         }
 
-        /// <summary>The content operator that sets <paramref name="color"/> for filling or stroking.</summary>
-        internal static string ColorOperator(Color color, bool fill) => ColorOperator(color.Components, fill);
-
         /// <summary>The content operator that sets the gray, RGB or CMYK colour of <paramref name="components"/>.</summary>
         internal static string ColorOperator(IReadOnlyList<double> components, bool fill)
         {
@@ -110,49 +106,33 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>Draws the areas of <paramref name="redactions"/> filled, above the page's content.</summary>
-        private void FillAreas(PdfPage page, List<Redaction> redactions)
+        private static void FillAreas(PdfPage page, List<Redaction> redactions)
         {
             if (redactions.Count == 0)
                 return;
-            var boxes = new StringBuilder("Q\n");
+            // The page's own content is wrapped in q…Q, so that whatever state it leaves does not
+            // move or hide the boxes drawn after it.
+            var content = ContentOperations.ReadPage(page);
+            var builder = new ContentBuilder(page);
+            builder.Line("q");
+            builder.Raw(content, 0, content.Length);
+            builder.Line("Q");
             foreach (var redaction in redactions)
             {
-                boxes.Append("q\n");
+                builder.Line("q");
                 if (redaction.FillAlpha < 1)
-                    boxes.Append('/').Append(AddOpacityState(page, redaction.FillAlpha)).Append(" gs\n");
-                boxes.Append(ColorOperator(redaction.FillColor, fill: true)).Append('\n');
+                    builder.Line($"/{builder.OpacityResource(redaction.FillAlpha)} gs");
+                builder.FillColor(redaction.FillColor);
                 foreach (var quad in redaction.Quads)
                 {
                     var corners = new[] { quad.BottomLeft, quad.BottomRight, quad.TopRight, quad.TopLeft };
                     for (var i = 0; i < corners.Length; i++)
-                        boxes.Append($"{ContentOperand.Format(corners[i].H)} {ContentOperand.Format(corners[i].V)} {(i == 0 ? "m" : "l")}\n");
-                    boxes.Append("h f\n");
+                        builder.Line($"{ContentOperand.Format(corners[i].H)} {ContentOperand.Format(corners[i].V)} {(i == 0 ? "m" : "l")}");
+                    builder.Line("h f");
                 }
-                boxes.Append("Q\n");
+                builder.Line("Q");
             }
-
-            // The page's own content is wrapped in q…Q, so that whatever state it leaves does not
-            // move or hide the boxes drawn after it.
-            var content = ContentOperations.ReadPage(page);
-            ContentOperations.WritePage(page, [.. "q\n"u8, .. content, .. Encoding.ASCII.GetBytes(boxes.ToString())]);
-        }
-
-        /// <summary>Adds a graphics state of opacity <paramref name="alpha"/> to the page's resources; returns its name.</summary>
-        private string AddOpacityState(PdfPage page, double alpha)
-        {
-            var states = page.Resources.Elements.GetDictionary("/ExtGState");
-            if (states == null)
-            {
-                states = new PdfDictionary(_pdf);
-                page.Resources.Elements["/ExtGState"] = states;
-            }
-            var name = "GSRedact" + states.Elements.Count;
-            var state = new PdfDictionary(_pdf);
-            state.Elements.SetName("/Type", "/ExtGState");
-            state.Elements.SetReal("/ca", alpha);
-            state.Elements.SetReal("/CA", alpha);
-            states.Elements["/" + name] = state;
-            return name;
+            builder.Commit();
         }
     }
 

@@ -68,7 +68,7 @@ namespace Datalogics.PDFL
             builder.Cm(new Matrix(cos, sin, -sin, cos, centreX, centreY));
             builder.Line("BT");
             builder.FillColor(_text.Color);
-            builder.Line($"/{builder.FontResource(baseFont)} {ContentBuilder.Number(size)} Tf");
+            builder.Line($"/{builder.FontResource(baseFont)} {ContentOperand.Format(size)} Tf");
             for (var i = 0; i < lines.Length; i++)
             {
                 // Each line centred on the block, the block centred on the page; 0.86 of the size

@@ -18,7 +18,7 @@ namespace Datalogics.PDFL
         /// a rendered page. An image in a format the stand-in cannot decode (JPEG 2000, CCITT fax,
         /// JBIG2) throws <see cref="LibraryException"/>.
         /// </summary>
-        internal SKBitmap? DecodePixels()
+        private SKBitmap? DecodePixels()
         {
             if (_xobject != null)
                 return Decode(new ImageDict(_xobject), _xobject);

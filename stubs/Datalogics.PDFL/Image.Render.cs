@@ -16,11 +16,10 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>
-        /// The image's pixels, which Width, Height and Save read: set for a rendered page, and by the
-        /// content part for an image element read from a page (extract-images). The image owns it
-        /// and disposes of it with itself.
+        /// The image's pixels, which Width, Height and Save read: a rendered page's, or an image
+        /// element's decoded when first asked (extract-images). The image disposes of them with itself.
         /// </summary>
-        internal SKBitmap? Bitmap { get; set; }
+        private SKBitmap? Bitmap { get; set; }
 
         /// <summary>The pixels (an image read from a page decodes them when first asked), or a failure when the image has none.</summary>
         private SKBitmap RequireBitmap() =>

@@ -171,6 +171,6 @@ namespace Datalogics.PDFL
     public partial class Form
     {
         /// <summary>The form XObject's stream dictionary.</summary>
-        internal PdfDictionary XObject => _stream ?? throw new InvalidOperationException("The form has no stream.");
+        internal PdfDictionary XObject => _stream;
     }
 }

@@ -129,7 +129,7 @@ namespace Datalogics.PDFL
                 return;
             var operations = _streams.TryGetValue(form, out var plan)
                 ? plan.Operations
-                : ContentOperations.Parse(form.Stream.UnfilteredValue);
+                : ContentOperations.Parse(ContentParser.StreamBytes(form));
             Walk(form, operations, Document.Resolve(form.Elements["/Resources"]) as PdfDictionary ?? resources, state);
             _formsOpen.Remove(form);
         }
