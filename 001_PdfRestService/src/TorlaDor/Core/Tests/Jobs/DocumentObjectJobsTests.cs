@@ -90,9 +90,6 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         return token is NullToken ? null : token;
     }
 
-    private static IFormFile Upload(byte[] bytes, string name = "input.pdf") =>
-        new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name);
-
     [Fact]
     public async Task EmbedFile_AttachesTheFileWithItsBytes()
     {
@@ -184,7 +181,7 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         Assert.True(result.Success, result.Message);
         using (var doc = PigDocument.Open(result.Bytes!))
             Assert.Equal("Mining reserved", doc.Information.Title);
-        var read = await ((ITdmRepPdfService)PdfEngine.PdfService).ExtractTdmRepMetadataAsync(Upload(result.Bytes!));
+        var read = await ((ITdmRepPdfService)PdfEngine.PdfService).ExtractTdmRepMetadataAsync(LocalFile.FromBytes(result.Bytes!, "input.pdf"));
         Assert.True(read.Success, read.Message);
         Assert.True(read.HasTdmReservation);
         Assert.Equal(policy, read.PolicyUrl);
@@ -258,7 +255,7 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         var input = Pdf("xfa-form.pdf", "Please wait", AddXfa);
 
         var result = await PdfEngine.PdfService.ConvertXfaToAcroFormAsync(
-            new ConvertToPdfRequest { File = Upload(File.ReadAllBytes(input)), OutputFileName = "acroform.pdf" });
+            new ConvertToPdfRequest { File = LocalFile.FromBytes(File.ReadAllBytes(input), "input.pdf"), OutputFileName = "acroform.pdf" });
 
         Assert.True(result.Success, result.Message);
         var forms = new FormDataService();
@@ -278,7 +275,7 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         Assert.Equal("This PDF contains no AcroForm fields.", (await Run("export-form-data", plain)).Message);
         Assert.Equal("This PDF contains no XFA form.", (await Run("export-xfa-data", plain)).Message);
         var convert = await PdfEngine.PdfService.ConvertXfaToAcroFormAsync(
-            new ConvertToPdfRequest { File = Upload(File.ReadAllBytes(plain)), OutputFileName = "out.pdf" });
+            new ConvertToPdfRequest { File = LocalFile.FromBytes(File.ReadAllBytes(plain), "input.pdf"), OutputFileName = "out.pdf" });
         Assert.Equal("This PDF contains no XFA form to convert.", convert.Message);
         var attach = await Run("embed-file", plain, ("attachment", Path.Combine(TempDir, "missing.bin")));
         Assert.Equal("Choose a file to embed.", attach.Message);
@@ -292,7 +289,7 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
         {
             var result = await PdfEngine.PdfService.ApplyOpenOptionsAsync(new ApplyOpenOptionsRequest
             {
-                File = Upload(File.ReadAllBytes(input)), OutputFileName = "o.pdf", PageNumber = asked, InitialView = "", PageLayout = ""
+                File = LocalFile.FromBytes(File.ReadAllBytes(input), "input.pdf"), OutputFileName = "o.pdf", PageNumber = asked, InitialView = "", PageLayout = ""
             });
 
             Assert.True(result.Success, result.Message);

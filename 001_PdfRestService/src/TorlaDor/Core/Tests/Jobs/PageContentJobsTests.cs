@@ -23,7 +23,6 @@ namespace TorlaDor.Core.Tests.Jobs;
 [Collection("DatalogicsSerialTests")]
 public class PageContentJobsTests : DatalogicsTestBase
 {
-    /// <summary>Runs the catalog operation <paramref name="id"/> on <paramref name="inputs"/>, as the app does.</summary>
     /// <summary>The output of a run that must have succeeded.</summary>
     private static byte[] Output(OperationResult result)
     {
