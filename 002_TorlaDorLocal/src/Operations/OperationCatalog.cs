@@ -288,10 +288,11 @@ public static class OperationCatalog
                 // the service message is shown.
                 if (r.FilesContent.Count > 0)
                 {
-                    // Each output takes the service's name at the same index, and falls back to
-                    // "part-N.pdf" (1-based) when FileNames is shorter. For example, three outputs
-                    // with one name give "a.pdf", "part-2.pdf" and "part-3.pdf".
-                    var outputs = r.FilesContent.Select((b, i) => (r.FileNames.ElementAtOrDefault(i) ?? $"part-{i + 1}.pdf", b)).ToList();
+                    // Each output takes the service's name at the same index with ".pdf" added (the
+                    // service's names carry no extension), and falls back to "part-N.pdf" (1-based)
+                    // when FileNames is shorter. For example, three outputs with the one name "a"
+                    // give "a.pdf", "part-2.pdf" and "part-3.pdf".
+                    var outputs = r.FilesContent.Select((b, i) => (r.FileNames.ElementAtOrDefault(i) is { } name ? name + ".pdf" : $"part-{i + 1}.pdf", b)).ToList();
                     return OperationResult.Multiple(outputs, r.Message);
                 }
                 return OperationResult.Fail(r.Message);

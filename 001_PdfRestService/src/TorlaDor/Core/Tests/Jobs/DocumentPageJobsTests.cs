@@ -54,7 +54,7 @@ public class DocumentPageJobsTests : DatalogicsTestBase
         var combined = await Run("split", input, ("ranges", "3;1-2"), ("single", true));
 
         Assert.True(parts.Success, parts.Message);
-        Assert.Equal(new[] { "pages_3", "pages_1-2" }, parts.Files!.Select(f => f.FileName));
+        Assert.Equal(new[] { "pages_3.pdf", "pages_1-2.pdf" }, parts.Files!.Select(f => f.FileName));
         Assert.Equal(new[] { "three" }, ReadPageTexts(parts.Files![0].Bytes));
         Assert.Equal(new[] { "one", "two" }, ReadPageTexts(parts.Files![1].Bytes));
         Assert.True(combined.Success, combined.Message);
