@@ -562,7 +562,7 @@ namespace PdfRestService.Services
                 {
                     // Extract bookmark information
                     List<TOCEntry> tocEntries = new List<TOCEntry>();
-                    ExtractBookmarksWithActions(pdfDoc.BookmarkRoot, 0, tocEntries, request.ExcludeInvalidBookmarks);
+                    ExtractBookmarksWithActions(pdfDoc.BookmarkRoot.FirstChild, 0, tocEntries, request.ExcludeInvalidBookmarks);
 
                     // Nothing is inserted, and an error is returned, when no bookmark resolved to
                     // a GoTo action with a view destination.
@@ -605,9 +605,9 @@ namespace PdfRestService.Services
                         currentPage = tocDoc.CreatePage(-1, mediaBox);
                     }
 
-                    // The title baseline sits TitleTop below the top edge, and entries start
-                    // TitleFontSize + 10 points lower.
-                    double currentY = mediaBox.Height - request.TitleTop;
+                    // The title baseline sits at TitleTop in the page's coordinates, and entries
+                    // start TitleFontSize + 10 points lower.
+                    double currentY = request.TitleTop;
                     // This starts one below FirstChapterNumber and is bumped on each level-0
                     // entry, so the first level-0 entry gets FirstChapterNumber. Entries that come
                     // before any level-0 entry show FirstChapterNumber - 1.

@@ -71,8 +71,8 @@ public class FindAndColourJobsTests : DatalogicsTestBase
                 && LettersOf(result.Bytes!, text).All(letter => Covers(link.Rectangle, letter)));
     }
 
-    [Fact]
-    public async Task GenerateToc_ListsTheBookmarksOnAContentsPage_LinkedToTheirPages()
+    /// <summary>Three pages with the bookmarks Introduction, Methods and its child Details, one to a page.</summary>
+    private string WriteBook()
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
@@ -86,14 +86,20 @@ public class FindAndColourJobsTests : DatalogicsTestBase
         });
         var input = Path.Combine(TempDir, "book.pdf");
         File.WriteAllBytes(input, builder.Build());
+        return input;
+    }
 
-        var result = await Run("generate-toc", input, ("title", "Contents"));
+    [Fact]
+    public async Task GenerateToc_ListsTheBookmarksOnAContentsPage_LinkedToTheirPages()
+    {
+        var result = await Run("generate-toc", WriteBook(), ("title", "Contents"));
 
         Assert.True(result.Success, result.Message);
         using var output = PdfDocument.Open(result.Bytes!);
         Assert.Equal(4, output.NumberOfPages);
         var contents = output.GetPage(1);
         Assert.StartsWith("Contents", contents.Text);
+        Assert.Equal(700, LettersOf(result.Bytes!, "Contents")[0].StartBaseLine.Y, 1);
         var links = contents.GetAnnotations().Where(a => a.Type == AnnotationType.Link).ToList();
         foreach (var (title, body) in new[] { ("Introduction", "Intro body"), ("Methods", "Methods body"), ("Details", "Details body") })
         {
@@ -101,6 +107,17 @@ public class FindAndColourJobsTests : DatalogicsTestBase
             var target = ((GoToAction)link.Action!).Destination.PageNumber;
             Assert.Equal(body, output.GetPage(target).Text);
         }
+    }
+
+    [Fact]
+    public async Task GenerateToc_WithChapterNumbering_NumbersEachTopLevelBookmarkAsAChapter()
+    {
+        var result = await Run("generate-toc", WriteBook(), ("chapters", true));
+
+        Assert.True(result.Success, result.Message);
+        using var output = PdfDocument.Open(result.Bytes!);
+        var labels = output.GetPage(1).GetWords().Select(w => w.Text).Where(w => w.Contains('-'));
+        Assert.Equal(new[] { "1-1", "2-2", "2-3" }, labels);
     }
 
     [Fact]
