@@ -1,5 +1,6 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): the document's catalog
-// as a PDF object, its name trees, bookmark root, base URI and XMP metadata stream.
+// and information dictionary as PDF objects, the catalog's name trees, bookmark root, base URI
+// and XMP metadata stream.
 
 using System.Text;
 using PdfSharp.Pdf;
@@ -16,6 +17,13 @@ namespace Datalogics.PDFL
 
         /// <summary>The document catalog.</summary>
         public PDFDict Root => new(_pdf.Internals.Catalog, this);
+
+        /// <summary>
+        /// The document information dictionary (the trailer's /Info). PDFsharp stamps the time of
+        /// opening as /ModDate in the document it edits, so an unchanged document's entries are
+        /// read from an Import-mode copy of the file, which keeps the file's own.
+        /// </summary>
+        public PDFDict InfoDict => new(_openedBytes != null ? ImportCopy().Info : _pdf.Info, this);
 
         /// <summary>The root of the bookmark tree (it has no title of its own); a document without outlines gets an empty root.</summary>
         public Bookmark BookmarkRoot => new(Resolve(_pdf.Internals.Catalog.Elements["/Outlines"]) as PdfDictionary, this, true);

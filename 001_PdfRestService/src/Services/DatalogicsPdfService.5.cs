@@ -476,7 +476,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 // Replaces the upload's reported length with the size of the file actually saved.
                 response.FileSize = new FileInfo(filePath).Length;
 
-                var infoDict = doc.Root.Get("Info") as PDFDict;
+                var infoDict = doc.InfoDict;
                 if (infoDict != null)
                 {
                     if (infoDict.Get("CreationDate") is PDFString creationDateStr)

@@ -605,7 +605,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 reserve = storedReserve;
                 policyUrl = storedPolicy;
             }
-            else if (document.Root.Get("Info") is PDFDict info)
+            else if (document.InfoDict is PDFDict info)
             {
                 // TryParse sets reserve to false on unparseable text, so such values read as no
                 // reservation.

@@ -189,6 +189,26 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
     }
 
     [Fact]
+    public async Task Analyze_AndTdmExtraction_ReadTheDocumentInformationDictionary()
+    {
+        var input = LocalFile.FromBytes(File.ReadAllBytes(Pdf("info.pdf", "Dated text", doc =>
+        {
+            doc.Info.Elements.SetString("/CreationDate", "D:20261213151052Z");
+            doc.Info.Elements.SetString("/ModDate", "D:20261213160000Z");
+            doc.Info.Elements.SetString("/TdmReservation", "true");
+            doc.Info.Elements.SetString("/TdmPolicyUrl", "http://127.0.0.1/info-policy.json");
+        })), "info.pdf");
+
+        var analysis = await PdfEngine.PdfService.AnalyzePdfAsync(new AnalyzePdfRequest { File = input });
+        var tdm = await ((ITdmRepPdfService)PdfEngine.PdfService).ExtractTdmRepMetadataAsync(input);
+
+        Assert.Equal("D:20261213151052Z", analysis.CreationDate);
+        Assert.Equal("D:20261213160000Z", analysis.ModifiedDate);
+        Assert.True(tdm.HasTdmReservation);
+        Assert.Equal("http://127.0.0.1/info-policy.json", tdm.PolicyUrl);
+    }
+
+    [Fact]
     public async Task FlattenAnnotations_PaintsAppearancesIntoThePageAndKeepsWidgets()
     {
         var input = Pdf("annotated.pdf", "Body text", doc =>
