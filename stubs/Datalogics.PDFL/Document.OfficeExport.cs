@@ -5,6 +5,7 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Util;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 using A = DocumentFormat.OpenXml.Drawing;
 using P = DocumentFormat.OpenXml.Presentation;
@@ -125,7 +126,7 @@ namespace Datalogics.PDFL
             foreach (var page in pdf.GetPages())
             {
                 var lines = new List<List<UglyToad.PdfPig.Content.Word>>();
-                foreach (var word in page.GetWords().OrderByDescending(w => w.BoundingBox.Bottom))
+                foreach (var word in DefaultWordExtractor.Instance.GetWords(PageLetters.OnPage(page)).OrderByDescending(w => w.BoundingBox.Bottom))
                 {
                     var line = lines.LastOrDefault();
                     if (line != null && Math.Abs(line[0].BoundingBox.Bottom - word.BoundingBox.Bottom) <= Math.Max(1, word.BoundingBox.Height / 2))

@@ -1,6 +1,6 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): the text of a page as PdfPig
-// reads it, letter by letter in content order, with the place of each letter, so that a match in
-// the text can be turned back into the areas of the page it covers.
+// reads it, letter by letter in content order, with the place of each letter in the page's own
+// coordinates, so that a match in the text can be turned back into the areas of the page it covers.
 
 using System.Text;
 using UglyToad.PdfPig.Content;
@@ -34,7 +34,7 @@ namespace Datalogics.PDFL
         /// <summary>Reads the letters of a PdfPig page.</summary>
         public static PageLetters Read(UglyToad.PdfPig.Content.Page page)
         {
-            var letters = page.Letters;
+            var letters = OnPage(page);
             var text = new StringBuilder();
             var charLetter = new List<int>();
             var letterLine = new int[letters.Count];
@@ -60,6 +60,31 @@ namespace Datalogics.PDFL
                 }
             }
             return new PageLetters(letters, text.ToString(), charLetter.ToArray(), letterLine);
+        }
+
+        /// <summary>
+        /// The letters of a PdfPig page, in content order, placed in the page's own coordinates.
+        /// PdfPig places them as the page is shown: moved so that the crop box's lower left corner
+        /// is the origin, then turned by the page's /Rotate; that is undone here, so that a turned
+        /// page reads, and its letters are found, as the unturned page.
+        /// </summary>
+        public static IReadOnlyList<Letter> OnPage(UglyToad.PdfPig.Content.Page page)
+        {
+            var crop = page.CropBox.Bounds;
+            var (dx, dy) = page.Rotation.Value switch
+            {
+                90 => (0, crop.Width),
+                180 => (crop.Width, crop.Height),
+                270 => (crop.Height, 0),
+                _ => (0.0, 0.0)
+            };
+            var shown = TransformationMatrix.GetTranslationMatrix(-crop.Left, -crop.Bottom)
+                .Multiply(TransformationMatrix.GetRotationMatrix(-page.Rotation.Value))
+                .Multiply(TransformationMatrix.GetTranslationMatrix(dx, dy));
+            var own = shown.Inverse();
+            return page.Letters.Select(l => new Letter(l.Value, own.Transform(l.BoundingBox), own.Transform(l.GlyphRectangleLoose),
+                own.Transform(l.StartBaseLine), own.Transform(l.EndBaseLine), l.Width, l.FontSize, l.FontDetails,
+                l.RenderingMode, l.StrokeColor, l.FillColor, l.PointSize, l.TextSequence)).ToList();
         }
 
         /// <summary>The letters that the characters from <paramref name="start"/> to start + length make up.</summary>

@@ -3,6 +3,7 @@
 
 using System.Text;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Util;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 using PigWord = UglyToad.PdfPig.Content.Word;
 
@@ -38,7 +39,7 @@ namespace Datalogics.PDFL
         {
             if (pageIndex < 0 || pageIndex >= _pdf.NumberOfPages)
                 throw new LibraryException($"Page index {pageIndex} is out of range (0..{_pdf.NumberOfPages - 1}).", LibraryException.BadPageIndex);
-            var words = _pdf.GetPage(pageIndex + 1).GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text));
+            var words = DefaultWordExtractor.Instance.GetWords(PageLetters.OnPage(_pdf.GetPage(pageIndex + 1))).Where(w => !string.IsNullOrWhiteSpace(w.Text));
             return InReadingOrder(words).Select(w => new Word(_config.NoLigatureExp ? w.Text : ExpandLigatures(w.Text))).ToList();
         }
 

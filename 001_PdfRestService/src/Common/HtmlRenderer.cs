@@ -2,6 +2,8 @@ using System.Net;
 using System.Text;
 using Datalogics.PDFL;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Util;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 using PigPage = UglyToad.PdfPig.Content.Page;
 using PigWord = UglyToad.PdfPig.Content.Word;
@@ -61,7 +63,13 @@ public class HtmlRenderer
 
     private string RenderPage(PigPage page, HtmlOutputMode mode)
     {
-        var lines = Lines(page.GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text)));
+        // PdfPig places a turned page's letters and images as the page is shown; they are taken
+        // back to the page's own coordinates, so that the page reads as it does unturned.
+        var own = ShownToOwn(page);
+        var letters = page.Letters.Select(l => new Letter(l.Value, own.Transform(l.BoundingBox), own.Transform(l.GlyphRectangleLoose),
+            own.Transform(l.StartBaseLine), own.Transform(l.EndBaseLine), l.Width, l.FontSize, l.FontDetails,
+            l.RenderingMode, l.StrokeColor, l.FillColor, l.PointSize, l.TextSequence)).ToList();
+        var lines = Lines(DefaultWordExtractor.Instance.GetWords(letters).Where(w => !string.IsNullOrWhiteSpace(w.Text)));
         // The body size is the size most of the page's letters have.
         var bodySize = lines.SelectMany(l => l.Words).SelectMany(w => w.Letters)
             .GroupBy(l => Math.Round(l.PointSize * 2) / 2).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
@@ -101,8 +109,9 @@ public class HtmlRenderer
                 if (source == null)
                     continue;
                 index++;
-                blocks.Add((image.Bounds.Top, $"<img src=\"{source}\" alt=\"Image {index} on page {page.Number}\" " +
-                    $"width=\"{(int)Math.Round(image.Bounds.Width)}\" height=\"{(int)Math.Round(image.Bounds.Height)}\" />"));
+                var bounds = own.Transform(image.Bounds);
+                blocks.Add((bounds.Top, $"<img src=\"{source}\" alt=\"Image {index} on page {page.Number}\" " +
+                    $"width=\"{(int)Math.Round(bounds.Width)}\" height=\"{(int)Math.Round(bounds.Height)}\" />"));
             }
         }
 
@@ -138,6 +147,27 @@ public class HtmlRenderer
         foreach (var line in lines)
             line.Words.Sort((a, b) => a.BoundingBox.Left.CompareTo(b.BoundingBox.Left));
         return lines;
+    }
+
+    /// <summary>
+    /// The matrix that takes PdfPig's places on <paramref name="page"/> back to the page's own
+    /// coordinates: PdfPig moves the crop box's lower left corner to the origin, then turns the
+    /// page by its /Rotate.
+    /// </summary>
+    private static TransformationMatrix ShownToOwn(PigPage page)
+    {
+        var crop = page.CropBox.Bounds;
+        var (dx, dy) = page.Rotation.Value switch
+        {
+            90 => (0, crop.Width),
+            180 => (crop.Width, crop.Height),
+            270 => (crop.Height, 0),
+            _ => (0.0, 0.0)
+        };
+        return TransformationMatrix.GetTranslationMatrix(-crop.Left, -crop.Bottom)
+            .Multiply(TransformationMatrix.GetRotationMatrix(-page.Rotation.Value))
+            .Multiply(TransformationMatrix.GetTranslationMatrix(dx, dy))
+            .Inverse();
     }
 
     /// <summary>The image as a data URI: PNG where PdfPig can decode it, else its JPEG stream as it is; null for other encodings.</summary>

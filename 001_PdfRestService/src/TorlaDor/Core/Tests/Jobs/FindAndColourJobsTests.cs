@@ -72,6 +72,26 @@ public class FindAndColourJobsTests : DatalogicsTestBase
     }
 
     [Fact]
+    public async Task TurnedPage_ReadsAsUnturned_AndItsLinkLiesOverTheUrl()
+    {
+        var input = WritePdf("report.pdf", ["Introduction", "See https://www.example.org/report now"]);
+        var turned = Path.Combine(TempDir, "turned.pdf");
+        File.WriteAllBytes(turned, (await Run("rotate", input, ("angle", "90"))).Bytes!);
+
+        var text = await Run("extract-text", turned);
+        var linked = await Run("urls-to-links", turned);
+        var html = await Run("pdf-to-html", turned);
+
+        Assert.Equal("--- Page 1 ---\nIntroduction See https://www.example.org/report now", text.TextData!.ReplaceLineEndings("\n"));
+        Assert.Contains("<p>Introduction See https://www.example.org/report now</p>", System.Text.Encoding.UTF8.GetString(html.Bytes!));
+        // The /Rect as written: PdfPig would give it, as the letters, turned as the page is shown.
+        using var output = PdfReader.Open(new MemoryStream(linked.Bytes!), PdfDocumentOpenMode.Import);
+        var annotations = output.Pages[0].Annotations;
+        var rects = Enumerable.Range(0, annotations.Count).Select(i => annotations[i].Rectangle).Select(r => new PdfRectangle(r.X1, r.Y1, r.X2, r.Y2));
+        Assert.Contains(rects, rect => LettersOf(File.ReadAllBytes(input), "https://www.example.org/report").All(letter => Covers(rect, letter)));
+    }
+
+    [Fact]
     public async Task GenerateToc_ListsTheBookmarksOnAContentsPage_LinkedToTheirPages()
     {
         var builder = new PdfDocumentBuilder();
