@@ -2,8 +2,6 @@ using System.Net;
 using System.Text;
 using Datalogics.PDFL;
 using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Util;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
 using PigPage = UglyToad.PdfPig.Content.Page;
 using PigWord = UglyToad.PdfPig.Content.Word;
@@ -53,23 +51,26 @@ public class HtmlRenderer
     public void RenderDocument(Document document, HtmlOutputMode mode)
     {
         // PdfPig reads each letter's size and each image's bytes, which the library's word finder
-        // does not give: it reads the document as the library saves it.
+        // does not give: it reads the document as the library saves it, with every page unturned,
+        // since PdfPig places a turned page's letters and images as the page is shown.
         using var buffer = new MemoryStream();
         document.Save(SaveFlags.Full, buffer);
-        using var pdf = PigDocument.Open(buffer.ToArray());
+        buffer.Position = 0;
+        using var unturned = new MemoryStream();
+        using (var copy = new Document(buffer))
+        {
+            for (var i = 0; i < copy.NumPages; i++)
+                copy.GetPage(i).Rotation = PageRotation.Rotate0;
+            copy.Save(SaveFlags.Full, unturned);
+        }
+        using var pdf = PigDocument.Open(unturned.ToArray());
         foreach (var page in pdf.GetPages())
             HtmlPages.Add(RenderPage(page, mode));
     }
 
     private string RenderPage(PigPage page, HtmlOutputMode mode)
     {
-        // PdfPig places a turned page's letters and images as the page is shown; they are taken
-        // back to the page's own coordinates, so that the page reads as it does unturned.
-        var own = ShownToOwn(page);
-        var letters = page.Letters.Select(l => new Letter(l.Value, own.Transform(l.BoundingBox), own.Transform(l.GlyphRectangleLoose),
-            own.Transform(l.StartBaseLine), own.Transform(l.EndBaseLine), l.Width, l.FontSize, l.FontDetails,
-            l.RenderingMode, l.StrokeColor, l.FillColor, l.PointSize, l.TextSequence)).ToList();
-        var lines = Lines(DefaultWordExtractor.Instance.GetWords(letters).Where(w => !string.IsNullOrWhiteSpace(w.Text)));
+        var lines = Lines(page.GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text)));
         // The body size is the size most of the page's letters have.
         var bodySize = lines.SelectMany(l => l.Words).SelectMany(w => w.Letters)
             .GroupBy(l => Math.Round(l.PointSize * 2) / 2).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
@@ -109,9 +110,8 @@ public class HtmlRenderer
                 if (source == null)
                     continue;
                 index++;
-                var bounds = own.Transform(image.Bounds);
-                blocks.Add((bounds.Top, $"<img src=\"{source}\" alt=\"Image {index} on page {page.Number}\" " +
-                    $"width=\"{(int)Math.Round(bounds.Width)}\" height=\"{(int)Math.Round(bounds.Height)}\" />"));
+                blocks.Add((image.Bounds.Top, $"<img src=\"{source}\" alt=\"Image {index} on page {page.Number}\" " +
+                    $"width=\"{(int)Math.Round(image.Bounds.Width)}\" height=\"{(int)Math.Round(image.Bounds.Height)}\" />"));
             }
         }
 
@@ -147,27 +147,6 @@ public class HtmlRenderer
         foreach (var line in lines)
             line.Words.Sort((a, b) => a.BoundingBox.Left.CompareTo(b.BoundingBox.Left));
         return lines;
-    }
-
-    /// <summary>
-    /// The matrix that takes PdfPig's places on <paramref name="page"/> back to the page's own
-    /// coordinates: PdfPig moves the crop box's lower left corner to the origin, then turns the
-    /// page by its /Rotate.
-    /// </summary>
-    private static TransformationMatrix ShownToOwn(PigPage page)
-    {
-        var crop = page.CropBox.Bounds;
-        var (dx, dy) = page.Rotation.Value switch
-        {
-            90 => (0, crop.Width),
-            180 => (crop.Width, crop.Height),
-            270 => (crop.Height, 0),
-            _ => (0.0, 0.0)
-        };
-        return TransformationMatrix.GetTranslationMatrix(-crop.Left, -crop.Bottom)
-            .Multiply(TransformationMatrix.GetRotationMatrix(-page.Rotation.Value))
-            .Multiply(TransformationMatrix.GetTranslationMatrix(dx, dy))
-            .Inverse();
     }
 
     /// <summary>The image as a data URI: PNG where PdfPig can decode it, else its JPEG stream as it is; null for other encodings.</summary>
