@@ -55,9 +55,19 @@ public abstract class DatalogicsTestBase : IDisposable
         Run(id, new[] { input }, parameters);
 
     /// <summary>Runs catalog operation <paramref name="id"/> on <paramref name="inputs"/>, through the app's engine.</summary>
-    protected static Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters) =>
-        WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,
+    /// <remarks>The engine saves each input as "&lt;guid&gt;_&lt;name&gt;" in its upload folder; none may be left there.</remarks>
+    protected static async Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters)
+    {
+        var uploads = Path.Combine(PdfEngine.DataRoot, "Uploads");
+        string[] Left() => Directory.Exists(uploads)
+            ? Directory.GetFiles(uploads).Where(f => inputs.Any(i => f.EndsWith("_" + Path.GetFileName(i)))).ToArray()
+            : Array.Empty<string>();
+        var before = Left();
+        var result = await WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,
             parameters.ToDictionary(p => p.Key, p => p.Value)));
+        Assert.Empty(Left().Except(before));
+        return result;
+    }
 
     /// <summary>
     /// Writes an A4 PDF under <see cref="TempDir"/>, one page per entry of
