@@ -31,7 +31,7 @@ namespace Datalogics.PDFL
         private void SaveWithFlags(SaveFlags flags, Stream stream)
         {
             // An encrypted file takes no update written in the clear: it is written whole.
-            var incremental = (flags & SaveFlags.Full) == 0 && _encryptArguments == null && _permissions == 0 && _baseBytes != null;
+            var incremental = (flags & SaveFlags.Full) == 0 && _encryptArguments == null && !_openedEncrypted && _baseBytes != null;
             if (incremental && _version == _baseVersion)
             {
                 // Unchanged since it was opened or written: an incremental save appends nothing.

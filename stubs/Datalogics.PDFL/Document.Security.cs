@@ -14,6 +14,8 @@ namespace Datalogics.PDFL
         private const int UserPermissionBits = 0x4 | 0x8 | 0x10 | 0x20 | 0x100 | 0x200 | 0x400 | 0x800;
 
         private DocumentPermissions _permissions;
+        // Whether the file opened was encrypted: it then takes no update written in the clear.
+        private bool _openedEncrypted;
         private bool _isLinearized;
         // A file opened with its user password stays encrypted as it was: qpdf copies the
         // encryption of the original file, unlocked by that password, onto every save.
@@ -23,9 +25,9 @@ namespace Datalogics.PDFL
         private List<string>? _encryptArguments;
 
         /// <summary>
-        /// The permissions the document grants to whoever opened it: none for an unencrypted
-        /// document (no security handler, nothing restricted), every bit when it was opened with
-        /// its owner password, else Open and the permission bits of its security handler.
+        /// The permissions the document grants to whoever opened it: every bit for an unencrypted
+        /// document (nothing restricted) and when it was opened with its owner password, else
+        /// Open and the permission bits of its security handler.
         /// </summary>
         public DocumentPermissions PermissionFlags => _permissions;
 
@@ -75,6 +77,14 @@ namespace Datalogics.PDFL
             MarkChanged();
         }
 
+        /// <summary>Removes the document's security: it is saved without encryption.</summary>
+        public void Unsecure()
+        {
+            _encryptArguments = null;
+            _keptEncryption = null;
+            MarkChanged();
+        }
+
         /// <summary>
         /// Opens <paramref name="bytes"/> for change. With the owner password (or none needed)
         /// PDFsharp opens the file itself; with the user password it opens only for reading, so
@@ -104,7 +114,8 @@ namespace Datalogics.PDFL
                 _pdf = pdf;
                 _openedBytes = bytes;
                 _password = password;
-                _permissions = pdf.SecurityHandler.Elements.ContainsKey("/Filter") ? (DocumentPermissions)(-1) : 0;
+                _permissions = (DocumentPermissions)(-1);
+                _openedEncrypted = pdf.SecurityHandler.Elements.ContainsKey("/Filter");
                 return;
             }
 
@@ -114,6 +125,7 @@ namespace Datalogics.PDFL
             using (var reader = Open(bytes, password, PdfDocumentOpenMode.Import))
                 granted = reader.SecurityHandler.Elements.GetInteger("/P") & UserPermissionBits;
             _permissions = DocumentPermissions.Open | (DocumentPermissions)granted;
+            _openedEncrypted = true;
             if (modify && (_permissions & DocumentPermissions.Edit) == 0)
                 throw new LibraryException("The password does not grant the right to change the document.", LibraryException.BadPassword);
             var plain = Qpdf.Run(bytes, new[] { "--password=" + password, "--decrypt" }, LibraryException.CannotOpenFile);

@@ -136,7 +136,16 @@ namespace PdfRestService.Services
                 {
                     // Creation shares the same static lock as disposal, so no Library is created
                     // while another is being disposed, across every scope.
-                    _threadLibrary = new Library(FontPaths, (LibraryFlags)0x10000);
+                    try
+                    {
+                        _threadLibrary = new Library(FontPaths, (LibraryFlags)0x10000);
+                    }
+                    catch
+                    {
+                        // No scope is handed out, so nothing else gives the slot back.
+                        semaphore.Release();
+                        throw;
+                    }
                 }
             }
 

@@ -308,9 +308,10 @@ namespace PdfRestService.Services
             }
 
             string? signatureImagePath = null;
+            string? filePath = null;
             try
             {
-                string filePath = await SaveFileToDisk(request.File, _uploadDirectory);
+                filePath = await SaveFileToDisk(request.File, _uploadDirectory);
                 string base64Data = request.SignatureData;
                 // Strips a data-URL header such as "data:image/png;base64," by dropping everything
                 // up to the first comma. Input with no comma is decoded as it is; invalid Base64
@@ -413,7 +414,8 @@ namespace PdfRestService.Services
             finally
             {
                 // Runs on every path, including the early return for a bad page number, so no
-                // signature file is left behind.
+                // signature file or upload is left behind.
+                CleanupFiles(filePath);
                 if (signatureImagePath != null && File.Exists(signatureImagePath))
                 {
                     try
@@ -641,8 +643,9 @@ namespace PdfRestService.Services
                                 titleText.AddRun(new TextRun(title, font, titleState, new TextState(), titleMatrix));
                                 page.Content.AddElement(titleText);
                                 cursorY -= 12.8;
-                                firstPage = false;
                             }
+                            // The header, footer and title belong to the first page alone.
+                            firstPage = false;
 
                             // Lines are placed while cursorY stays above 83 (bottomY + 11); the
                             // rest carry over to a new page.

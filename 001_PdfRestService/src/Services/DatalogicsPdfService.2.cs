@@ -32,9 +32,10 @@ namespace PdfRestService.Services
             // A missing file returns a failure response without throwing.
             if (request.File == null)
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
+            string tempInputPath = null;
             try
             {
-                var tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
                 // All PDFL objects are created and disposed while the handle from Acquire is held.
                 // The Document using is nested inside, so the document is disposed before the
                 // handle is released.
@@ -120,6 +121,10 @@ namespace PdfRestService.Services
                     Message = $"Failed to add watermark: {ex.Message}"
                 };
             }
+            finally
+            {
+                CleanupFiles(tempInputPath);
+            }
         }
         /// <summary>
         /// Clamps a colour component into the 0–1 range the PDF colour needs. For example, 300/255
@@ -178,9 +183,10 @@ namespace PdfRestService.Services
         {
             if (request.File == null)
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
+            string tempInputPath = null;
             try
             {
-                var tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
                 using (DatalogicsLibraryManager.Instance.Acquire())
                 {
                     using (var doc = new Document(tempInputPath))
@@ -246,6 +252,10 @@ namespace PdfRestService.Services
                     Message = $"Failed to protect PDF: {ex.Message}"
                 };
             }
+            finally
+            {
+                CleanupFiles(tempInputPath);
+            }
         }
 
         /// <summary>
@@ -257,9 +267,10 @@ namespace PdfRestService.Services
         {
             if (request.File == null)
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
+            string tempInputPath = null;
             try
             {
-                var tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
                 using (DatalogicsLibraryManager.Instance.Acquire())
                 {
                     Document doc;
@@ -304,6 +315,7 @@ namespace PdfRestService.Services
                     using (doc)
                     using (var outputStream = new MemoryStream())
                     {
+                        doc.Unsecure();
                         doc.Save(SaveFlags.Full, outputStream);
                         return new PdfOperationResponse
                         {
@@ -331,6 +343,10 @@ namespace PdfRestService.Services
                     Success = false,
                     Message = $"Failed to unlock PDF: {ex.Message}"
                 };
+            }
+            finally
+            {
+                CleanupFiles(tempInputPath);
             }
         }
 
@@ -586,9 +602,9 @@ namespace PdfRestService.Services
             }
             finally
             {
-                // Deletes the saved upload on every path through the method, including early
-                // returns and exceptions.
-                CleanupFiles(savedFilePath);
+                // Deletes the saved upload and the converted file on every path through the
+                // method, including early returns and exceptions.
+                CleanupFiles(savedFilePath, pdfaOutputPath);
             }
         }
 
@@ -674,6 +690,10 @@ namespace PdfRestService.Services
                 _logger.LogError(ex, "Failed to remove pages.");
                 return new PdfOperationResponse { Success = false, Message = $"Failed to remove pages: {ex.Message}" };
             }
+            finally
+            {
+                CleanupFiles(tempInputPath);
+            }
         }
 
         /// <summary>
@@ -740,6 +760,10 @@ namespace PdfRestService.Services
             {
                 _logger.LogError(ex, "Failed to remove blank pages.");
                 return new PdfOperationResponse { Success = false, Message = $"Failed to remove blank pages: {ex.Message}" };
+            }
+            finally
+            {
+                CleanupFiles(tempInputPath);
             }
         }
     }

@@ -32,6 +32,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfOperationResponse> ConvertPdfColorsAsync(ConvertToColorPdfRequest request)
     {
+        string inputPath = null;
         try
         {
             // The handle is disposed when the method returns, so opening, converting and saving
@@ -39,7 +40,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             using var lib = DatalogicsLibraryManager.Instance.Acquire();
             if (request.File == null) return new PdfOperationResponse { Success = false, Message = "No file provided." };
 
-            var inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+            inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
             using var doc = new Document(inputPath);
 
             var colorProfile = GetColorProfile(request.TargetColorProfile);
@@ -87,6 +88,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         {
             _logger.LogError(ex, "Failed to convert PDF colors.");
             return new PdfOperationResponse { Success = false, Message = ex.Message };
+        }
+        finally
+        {
+            CleanupFiles(inputPath);
         }
     }
 
@@ -148,6 +153,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfOperationResponse> ConvertXfaToAcroFormAsync(ConvertToPdfRequest request)
     {
+        string inputPath = null;
         try
         {
             using var lib = DatalogicsLibraryManager.Instance.Acquire();
@@ -172,7 +178,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             // This second read of the same upload works because IFormFile opens a fresh read
             // stream for each copy.
-            var inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+            inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
             using var doc = new Document(inputPath);
 
             doc.ConvertXFAFieldsToAcroFormFields();
@@ -197,6 +203,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         {
             _logger.LogError(ex, "XFA to AcroForm conversion failed.");
             return new PdfOperationResponse { Success = false, Message = "The XFA form could not be converted. The file may be damaged or use unsupported features." };
+        }
+        finally
+        {
+            CleanupFiles(inputPath);
         }
     }
 
@@ -440,6 +450,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfAnalysisResponse> AnalyzePdfAsync(AnalyzePdfRequest request)
     {
+        string filePath = null;
         try
         {
             if (request.File == null)
@@ -448,7 +459,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             }
 
             var uploadedFile = request.File; 
-            var filePath = await SaveFileToDisk(uploadedFile, _uploadDirectory);
+            filePath = await SaveFileToDisk(uploadedFile, _uploadDirectory);
 
             // Here the library is acquired only after the upload is on disk.
             using var lib = DatalogicsLibraryManager.Instance.Acquire();
@@ -530,8 +541,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             try
             {
-                var outputIntents = doc.Root.Get("OutputIntents") as PDFDict;
-                if (outputIntents != null && outputIntents.Contains("S") && outputIntents.Get("S").ToString().Contains("GTS_PDFUA"))
+                var outputIntents = doc.Root.Get("OutputIntents") as PDFArray;
+                if (outputIntents != null && Enumerable.Range(0, outputIntents.Length).Any(i => outputIntents.Get(i) is PDFDict intent && intent.Contains("S") && intent.Get("S").ToString().Contains("GTS_PDFUA")))
                     response.PdfuaClaim = true;
             }
             catch (LibraryException libEx)
@@ -545,8 +556,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             try
             {
-                var outputIntents = doc.Root.Get("OutputIntents") as PDFDict;
-                if (outputIntents != null && outputIntents.Contains("S") && outputIntents.Get("S").ToString().Contains("GTS_PDFE"))
+                var outputIntents = doc.Root.Get("OutputIntents") as PDFArray;
+                if (outputIntents != null && Enumerable.Range(0, outputIntents.Length).Any(i => outputIntents.Get(i) is PDFDict intent && intent.Contains("S") && intent.Get("S").ToString().Contains("GTS_PDFE")))
                     response.PdfeClaim = true;
             }
             catch (LibraryException libEx)
@@ -560,8 +571,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             try
             {
-                var outputIntents = doc.Root.Get("OutputIntents") as PDFDict;
-                if (outputIntents != null && outputIntents.Contains("S") && outputIntents.Get("S").ToString().Contains("GTS_PDFX"))
+                var outputIntents = doc.Root.Get("OutputIntents") as PDFArray;
+                if (outputIntents != null && Enumerable.Range(0, outputIntents.Length).Any(i => outputIntents.Get(i) is PDFDict intent && intent.Contains("S") && intent.Get("S").ToString().Contains("GTS_PDFX")))
                     response.PdfxClaim = true;
             }
             catch (LibraryException libEx)
@@ -588,7 +599,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 
                 try
                 {
-                    var page = doc.GetPage(pageIndex);
+                    using var page = doc.GetPage(pageIndex);
                     var content = page.Content;
 
                     for (int elementIndex = 0; elementIndex < content.NumElements; elementIndex++)
@@ -618,7 +629,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             response.HasAnnotations = false;
             for (int pageIndex = 0; pageIndex < doc.NumPages; pageIndex++)
             {
-                var page = doc.GetPage(pageIndex);
+                using var page = doc.GetPage(pageIndex);
                 if (page.NumAnnotations > 0)
                 {
                     response.HasAnnotations = true;
@@ -661,6 +672,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             var attemptedSize = request.File?.Length ?? 0L;
             _logger.LogError(ex, "Failed to analyze PDF: {FileName} ({FileSize} bytes)", attemptedName, attemptedSize);
             return new PdfAnalysisResponse { Success = false, Message = $"Analysis failed: {ex.Message}" };
+        }
+        finally
+        {
+            CleanupFiles(filePath);
         }
     }
 }

@@ -401,7 +401,8 @@ namespace PdfRestService.Services
         {
             try
             {
-                return doc.PermissionFlags != (DocumentPermissions)0;
+                // An unencrypted document grants every permission.
+                return doc.PermissionFlags != (DocumentPermissions)(-1);
             }
             catch (Exception ex)
             {
@@ -441,9 +442,10 @@ namespace PdfRestService.Services
 
         public async Task<PdfOperationResponse> GetPdfVersionAsync(VersionFromPDFRequest request)
         {
+            string pdfPath = null;
             try
             {
-                string pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
                 // The library lock is taken before the Document is opened. The nested usings
                 // dispose the Document first and release the lock after it. The upload is written
                 // to disk first because Document opens from a path.
@@ -479,6 +481,10 @@ namespace PdfRestService.Services
                     Message = "Failed to get PDF version: " + ex.Message
                 };
             }
+            finally
+            {
+                CleanupFiles(pdfPath);
+            }
         }
 
         // Explicit interface implementation
@@ -492,9 +498,10 @@ namespace PdfRestService.Services
 
         public async Task<PdfOperationResponse> ConvertToHtmlAsync(ConvertToHtmlRequest request, HtmlOutputMode mode = HtmlOutputMode.TextWithImage, bool generateEpub = false)
         {
+            string pdfPath = null;
             try
             {
-                string pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
                 // The lock and Document ordering is the same as in the version lookup: the
                 // Document is disposed before the lock is released.
                 using (DatalogicsLibraryManager.Instance.Acquire())
@@ -549,13 +556,18 @@ namespace PdfRestService.Services
                     Message = "Conversion failed: " + ex.Message
                 };
             }
+            finally
+            {
+                CleanupFiles(pdfPath);
+            }
         }
 
         public async Task<PdfOperationResponse> GenerateTocAsync(GenerateTocRequest request)
         {
+            string pdfPath = null;
             try
             {
-                string pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                pdfPath = await SaveFileToDisk(request.File, _uploadDirectory);
 
                 using (DatalogicsLibraryManager.Instance.Acquire()) 
                 using (Document pdfDoc = new Document(pdfPath))
@@ -576,14 +588,14 @@ namespace PdfRestService.Services
                     }
 
                     // Determine page size from first page
-                    Page firstPage = pdfDoc.GetPage(0);
+                    using Page firstPage = pdfDoc.GetPage(0);
                     Rect mediaBox = firstPage.MediaBox;
                     // Page size comes from the first page's MediaBox, so every TOC page uses that
                     // size whatever the other pages measure.
                     DatalogicsPdfService.TocLayoutSettings settings = TocLayoutSettings.FromRequest(mediaBox, request, 0);
 
                     // Create TOC pages document
-                    Document tocDoc = new Document();
+                    using Document tocDoc = new Document();
                     Page currentPage;
                     int tocPageOffset = 0;
 
@@ -840,6 +852,10 @@ namespace PdfRestService.Services
                     Message = "TOC generation failed: " + ex.Message
                 };
             }
+            finally
+            {
+                CleanupFiles(pdfPath);
+            }
         }
 
         // Helper method to extract bookmark information with action references
@@ -855,7 +871,8 @@ namespace PdfRestService.Services
                 if (bookmark.Action is GoToAction goToAction)
                 {
                     var dest = goToAction.Destination;
-                    if (dest is ViewDestination viewDest)
+                    // A destination whose page is not in the document is invalid.
+                    if (dest is ViewDestination viewDest && (!excludeInvalidBookmarks || viewDest.PageNumber >= 0))
                     {
                         entries.Add(new TOCEntry
                         {

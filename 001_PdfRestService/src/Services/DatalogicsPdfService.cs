@@ -614,9 +614,9 @@ namespace PdfRestService.Services
         
         public async Task<PdfOperationResponse> MergePdfsAsync(MergePdfsRequest request)
         {
+            var savedInputs = new List<(IFormFile file, string path)>();
             try
             {
-                var savedInputs = new List<(IFormFile file, string path)>();
                 var skippedEmptyInputs = new List<string>();
                 foreach (var f in request.Files)
                 {
@@ -656,7 +656,9 @@ namespace PdfRestService.Services
                     }
                     catch (Datalogics.PDFL.LibraryException ex) when (ex.Message.Contains("An incorrect structure tree was found in the PDF file but operation continued"))
                     {
-                        Console.Out.WriteLine(ex.Message);
+                        // The pages were inserted all the same, so the input counts as merged.
+                        _logger.LogWarning(ex, ex.Message);
+                        inputsMerged++;
                     }
                 }
                 firstPage.Dispose();
@@ -703,6 +705,10 @@ namespace PdfRestService.Services
                 _logger.LogError(ex, "Failed to merge PDFs.");
                 return new PdfOperationResponse { Success = false, Message = "Failed to merge PDFs: " + ex.Message };
             }
+            finally
+            {
+                CleanupFiles(savedInputs.Select(s => s.path).ToArray());
+            }
         }
 
         public async Task<TextExtractionResponse> ExtractTextAsync(ExtractTextRequest request)
@@ -712,9 +718,10 @@ namespace PdfRestService.Services
                 return new TextExtractionResponse { Success = false, Message = "No file provided.", ExtractedText = string.Empty };
             }
 
+            string inputPath = null;
             try
             {
-                string inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
 
                 using var lib = DatalogicsLibraryManager.Instance.Acquire();
                 using var outputStream = new MemoryStream();
@@ -791,6 +798,10 @@ namespace PdfRestService.Services
             {
                 _logger.LogError(ex, "Failed to extract text.");
                 return new TextExtractionResponse { Success = false, Message = "Failed to extract text: " + ex.Message, ExtractedText = string.Empty };
+            }
+            finally
+            {
+                CleanupFiles(inputPath);
             }
         }
 

@@ -185,6 +185,12 @@ public class DocumentPageJobsTests : DatalogicsTestBase
         Assert.True(unlocked.Success, unlocked.Message);
         Assert.False(NeedsPassword(unlocked.Bytes!));
         Assert.Equal(new[] { "one", "two", "three" }, ReadPageTexts(unlocked.Bytes!));
+
+        // The open password, where it grants changes, unlocks the file as well.
+        var editable = await Run("protect", ThreePages("editable.pdf"), ("owner", "owner-pw"), ("user", "open-pw"), ("modify", true));
+        var byOpenPassword = await Run("unlock", Save(editable.Bytes!, "editable-locked.pdf"), ("password", "guess"), ("open", "open-pw"));
+        Assert.True(byOpenPassword.Success, byOpenPassword.Message);
+        Assert.False(NeedsPassword(byOpenPassword.Bytes!));
     }
 
     [Fact]

@@ -105,6 +105,11 @@ public class PageContentJobsTests : DatalogicsTestBase
         Assert.Equal(2, pages.Count);
         Assert.StartsWith("Quarterly Notes Line 1 of the text", pages[0]);
         Assert.Equal("Quarterly Notes " + string.Join(" ", lines), string.Join(" ", pages));
+
+        // Without a title the header image still belongs to the first page alone (no operation passes one).
+        var headed = await PdfEngine.PdfService.GeneratePdfFromTextAsync(string.Join("\n", lines), null, ImageFile("head.png", 60, 30, ImageFormat.Png));
+        using var document = PdfDocument.Open(headed);
+        Assert.Equal(new[] { 1, 0 }, document.GetPages().Select(p => p.GetImages().Count()));
     }
 
     [Fact]
@@ -336,15 +341,26 @@ public class PageContentJobsTests : DatalogicsTestBase
         Assert.Contains("Embedded fonts:    False", report);
         Assert.Contains("Transparency:      False", report);
         Assert.Contains("Has annotations:   False", report);
-        // An unencrypted file has no security handler: no password, and no permission bits listed.
+        // An unencrypted file has no password and grants every permission.
         Assert.Contains("Open password:     False", report);
-        Assert.Contains("Permissions: " + Environment.NewLine, report);
+        Assert.Contains("Permissions: Open, Print, High Quality Print, Edit, Copy", report);
         // Colour spaces: the rectangle's RGB fill and the RGB image are RGB; the rectangle's
         // stroke and the fill and stroke of the four text runs (PdfPig shows each word with its
         // own operator) stay in the default grey.
         using var document = new Datalogics.PDFL.Document(input);
         var spaces = ((PdfRestService.Services.DatalogicsPdfService)PdfEngine.PdfService).AnalyzeColorSpace(document);
         Assert.Equal((2, 0, 9), (spaces.RgbCount, spaces.CmykCount, spaces.OtherCount));
+
+        // A PDF/X output intent, one entry of the catalog's OutputIntents array (the report shows no claims).
+        using (var pdf = PdfSharpReader.Open(input, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+        {
+            var intent = new PdfSharp.Pdf.PdfDictionary(pdf);
+            intent.Elements.SetName("/S", "/GTS_PDFX");
+            pdf.Internals.Catalog.Elements["/OutputIntents"] = new PdfSharp.Pdf.PdfArray(pdf, intent);
+            pdf.Save(Path.Combine(TempDir, "pdfx.pdf"));
+        }
+        var analysis = await PdfEngine.PdfService.AnalyzePdfAsync(new PdfRestService.Models.AnalyzePdfRequest { File = LocalFile.ToFormFile(Path.Combine(TempDir, "pdfx.pdf")) });
+        Assert.True(analysis.PdfxClaim);
     }
 
     [Fact]
