@@ -16,7 +16,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         if (request.File == null)
             return new PdfOperationResponse { Success = false, Message = "No file provided." };
 
-        string inputPath;
+        var inputPath = string.Empty;
         try
         {
             inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
@@ -112,6 +112,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Message = "Failed to extract pages: " + ex.Message
             };
         }
+        finally
+        {
+            CleanupFiles(inputPath);
+        }
     }
 
     /// <summary>
@@ -121,13 +125,14 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
     /// </summary>
     public async Task<SplitOperationResponse> SplitPdfAsync(SplitPdfRequest request)
     {
+        var inputPath = string.Empty;
         try
         {
             using var _ = DatalogicsLibraryManager.Instance.Acquire();
             if (request.File == null)
                 return new SplitOperationResponse { Success = false, Message = "No file provided." };
 
-            var inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
+            inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
             using var inputDocument = new Document(inputPath);
             var fileContents = new List<byte[]>();
             var fileNames = new List<string>();
@@ -255,6 +260,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Message = "Failed to split PDF: " + ex.Message
             };
         }
+        finally
+        {
+            CleanupFiles(inputPath);
+        }
     }
 
     /// <summary>
@@ -268,9 +277,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         if (request.File == null)
             return new PdfOperationResponse { Success = false, Message = "No file provided." };
 
+        var filePath = string.Empty;
         try
         {
-            var filePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            filePath = await SaveFileToDisk(request.File, _uploadDirectory);
 
             // Insert files are written to disk before the library is acquired. They are keyed by
             // the same strings that PagesInfo uses in FileKey.
@@ -391,6 +401,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Message = "Failed to reorganize PDF: " + ex.Message
             };
         }
+        finally
+        {
+            CleanupFiles(filePath);
+        }
     }
 
     /// <summary>
@@ -402,9 +416,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         if (request.File == null)
             return new PdfOperationResponse { Success = false, Message = "No file provided." };
 
+        var filePath = string.Empty;
         try
         {
-            var filePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            filePath = await SaveFileToDisk(request.File, _uploadDirectory);
             // The original bytes are kept so the fallback returns exactly what was uploaded.
             var originalBytes = (await File.ReadAllBytesAsync(filePath)) ;
             var originalSize = originalBytes.Length;
@@ -490,6 +505,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Message = "Failed to compress PDF: " + ex.Message
             };
         }
+        finally
+        {
+            CleanupFiles(filePath);
+        }
     }
 
     /// <summary>
@@ -516,9 +535,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         if (request.File == null)
             return new PdfOperationResponse { Success = false, Message = "No file provided." };
 
+        var filePath = string.Empty;
         try
         {
-            var filePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            filePath = await SaveFileToDisk(request.File, _uploadDirectory);
 
             using var _ = DatalogicsLibraryManager.Instance.Acquire();
             using var inputDocument = new Document(filePath);
@@ -549,6 +569,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Success = false,
                 Message = "Failed to repair PDF: " + ex.Message
             };
+        }
+        finally
+        {
+            CleanupFiles(filePath);
         }
     }
 
