@@ -122,6 +122,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
     {
         var savedFilePath = string.Empty;
         var outputFilePath = string.Empty;
+        var ocrOutputPath = string.Empty;
 
         try
         {
@@ -165,7 +166,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 ocrSettings.Add(new LanguageSetting(Language.English, verifyText: false));
             }
 
-            var ocrOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_ocr.pdf");
+            ocrOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_ocr.pdf");
 
             var languageArg = string.Join(",", ocrSettings.Select(l => l.Language.ToString()));
 
@@ -243,7 +244,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
-            CleanupFiles(new[] { savedFilePath, outputFilePath });
+            CleanupFiles(new[] { savedFilePath, outputFilePath, ocrOutputPath });
         }
     }
 
@@ -549,6 +550,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfOperationResponse> LinearizePdfAsync(LinearizePdfRequest request)
     {
+        var inputFilePath = string.Empty;
         try
         {
             // ReSharper disable once UnusedVariable - license kept alive for the lifetime of this try block
@@ -559,7 +561,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
             }
 
-            using var doc = new Document(await SaveFileToDisk(request.File, _uploadDirectory));
+            inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            using var doc = new Document(inputFilePath);
             using var ms = new MemoryStream();
             doc.Save(SaveFlags.Full | SaveFlags.Linearized, ms);
 
@@ -580,6 +583,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             _logger.LogError(ex, "Failed to linearize PDF.");
             return new PdfOperationResponse { Success = false, Message = $"Failed to linearize PDF: {ex.Message}" };
         }
+        finally
+        {
+            CleanupFiles(new[] { inputFilePath });
+        }
     }
 
     public async Task<PdfOperationResponse> ConvertToPdfXAsync(ConvertToPdfXRequest request)
@@ -590,6 +597,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
 
         var savedFilePath = string.Empty;
+        var pdfxOutputPath = string.Empty;
 
         try
         {
@@ -604,7 +612,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 _            => PDFXConvertType.X1a
             };
 
-            var pdfxOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_pdfx.pdf");
+            pdfxOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_pdfx.pdf");
 
             // Run in a child process, not in-process, so a native crash in the converter
             // leaves this service running and the caller gets a friendly error.
@@ -644,7 +652,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
-            CleanupFiles(new[] { savedFilePath });
+            CleanupFiles(new[] { savedFilePath, pdfxOutputPath });
         }
     }
 } 
