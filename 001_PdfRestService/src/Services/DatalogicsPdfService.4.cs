@@ -90,6 +90,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 else
                 {
                     _logger.LogWarning($"Could not find output file at expected path: {outputFilePath}");
+                    return new PdfOperationResponse { Success = false, Message = "Conversion reported success but the output file was not produced." };
                 }
             }
 
