@@ -251,6 +251,11 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfOperationResponse> ConvertToImagesAsync(ConvertPDFToImageRequest request)
     {
+        var inputFilePath = string.Empty;
+        // The 32-hex-digit GUID prefix gives each call its own image folder and zip: an empty or
+        // dot-only name never makes the shared temp folder itself the folder deleted in finally,
+        // and two calls with the same name never share one.
+        var outputName = $"{Guid.NewGuid():N}_{Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")}";
         try
         {
             // Hold the license acquisition for the entire operation rather than once per page.
@@ -261,8 +266,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
             }
 
-            var inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
-            var outputDirectory = Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted"));
+            inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            var outputDirectory = Path.Combine(_tempDirectory, outputName);
 
             if (!Directory.Exists(outputDirectory))
                 Directory.CreateDirectory(outputDirectory);
@@ -328,7 +333,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 _logger.LogDebug($"Generated image for page {pageNum + 1} at resolution {image.Width}x{image.Height} pixels");
             }
 
-            var zipPath = Path.Combine(_tempDirectory, $"{Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")}.zip");
+            var zipPath = Path.Combine(_tempDirectory, $"{outputName}.zip");
             if (File.Exists(zipPath))
             {
                 File.Delete(zipPath);
@@ -356,11 +361,12 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
+            CleanupFiles(new[] { inputFilePath });
             try
             {
-                if (Directory.Exists(Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted"))))
+                if (Directory.Exists(Path.Combine(_tempDirectory, outputName)))
                 {
-                    Directory.Delete(Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")), true);
+                    Directory.Delete(Path.Combine(_tempDirectory, outputName), true);
                 }
             }
             catch (Exception ex)
