@@ -426,7 +426,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                     {
                         int pageNum = quadInfo.PageNum;
                         var quadPoints = quadInfo.Quads;
-                        var page = doc.GetPage(pageNum);
+                        using var page = doc.GetPage(pageNum);
                         var redaction = new Redaction(page, quadPoints, redactColor)
                         {
                             FillNormal = true
