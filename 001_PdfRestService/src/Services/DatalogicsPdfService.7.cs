@@ -213,6 +213,7 @@ namespace PdfRestService.Services
 
         public async Task<int> GetPdfPageCountAsync(IFormFile pdfFile)
         {
+            string uploadPath = string.Empty;
             try
             {
                 // This throw is caught below, so a null or empty upload also yields -1 instead of
@@ -223,7 +224,7 @@ namespace PdfRestService.Services
                 }
 
                 // Save the file to disk, then open it via path.
-                string uploadPath = await SaveFileToDisk(pdfFile, _uploadDirectory);
+                uploadPath = await SaveFileToDisk(pdfFile, _uploadDirectory);
 
                 // Nested usings dispose in reverse order, so the document is closed before the
                 // library scope is released.
@@ -245,6 +246,10 @@ namespace PdfRestService.Services
                 _logger.LogError(ex, "Unexpected error occurred while counting pages in PDF.");
                 return -1;
             }
+            finally
+            {
+                CleanupFiles(uploadPath);
+            }
         }
 
         public async Task<PdfPermissionsResponse> GetPdfPermissionsAsync(IFormFile pdfFile)
@@ -254,9 +259,10 @@ namespace PdfRestService.Services
                 return new PdfPermissionsResponse { Success = false, Message = "No file provided." };
             }
 
+            string uploadPath = string.Empty;
             try
             {
-                string uploadPath = await SaveFileToDisk(pdfFile, _uploadDirectory);
+                uploadPath = await SaveFileToDisk(pdfFile, _uploadDirectory);
 
                 using (DatalogicsLibraryManager.Instance.Acquire())
                 using (Datalogics.PDFL.Document document = new Datalogics.PDFL.Document(uploadPath))
@@ -294,6 +300,10 @@ namespace PdfRestService.Services
             {
                 _logger.LogError(ex, "Failed to read PDF permissions.");
                 return new PdfPermissionsResponse { Success = false, Message = "Failed to read PDF permissions: " + ex.Message };
+            }
+            finally
+            {
+                CleanupFiles(uploadPath);
             }
         }
 
@@ -529,9 +539,10 @@ namespace PdfRestService.Services
                 return new PdfOperationResponse { Success = false, Message = "A clipping rectangle was not provided. Please draw a selection on the page and try again." };
             }
 
+            string uploadPath = string.Empty;
             try
             {
-                string uploadPath = await SaveFileToDisk(request.File, _uploadDirectory);
+                uploadPath = await SaveFileToDisk(request.File, _uploadDirectory);
 
                 using (DatalogicsLibraryManager.Instance.Acquire())
                 using (Datalogics.PDFL.Document document = new Datalogics.PDFL.Document(uploadPath))
@@ -601,6 +612,10 @@ namespace PdfRestService.Services
             {
                 _logger.LogError(ex, "ClipPdfAsync general error");
                 return new PdfOperationResponse { Success = false, Message = ex.Message };
+            }
+            finally
+            {
+                CleanupFiles(uploadPath);
             }
         }
 
