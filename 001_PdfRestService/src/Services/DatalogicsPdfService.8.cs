@@ -523,9 +523,11 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             foreach (var embeddedFile in request.EmbeddedFiles)
             {
                 // Directory parts are dropped from the upload name. The result is both the working
-                // file name and the embedded name.
+                // file name and the embedded name. Each upload gets a numbered folder of its own, so
+                // a second upload with the same name does not overwrite the first.
                 var fileName = Path.GetFileName(embeddedFile.FileName);
-                var targetPath = Path.GetFullPath(Path.Combine(workingDir, fileName));
+                var uploadDir = Directory.CreateDirectory(Path.Combine(workingDir, tempFiles.Count.ToString())).FullName;
+                var targetPath = Path.GetFullPath(Path.Combine(uploadDir, fileName));
                 using (var fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await embeddedFile.CopyToAsync(fileStream);
