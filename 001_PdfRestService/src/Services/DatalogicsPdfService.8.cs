@@ -167,7 +167,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             string sanitized = Path.GetFileName(request.OutputFileName ?? string.Empty);
             if (string.IsNullOrWhiteSpace(sanitized)) sanitized = "converted.pdf";
             string outputFileName = sanitized.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? sanitized : sanitized + ".pdf";
-            string finalPath = Path.Combine(_tempDirectory, outputFileName);
+            // The GUID prefix keeps two requests with the same name from writing the same file.
+            string finalPath = Path.Combine(_tempDirectory, $"{Guid.NewGuid():N}_{outputFileName}");
             await File.WriteAllBytesAsync(finalPath, pdfBytes);
 
             return new ConvertJpegToPdfResponse
