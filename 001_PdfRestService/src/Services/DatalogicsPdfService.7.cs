@@ -770,8 +770,9 @@ namespace PdfRestService.Services
                 }
                 string outName = requestedName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? requestedName : requestedName + ".pdf";
 
-                string finalPath = Path.Combine(_tempDirectory, outName);
-                // A later conversion with the same output name overwrites this file.
+                // The GUID prefix keeps a later conversion with the same output name from
+                // overwriting this file.
+                string finalPath = Path.Combine(_tempDirectory, $"{Guid.NewGuid():N}_{outName}");
                 await File.WriteAllBytesAsync(finalPath, pdfBytes);
 
                 return new ConvertJpegToPdfResponse
