@@ -621,7 +621,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Success = true,
                 HasTdmReservation = reserve,
                 PolicyUrl = policyUrl,
-                Message = reserve ? "TDM metadata found." : "No TDM metadata found."
+                Message = found || reserve || policyUrl != null ? "TDM metadata found." : "No TDM metadata found."
             };
 
             if (!string.IsNullOrWhiteSpace(policyUrl))
