@@ -220,7 +220,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             if (string.IsNullOrWhiteSpace(requestedName)) requestedName = "images.zip";
             var zipName = requestedName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                 ? requestedName : requestedName + ".zip";
-            var zipPath = Path.Combine(_tempDirectory, zipName);
+            // The GUID prefix keeps two calls with the same name from sharing one zip.
+            var zipPath = Path.Combine(_tempDirectory, $"{Guid.NewGuid():N}_{zipName}");
             // CreateFromDirectory throws if the destination exists, so an earlier zip of the same
             // name is removed first.
             if (File.Exists(zipPath)) File.Delete(zipPath);
