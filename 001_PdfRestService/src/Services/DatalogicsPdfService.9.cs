@@ -446,7 +446,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            await process.WaitForExitAsync(linkedCts.Token);
+            // A timed-out or cancelled LibreOffice is ended with its children, so it no longer holds
+            // the shared profile that later conversions need.
+            try { await process.WaitForExitAsync(linkedCts.Token); }
+            catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
 
             if (process.ExitCode != 0)
                 throw new InvalidOperationException(
