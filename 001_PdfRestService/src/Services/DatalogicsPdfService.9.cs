@@ -429,6 +429,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         // before the try, so Release runs only after the gate was actually entered, and a
         // cancelled wait escapes as OperationCanceledException rather than TimeoutException.
         await _officeConversionGate.WaitAsync(linkedCts.Token);
+        string? pdf = null;
         try
         {
             using var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
@@ -458,7 +459,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             // The working directory is new for each call, so the newest PDF in it is this
             // conversion's output. The returned path lives inside that directory, which is not
             // deleted here.
-            var pdf = Directory.EnumerateFiles(workingDir, "*.pdf")
+            pdf = Directory.EnumerateFiles(workingDir, "*.pdf")
                                .OrderByDescending(File.GetLastWriteTimeUtc)
                                .FirstOrDefault();
 
@@ -476,6 +477,13 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         finally
         {
             _officeConversionGate.Release();
+            // Without a PDF to hand back, nothing in the working directory is read again: a failed,
+            // timed-out or empty conversion removes it with any partial output.
+            if (pdf is null)
+            {
+                try { Directory.Delete(workingDir, recursive: true); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete Office conversion directory {Dir}", workingDir); }
+            }
         }
     }
 
