@@ -569,6 +569,12 @@ public partial class DatalogicsPdfService
                             // a match split over several lines gets one link area per entry.
                             foreach (var quadInfo in match.QuadInfo)
                             {
+                                // Text an earlier pattern already links (an e-mail address's domain,
+                                // the www. part of a full web address) gets no second link over it.
+                                var area = CreateRectFromQuads(quadInfo.Quads);
+                                if (found.Any(f => CreateRectFromQuads(f.Quads) is var r
+                                    && r.Left < area.Right && area.Left < r.Right && r.Bottom < area.Top && area.Bottom < r.Top))
+                                    continue;
                                 found.Add((url, quadInfo.Quads, pattern));
                             }
                         }

@@ -59,16 +59,18 @@ public class FindAndColourJobsTests : DatalogicsTestBase
     [Fact]
     public async Task UrlsToLinks_PutsALinkOverEachUrl()
     {
-        var input = WritePdf("links.pdf", ["See https://example.org/docs for details", "or mail info@example.com today"]);
+        var input = WritePdf("links.pdf", ["See https://example.org/docs for details", "or mail info@example.com today", "and https://www.example.net/news"]);
 
         var result = await Run("urls-to-links", input);
 
         Assert.True(result.Success, result.Message);
         using var output = PdfDocument.Open(result.Bytes!);
         var links = output.GetPage(1).GetAnnotations().Where(a => a.Type == AnnotationType.Link).ToList();
-        foreach (var (text, uri) in new[] { ("https://example.org/docs", "https://example.org/docs"), ("info@example.com", "mailto:info@example.com") })
+        foreach (var (text, uri) in new[] { ("https://example.org/docs", "https://example.org/docs"), ("info@example.com", "mailto:info@example.com"), ("https://www.example.net/news", "https://www.example.net/news") })
             Assert.Contains(links, link => (link.Action as UriAction)?.Uri == uri
                 && LettersOf(result.Bytes!, text).All(letter => Covers(link.Rectangle, letter)));
+        // One link each: no part of an address (a domain, the www. part) gets a link of its own.
+        Assert.Equal(3, links.Count);
     }
 
     [Fact]
