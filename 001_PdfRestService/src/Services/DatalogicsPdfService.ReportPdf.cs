@@ -544,7 +544,7 @@ public partial class DatalogicsPdfService
 
             for (int pageIndex = 0; pageIndex < document.NumPages; pageIndex++)
             {
-                var page = document.GetPage(pageIndex);
+                using var page = document.GetPage(pageIndex);
                 var config = new WordFinderConfig
                 {
                     NoHyphenDetection = true,
