@@ -101,6 +101,31 @@ public class TextAndRenderingJobsTests : DatalogicsTestBase
         }
     }
 
+    [Fact]
+    public async Task PdfToImages_WithAnEmptyName_SparesTheTempFolder_AndEachCallKeepsItsZip()
+    {
+        // The catalog always names the zip; a caller of the engine may send an empty name.
+        var other = Path.Combine(Directory.CreateDirectory(Path.Combine(PdfEngine.DataRoot, "Temp")).FullName, "other-job.txt");
+        File.WriteAllText(other, "another job's file");
+        async Task<string> Convert(string input)
+        {
+            var r = await PdfEngine.PdfService.ConvertToImagesAsync(new PdfRestService.Models.ConvertPDFToImageRequest
+            {
+                File = LocalFile.FromBytes(File.ReadAllBytes(input), Path.GetFileName(input)), OutputFileName = "", Quality = PdfRestService.Models.ImageQuality.Low
+            });
+            Assert.True(r.Success, r.Message);
+            return r.FilePath!;
+        }
+
+        var three = await Convert(ThreePages());
+        var one = await Convert(WritePdf("one.pdf", new[] { "alpha one" }));
+
+        Assert.True(File.Exists(other));
+        File.Delete(other);
+        using (var zip = ZipFile.OpenRead(three)) Assert.Equal(3, zip.Entries.Count);
+        using (var zip = ZipFile.OpenRead(one)) Assert.Single(zip.Entries);
+    }
+
     /// <summary>
     /// Two A4 pages: page 1 a 24-point heading over body text and a small PNG, page 2 body text;
     /// bookmarks "Chapter One" (page 1) holding "Section A" (page 2).
