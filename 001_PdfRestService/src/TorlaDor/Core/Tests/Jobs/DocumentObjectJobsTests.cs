@@ -109,6 +109,26 @@ public class DocumentObjectJobsTests : DatalogicsTestBase
     }
 
     [Fact]
+    public async Task EmbedFiles_TwoAttachmentsOfOneName_AreBothEmbedded()
+    {
+        // The catalog embeds one file a run; a caller of the engine may send two of one name.
+        var result = await PdfEngine.PdfService.AddEmbeddedFilesAsync(new AddEmbeddedFilesRequest
+        {
+            File = LocalFile.FromBytes(File.ReadAllBytes(WritePdf("report.pdf", new[] { "Quarterly report" })), "report.pdf"),
+            EmbeddedFiles = new List<IFormFile> { LocalFile.FromBytes("first"u8.ToArray(), "notes.txt"), LocalFile.FromBytes("second"u8.ToArray(), "notes.txt") },
+            OutputFileName = "o.pdf"
+        });
+
+        Assert.True(result.Success, result.Message);
+        // Read as written: a reader that keys the name tree by name would show one of the two.
+        using var pdf = PdfReader.Open(new MemoryStream(result.FileContent!), PdfDocumentOpenMode.Import);
+        var names = pdf.Internals.Catalog.Elements.GetDictionary("/Names")!.Elements.GetDictionary("/EmbeddedFiles")!.Elements.GetArray("/Names")!;
+        var contents = Enumerable.Range(0, names.Elements.Count / 2).Select(i => Encoding.UTF8.GetString(
+            names.Elements.GetDictionary(2 * i + 1)!.Elements.GetDictionary("/EF")!.Elements.GetDictionary("/F")!.Stream.UnfilteredValue));
+        Assert.Equal(new[] { "first", "second" }, contents.Order());
+    }
+
+    [Fact]
     public async Task ExtractAttachments_ZipsEachAttachedFileWithItsBytes()
     {
         var input = Pdf("with-attachment.pdf", "See attachment", doc => Attach(doc, "notes.txt", "remember the milk"));
