@@ -369,6 +369,13 @@ public class PageContentJobsTests : DatalogicsTestBase
             return (entry.Name, image.Width, image.Height);
         });
         Assert.Equal(new[] { ("pictures-images_p1_img1.png", 120, 80), ("pictures-images_p1_img2.png", 64, 48) }, sizes);
+
+        // Two engine calls of one name each keep their own zip, though the catalog reads its zip at once.
+        var onePicture = new PdfDocumentBuilder();
+        onePicture.AddPage(PageSize.A4).AddPng(File.ReadAllBytes(ImageFile("c.png", 30, 20, ImageFormat.Png)), new PdfRectangle(50, 50, 80, 70));
+        var first = await PdfEngine.PdfService.ExtractImagesAsync(new PdfRestService.Models.ExtractImagesRequest { File = LocalFile.FromBytes(File.ReadAllBytes(input), "pictures.pdf"), OutputFileName = "images.zip" });
+        await PdfEngine.PdfService.ExtractImagesAsync(new PdfRestService.Models.ExtractImagesRequest { File = LocalFile.FromBytes(onePicture.Build(), "one.pdf"), OutputFileName = "images.zip" });
+        using (var firstZip = System.IO.Compression.ZipFile.OpenRead(first.FilePath)) Assert.Equal(2, firstZip.Entries.Count);
     }
 
     [Fact]
