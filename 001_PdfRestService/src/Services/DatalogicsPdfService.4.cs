@@ -90,6 +90,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 else
                 {
                     _logger.LogWarning($"Could not find output file at expected path: {outputFilePath}");
+                    return new PdfOperationResponse { Success = false, Message = "Conversion reported success but the output file was not produced." };
                 }
             }
 
@@ -122,6 +123,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
     {
         var savedFilePath = string.Empty;
         var outputFilePath = string.Empty;
+        var ocrOutputPath = string.Empty;
 
         try
         {
@@ -165,7 +167,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 ocrSettings.Add(new LanguageSetting(Language.English, verifyText: false));
             }
 
-            var ocrOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_ocr.pdf");
+            ocrOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_ocr.pdf");
 
             var languageArg = string.Join(",", ocrSettings.Select(l => l.Language.ToString()));
 
@@ -243,12 +245,17 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
-            CleanupFiles(new[] { savedFilePath, outputFilePath });
+            CleanupFiles(new[] { savedFilePath, outputFilePath, ocrOutputPath });
         }
     }
 
     public async Task<PdfOperationResponse> ConvertToImagesAsync(ConvertPDFToImageRequest request)
     {
+        var inputFilePath = string.Empty;
+        // The 32-hex-digit GUID prefix gives each call its own image folder and zip: an empty or
+        // dot-only name never makes the shared temp folder itself the folder deleted in finally,
+        // and two calls with the same name never share one.
+        var outputName = $"{Guid.NewGuid():N}_{Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")}";
         try
         {
             // Hold the license acquisition for the entire operation rather than once per page.
@@ -259,8 +266,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
             }
 
-            var inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
-            var outputDirectory = Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted"));
+            inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            var outputDirectory = Path.Combine(_tempDirectory, outputName);
 
             if (!Directory.Exists(outputDirectory))
                 Directory.CreateDirectory(outputDirectory);
@@ -326,7 +333,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 _logger.LogDebug($"Generated image for page {pageNum + 1} at resolution {image.Width}x{image.Height} pixels");
             }
 
-            var zipPath = Path.Combine(_tempDirectory, $"{Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")}.zip");
+            var zipPath = Path.Combine(_tempDirectory, $"{outputName}.zip");
             if (File.Exists(zipPath))
             {
                 File.Delete(zipPath);
@@ -354,11 +361,12 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
+            CleanupFiles(new[] { inputFilePath });
             try
             {
-                if (Directory.Exists(Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted"))))
+                if (Directory.Exists(Path.Combine(_tempDirectory, outputName)))
                 {
-                    Directory.Delete(Path.Combine(_tempDirectory, Path.GetFileNameWithoutExtension(request.OutputFileName ?? "converted")), true);
+                    Directory.Delete(Path.Combine(_tempDirectory, outputName), true);
                 }
             }
             catch (Exception ex)
@@ -418,7 +426,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                     {
                         int pageNum = quadInfo.PageNum;
                         var quadPoints = quadInfo.Quads;
-                        var page = doc.GetPage(pageNum);
+                        using var page = doc.GetPage(pageNum);
                         var redaction = new Redaction(page, quadPoints, redactColor)
                         {
                             FillNormal = true
@@ -549,6 +557,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
     public async Task<PdfOperationResponse> LinearizePdfAsync(LinearizePdfRequest request)
     {
+        var inputFilePath = string.Empty;
         try
         {
             // ReSharper disable once UnusedVariable - license kept alive for the lifetime of this try block
@@ -559,7 +568,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 return new PdfOperationResponse { Success = false, Message = "No file provided." };
             }
 
-            using var doc = new Document(await SaveFileToDisk(request.File, _uploadDirectory));
+            inputFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
+            using var doc = new Document(inputFilePath);
             using var ms = new MemoryStream();
             doc.Save(SaveFlags.Full | SaveFlags.Linearized, ms);
 
@@ -580,6 +590,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             _logger.LogError(ex, "Failed to linearize PDF.");
             return new PdfOperationResponse { Success = false, Message = $"Failed to linearize PDF: {ex.Message}" };
         }
+        finally
+        {
+            CleanupFiles(new[] { inputFilePath });
+        }
     }
 
     public async Task<PdfOperationResponse> ConvertToPdfXAsync(ConvertToPdfXRequest request)
@@ -590,6 +604,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
 
         var savedFilePath = string.Empty;
+        var pdfxOutputPath = string.Empty;
 
         try
         {
@@ -604,7 +619,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 _            => PDFXConvertType.X1a
             };
 
-            var pdfxOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_pdfx.pdf");
+            pdfxOutputPath = Path.Combine(_uploadDirectory, $"{Guid.NewGuid():N}_pdfx.pdf");
 
             // Run in a child process, not in-process, so a native crash in the converter
             // leaves this service running and the caller gets a friendly error.
@@ -644,7 +659,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         }
         finally
         {
-            CleanupFiles(new[] { savedFilePath });
+            CleanupFiles(new[] { savedFilePath, pdfxOutputPath });
         }
     }
 } 

@@ -167,7 +167,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             string sanitized = Path.GetFileName(request.OutputFileName ?? string.Empty);
             if (string.IsNullOrWhiteSpace(sanitized)) sanitized = "converted.pdf";
             string outputFileName = sanitized.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? sanitized : sanitized + ".pdf";
-            string finalPath = Path.Combine(_tempDirectory, outputFileName);
+            // The GUID prefix keeps two requests with the same name from writing the same file.
+            string finalPath = Path.Combine(_tempDirectory, $"{Guid.NewGuid():N}_{outputFileName}");
             await File.WriteAllBytesAsync(finalPath, pdfBytes);
 
             return new ConvertJpegToPdfResponse
@@ -523,9 +524,11 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             foreach (var embeddedFile in request.EmbeddedFiles)
             {
                 // Directory parts are dropped from the upload name. The result is both the working
-                // file name and the embedded name.
+                // file name and the embedded name. Each upload gets a numbered folder of its own, so
+                // a second upload with the same name does not overwrite the first.
                 var fileName = Path.GetFileName(embeddedFile.FileName);
-                var targetPath = Path.GetFullPath(Path.Combine(workingDir, fileName));
+                var uploadDir = Directory.CreateDirectory(Path.Combine(workingDir, tempFiles.Count.ToString())).FullName;
+                var targetPath = Path.GetFullPath(Path.Combine(uploadDir, fileName));
                 using (var fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await embeddedFile.CopyToAsync(fileStream);

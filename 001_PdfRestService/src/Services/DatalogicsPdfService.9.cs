@@ -220,7 +220,8 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             if (string.IsNullOrWhiteSpace(requestedName)) requestedName = "images.zip";
             var zipName = requestedName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                 ? requestedName : requestedName + ".zip";
-            var zipPath = Path.Combine(_tempDirectory, zipName);
+            // The GUID prefix keeps two calls with the same name from sharing one zip.
+            var zipPath = Path.Combine(_tempDirectory, $"{Guid.NewGuid():N}_{zipName}");
             // CreateFromDirectory throws if the destination exists, so an earlier zip of the same
             // name is removed first.
             if (File.Exists(zipPath)) File.Delete(zipPath);
@@ -428,6 +429,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         // before the try, so Release runs only after the gate was actually entered, and a
         // cancelled wait escapes as OperationCanceledException rather than TimeoutException.
         await _officeConversionGate.WaitAsync(linkedCts.Token);
+        string? pdf = null;
         try
         {
             using var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
@@ -445,7 +447,10 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            await process.WaitForExitAsync(linkedCts.Token);
+            // A timed-out or cancelled LibreOffice is ended with its children, so it no longer holds
+            // the shared profile that later conversions need.
+            try { await process.WaitForExitAsync(linkedCts.Token); }
+            catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
 
             if (process.ExitCode != 0)
                 throw new InvalidOperationException(
@@ -454,7 +459,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             // The working directory is new for each call, so the newest PDF in it is this
             // conversion's output. The returned path lives inside that directory, which is not
             // deleted here.
-            var pdf = Directory.EnumerateFiles(workingDir, "*.pdf")
+            pdf = Directory.EnumerateFiles(workingDir, "*.pdf")
                                .OrderByDescending(File.GetLastWriteTimeUtc)
                                .FirstOrDefault();
 
@@ -472,6 +477,13 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
         finally
         {
             _officeConversionGate.Release();
+            // Without a PDF to hand back, nothing in the working directory is read again: a failed,
+            // timed-out or empty conversion removes it with any partial output.
+            if (pdf is null)
+            {
+                try { Directory.Delete(workingDir, recursive: true); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete Office conversion directory {Dir}", workingDir); }
+            }
         }
     }
 
@@ -621,7 +633,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 Success = true,
                 HasTdmReservation = reserve,
                 PolicyUrl = policyUrl,
-                Message = reserve ? "TDM metadata found." : "No TDM metadata found."
+                Message = found || reserve || policyUrl != null ? "TDM metadata found." : "No TDM metadata found."
             };
 
             if (!string.IsNullOrWhiteSpace(policyUrl))

@@ -544,7 +544,7 @@ public partial class DatalogicsPdfService
 
             for (int pageIndex = 0; pageIndex < document.NumPages; pageIndex++)
             {
-                var page = document.GetPage(pageIndex);
+                using var page = document.GetPage(pageIndex);
                 var config = new WordFinderConfig
                 {
                     NoHyphenDetection = true,
@@ -569,6 +569,12 @@ public partial class DatalogicsPdfService
                             // a match split over several lines gets one link area per entry.
                             foreach (var quadInfo in match.QuadInfo)
                             {
+                                // Text an earlier pattern already links (an e-mail address's domain,
+                                // the www. part of a full web address) gets no second link over it.
+                                var area = CreateRectFromQuads(quadInfo.Quads);
+                                if (found.Any(f => CreateRectFromQuads(f.Quads) is var r
+                                    && r.Left < area.Right && area.Left < r.Right && r.Bottom < area.Top && area.Bottom < r.Top))
+                                    continue;
                                 found.Add((url, quadInfo.Quads, pattern));
                             }
                         }
