@@ -182,6 +182,8 @@ public class SignatureValidationService : ISignatureValidationService
         {
             using var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck; // no network access during validation
+            // Intermediates often travel only in the signature itself, not in the machine's stores.
+            chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
             info.ChainsToTrustedRoot = chain.Build(cert);
             if (!info.ChainsToTrustedRoot)
             {

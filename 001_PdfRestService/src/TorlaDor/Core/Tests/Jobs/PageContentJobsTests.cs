@@ -67,16 +67,22 @@ public class PageContentJobsTests : DatalogicsTestBase
     /// <summary>
     /// <paramref name="pdf"/> with a detached PKCS#7 signature of <paramref name="signer"/>'s
     /// self-signed certificate appended, over every byte but its /Contents, as signing tools write it.
+    /// With <paramref name="authorities"/>, the first of them issues the certificate instead, and the
+    /// signature carries them all.
     /// </summary>
-    private static byte[] SignWithNewCertificate(byte[] pdf, string signer)
+    private static byte[] SignWithNewCertificate(byte[] pdf, string signer, params X509Certificate2[] authorities)
     {
         using var key = RSA.Create(2048);
-        using var certificate = new CertificateRequest($"CN={signer}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var request = new CertificateRequest($"CN={signer}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = authorities.Length == 0
+            ? request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1))
+            : request.Create(authorities[0], DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1), RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
         byte[] Cms(byte[] content)
         {
             var cms = new SignedCms(new ContentInfo(content), detached: true);
-            cms.ComputeSignature(new CmsSigner(certificate) { IncludeOption = X509IncludeOption.EndCertOnly });
+            var cmsSigner = new CmsSigner(certificate) { IncludeOption = X509IncludeOption.EndCertOnly };
+            cmsSigner.Certificates.AddRange(authorities);
+            cms.ComputeSignature(cmsSigner);
             return cms.Encode();
         }
         // The signature's length does not depend on the bytes signed, so /ByteRange can be set first.
@@ -320,6 +326,32 @@ public class PageContentJobsTests : DatalogicsTestBase
         Assert.Contains("Batch summary — 2 documents", batchReport);
         Assert.Contains("no signatures", batchReport);
         Assert.Contains("1 signature, 1 intact, 0 trusted", batchReport);
+    }
+
+    [Fact]
+    public async Task ValidateSignature_BuildsTheChainFromTheCertificatesTheSignatureCarries()
+    {
+        // A root and an intermediate authority that no store on this machine holds, only the signature.
+        X509Certificate2 Authority(string name, X509Certificate2? parent)
+        {
+            var key = RSA.Create(2048);
+            var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+            return parent == null
+                ? request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(2))
+                : request.Create(parent, parent.NotBefore, parent.NotAfter, RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
+        }
+        using var root = Authority("Test Root", null);
+        using var intermediate = Authority("Test Intermediate", root);
+        var signed = Path.Combine(TempDir, "signed.pdf");
+        File.WriteAllBytes(signed, SignWithNewCertificate(File.ReadAllBytes(WritePdf("unsigned.pdf", new[] { "signed below" })), "Ada Lovelace", intermediate, root));
+
+        var report = string.Join(" ", ReadPageTexts(Output(await Run("validate-signature", new[] { signed }))));
+
+        // The chain reaches the root, which this machine does not trust, instead of stopping at the
+        // signer's issuer ("unable to get local issuer certificate").
+        Assert.Contains("Detail: self-signed certificate in certificate chain", report);
     }
 
     [Fact]
