@@ -56,14 +56,14 @@ public static class SignatureReportBuilder
 
             string outcome;
             if (!entry.Result.HasSignatures)
-                outcome = "no signatures";
+                outcome = entry.Result.Success ? "no signatures" : entry.Result.Message!;
             else outcome = $"{total} signature{(total == 1 ? "" : "s")}, {intact} intact, {trusted} trusted";
 
             // Good only when every signature is intact; trust does not affect the tone. A file
             // with no signatures is Neutral, not Warn, because missing signatures is not a
-            // failure.
+            // failure; a file that could not be validated is.
             var tone = !entry.Result.HasSignatures
-                ? ReportTone.Neutral
+                ? (entry.Result.Success ? ReportTone.Neutral : ReportTone.Warn)
                 : intact == total ? ReportTone.Good : ReportTone.Warn;
 
             blocks.Add(ReportBlock.SummaryRow(entry.FileName, outcome, tone));
@@ -119,7 +119,7 @@ public static class SignatureReportBuilder
             // result.
             var outcome = entry.Result.HasSignatures
                 ? $"{total} signature{(total == 1 ? "" : "s")}, {intact} intact, {trusted} trusted"
-                : "no signatures";
+                : entry.Result.Success ? "no signatures" : entry.Result.Message;
             sb.AppendLine($"  {entry.FileName}: {outcome}");
         }
         sb.AppendLine();
@@ -146,7 +146,7 @@ public static class SignatureReportBuilder
     public static string Summarise(SignatureFileValidation f)
     {
         if (!f.Result.HasSignatures)
-            return "no digital signatures found.";
+            return f.Result.Success ? "no digital signatures found." : f.Result.Message!;
 
         var intact = f.Result.Signatures.Count(s => s.IntegrityIntact);
         // For example, 3 signatures with 2 intact give "3 signature(s), 2 cryptographically
