@@ -290,7 +290,8 @@ public partial class OperationViewModel : ObservableObject
         {
             // Renders only page 1 at 110, the same values the result preview uses.
             var pages = await PdfRender.RenderAsync(first, 110, 1);
-            if (pages.Count > 0)
+            // A render that finished after the list changed belongs to a file no longer first.
+            if (pages.Count > 0 && Inputs.FirstOrDefault() == first)
             {
                 PreviewImage = PdfRender.ToImage(pages[0]);
                 // With several inputs the caption names the first file and counts the rest, e.g. 3
