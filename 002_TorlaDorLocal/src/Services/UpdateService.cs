@@ -31,7 +31,9 @@ public static class UpdateService
     private sealed class Manifest { public string? Version { get; set; } public string? Url { get; set; } public string? Notes { get; set; } }
     public sealed record UpdateInfo(Version Version, string Url, string Notes);
 
-    public static async Task<UpdateInfo?> CheckAsync()
+    /// <summary>The newer version on offer, or null. A failed fetch also gives null, unless
+    /// <paramref name="throwOnFailure"/> asks for the error, as the manual check does.</summary>
+    public static async Task<UpdateInfo?> CheckAsync(bool throwOnFailure = false)
     {
         try
         {
@@ -40,7 +42,7 @@ public static class UpdateService
             if (m == null || string.IsNullOrWhiteSpace(m.Url) || !System.Version.TryParse(m.Version, out var v)) return null;
             return v > CurrentVersion ? new UpdateInfo(v, m.Url, m.Notes!) : null;
         }
-        catch { return null; }
+        catch when (!throwOnFailure) { return null; }
     }
 
     /// <summary>
@@ -64,7 +66,16 @@ public static class UpdateService
     /// <summary>Explicit check from the Help tab — always answers, including "you're up to date" and connection failures.</summary>
     public static async Task CheckManuallyAsync(Window? owner)
     {
-        var info = await CheckAsync();
+        UpdateInfo? info;
+        try { info = await CheckAsync(throwOnFailure: true); }
+        catch (Exception ex)
+        {
+            // Offline or a server error is not "up to date": say the check failed, and why.
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                System.Windows.MessageBox.Show(owner, $"Couldn't check for updates: {ex.Message}",
+                    "TorlaDor Local", MessageBoxButton.OK, MessageBoxImage.Information));
+            return;
+        }
         if (info == null)
         {
             // No notification colours (DESIGN.md): a neutral MessageBox.
