@@ -23,6 +23,8 @@ public static class UpdateService
     /// <summary>The static manifest — bare JSON, published alongside the setup at the same path.</summary>
     public const string ManifestUrl = "https://updates.example/pdfhublocal/latest.json";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    // The setup exe is far larger than the manifest, so its download is not cut off at 20 seconds.
+    private static readonly HttpClient Download = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private static readonly JsonSerializerOptions Web = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>The version this build carries — the assembly version.</summary>
@@ -31,7 +33,9 @@ public static class UpdateService
     private sealed class Manifest { public string? Version { get; set; } public string? Url { get; set; } public string? Notes { get; set; } }
     public sealed record UpdateInfo(Version Version, string Url, string Notes);
 
-    public static async Task<UpdateInfo?> CheckAsync()
+    /// <summary>The newer version on offer, or null. A failed fetch also gives null, unless
+    /// <paramref name="throwOnFailure"/> asks for the error, as the manual check does.</summary>
+    public static async Task<UpdateInfo?> CheckAsync(bool throwOnFailure = false)
     {
         try
         {
@@ -40,7 +44,7 @@ public static class UpdateService
             if (m == null || string.IsNullOrWhiteSpace(m.Url) || !System.Version.TryParse(m.Version, out var v)) return null;
             return v > CurrentVersion ? new UpdateInfo(v, m.Url, m.Notes!) : null;
         }
-        catch { return null; }
+        catch when (!throwOnFailure) { return null; }
     }
 
     /// <summary>
@@ -64,7 +68,16 @@ public static class UpdateService
     /// <summary>Explicit check from the Help tab — always answers, including "you're up to date" and connection failures.</summary>
     public static async Task CheckManuallyAsync(Window? owner)
     {
-        var info = await CheckAsync();
+        UpdateInfo? info;
+        try { info = await CheckAsync(throwOnFailure: true); }
+        catch (Exception ex)
+        {
+            // Offline or a server error is not "up to date": say the check failed, and why.
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                System.Windows.MessageBox.Show(owner, $"Couldn't check for updates: {ex.Message}",
+                    "TorlaDor Local", MessageBoxButton.OK, MessageBoxImage.Information));
+            return;
+        }
         if (info == null)
         {
             // No notification colours (DESIGN.md): a neutral MessageBox.
@@ -107,7 +120,7 @@ public static class UpdateService
         {
             string temp = Path.GetTempPath();
             string file = Path.Combine(temp, $"TorlaDorLocal-Setup-{info.Version}.exe");
-            byte[] bytes = await Http.GetByteArrayAsync(info.Url);
+            byte[] bytes = await Download.GetByteArrayAsync(info.Url);
             await File.WriteAllBytesAsync(file, bytes);
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });       // runs the installer, which elevates as needed
             System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
