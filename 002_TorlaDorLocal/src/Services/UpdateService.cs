@@ -23,8 +23,6 @@ public static class UpdateService
     /// <summary>The static manifest — bare JSON, published alongside the setup at the same path.</summary>
     public const string ManifestUrl = "https://updates.example/pdfhublocal/latest.json";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    // The setup exe is far larger than the manifest, so its download is not cut off at 20 seconds.
-    private static readonly HttpClient Download = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private static readonly JsonSerializerOptions Web = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>The version this build carries — the assembly version.</summary>
@@ -120,7 +118,7 @@ public static class UpdateService
         {
             string temp = Path.GetTempPath();
             string file = Path.Combine(temp, $"TorlaDorLocal-Setup-{info.Version}.exe");
-            byte[] bytes = await Download.GetByteArrayAsync(info.Url);
+            byte[] bytes = await Http.GetByteArrayAsync(info.Url);
             await File.WriteAllBytesAsync(file, bytes);
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });       // runs the installer, which elevates as needed
             System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
