@@ -6,9 +6,14 @@ using PdfSharp.Pdf;
 namespace Datalogics.PDFL
 {
     /// <summary>An annotation on a page.</summary>
-    public partial class Annotation
+    public partial class Annotation : IDisposable
     {
         private protected Annotation()
+        {
+        }
+
+        /// <summary>Releases the handle; the annotation stays on its page. PDFsharp holds nothing to release.</summary>
+        public void Dispose()
         {
         }
 

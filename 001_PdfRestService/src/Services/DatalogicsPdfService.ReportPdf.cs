@@ -586,7 +586,7 @@ public partial class DatalogicsPdfService
                     // This throws on an empty quad list, and the catch below then fails the whole
                     // request.
                     var rect = CreateRectFromQuads(quads);
-                    var link = new LinkAnnotation(page, rect);
+                    using var link = new LinkAnnotation(page, rect);
                     link.Action = new URIAction(PrepareUrl(url, pattern), false);
                     // This replaces any default flags with Print alone.
                     link.Flags = AnnotationFlags.Print;
