@@ -55,12 +55,15 @@ public abstract class DatalogicsTestBase : IDisposable
         Run(id, new[] { input }, parameters);
 
     /// <summary>Runs catalog operation <paramref name="id"/> on <paramref name="inputs"/>, through the app's engine.</summary>
-    /// <remarks>The engine saves each input as "&lt;guid&gt;_&lt;name&gt;" in its upload folder; none may be left there.</remarks>
+    /// <remarks>
+    /// The engine saves each input, and what its workers write, in its upload folder; nothing may be
+    /// left there but the Office files it hands back by path, which the caller owns.
+    /// </remarks>
     protected static async Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters)
     {
         var uploads = Path.Combine(PdfEngine.DataRoot, "Uploads");
         string[] Left() => Directory.Exists(uploads)
-            ? Directory.GetFiles(uploads).Where(f => inputs.Any(i => f.EndsWith("_" + Path.GetFileName(i)))).ToArray()
+            ? Directory.GetFiles(uploads).Where(f => !new[] { ".docx", ".xlsx", ".pptx" }.Contains(Path.GetExtension(f))).ToArray()
             : Array.Empty<string>();
         var before = Left();
         var result = await WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,

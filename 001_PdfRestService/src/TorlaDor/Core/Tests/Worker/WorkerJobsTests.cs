@@ -47,6 +47,16 @@ public class WorkerJobsTests : DatalogicsTestBase
         var sheets = book.Workbook!.Sheets!.Elements<S.Sheet>()
             .Select(s => ((WorksheetPart)book.GetPartById(s.Id!)).Worksheet!.Descendants<S.Row>().Select(r => r.InnerText).ToArray());
         Assert.Equal(Pages, sheets);
+
+        // A worker that reports success but writes nothing fails the job with the reason.
+        var script = Path.Combine(TempDir, "no-output.sh");
+        File.WriteAllText(script, "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        PdfRestService.Services.ConversionWorker.WorkerExecutable = script;
+        var empty = await Run("pdf-to-excel", new[] { WritePdf("empty.pdf", Pages) });
+        TestWorker.Use();
+        Assert.False(empty.Success);
+        Assert.Equal("Conversion reported success but the output file was not produced.", empty.Message);
     }
 
     [Fact]
