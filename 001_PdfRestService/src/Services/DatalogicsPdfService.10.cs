@@ -177,12 +177,12 @@ namespace PdfRestService.Services
         {
             // Coordinates are taken from the CropBox, whose lower-left corner need not be at 0,0,
             // so every position is offset by llx/lly.
-            var mediaBox = page.CropBox;
+            var cropBox = page.CropBox;
             double margin = 36;
-            double llx = mediaBox.Left;
-            double lly = mediaBox.Bottom;
-            double width = mediaBox.Width;
-            double height = mediaBox.Height;
+            double llx = cropBox.Left;
+            double lly = cropBox.Bottom;
+            double width = cropBox.Width;
+            double height = cropBox.Height;
             // The label is measured so right and centre alignment account for its length. On a
             // 612-wide box with a 20-pt label, right alignment puts x at 612 - 36 - 20 = 556.
             double textWidth = font.MeasureTextWidth(label, fontSize);
@@ -348,7 +348,7 @@ namespace PdfRestService.Services
                             // Compute chosen width based on percentage and maintain aspect ratio
                             double chosenWidth = (request.SignatureWidth / 100.0) * pageWidth;
                             // Assuming Matrix D/A gives the aspect ratio of height to width (e.g., D=0.1) of the unscaled signature image
-                        double origAspect = (double)signatureImage.Matrix.D / (double)signatureImage.Matrix.A;
+                        double origAspect = signatureImage.Matrix.D / signatureImage.Matrix.A;
                             // For an unscaled image with A=200 and D=50 the aspect is 0.25, so 30%
                             // of a 612-pt page gives 183.6 × 45.9.
                             double chosenHeight = chosenWidth * origAspect;
@@ -367,10 +367,10 @@ namespace PdfRestService.Services
                             y = Math.Max(mediaBox.Bottom, Math.Min(y, mediaBox.Top - chosenHeight));
 
                             // Scale the image to the requested size
-                            double scaleX = chosenWidth / (double)signatureImage.Matrix.A;
+                            double scaleX = chosenWidth / signatureImage.Matrix.A;
                             // Dividing by the current A/D turns the target size into a scale
                             // factor relative to the image's present size.
-                            double scaleY = chosenHeight / (double)signatureImage.Matrix.D;
+                            double scaleY = chosenHeight / signatureImage.Matrix.D;
                             signatureImage.Scale(scaleX, scaleY);
 
                             // Translate the image to the target coordinates
@@ -610,7 +610,7 @@ namespace PdfRestService.Services
                                     // Scaling both axes by the same factor fixes the header at 30
                                     // pt high and keeps its aspect. Its bottom sits at topY - 30,
                                     // and the 48-pt drop leaves an 18-pt gap below it.
-                                    double scale = 30.0 / (double)headerImage.Matrix.D;
+                                    double scale = 30.0 / headerImage.Matrix.D;
                                     headerImage.Scale(scale, scale);
                                     headerImage.Translate(marginX, topY - 30);
                                     page.Content.AddElement(headerImage);
@@ -625,7 +625,7 @@ namespace PdfRestService.Services
                                 {
                                     // The footer is 34 pt high with its bottom at 72 - 50 = 22, so
                                     // it stays below the 72-pt text limit.
-                                    double scale = 34.0 / (double)footerImage.Matrix.D;
+                                    double scale = 34.0 / footerImage.Matrix.D;
                                     footerImage.Scale(scale, scale);
                                     footerImage.Translate(marginX, bottomY - 50);
                                     page.Content.AddElement(footerImage);

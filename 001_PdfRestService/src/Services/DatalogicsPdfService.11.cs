@@ -21,9 +21,8 @@ namespace PdfRestService.Services
                 -2,
                 new Rect(0, 0, ReportPageWidth, ReportPageHeight));
             state.pages.Add(state.page);
-            // The next line starts 52 points below the top edge; on a 792-point page y becomes
-            // 740.
-            state.y = ReportPageHeight - 52;
+            // The next line starts ReportMarginTop points below the top edge.
+            state.y = ReportPageHeight - ReportMarginTop;
         }
 
         /// <summary>
@@ -33,7 +32,7 @@ namespace PdfRestService.Services
         private static void EnsureFreeSpace(double needed, ref ReportBuildState state)
         {
             // Strict comparison: landing exactly on ReportMarginBottom still fits. Example: y 100,
-            // needed 40, margin 72 gives 60, so a new page starts. Only one page is added, however
+            // needed 40, margin 68 gives 60, so a new page starts. Only one page is added, however
             // large needed is.
             if (state.y - needed < ReportMarginBottom) NewReportPage(ref state);
         }
@@ -98,15 +97,15 @@ namespace PdfRestService.Services
                 double inside = request.InsideMargin != 0 ? request.InsideMargin : 50.0;
                 double outside = request.OutsideMargin != 0 ? request.OutsideMargin : 30.0;
 
-                double TopMargin = request.TopMargin != 0 ? request.TopMargin : 50.0;
-                double BottomMargin = request.BottomMargin != 0 ? request.BottomMargin : 50.0;
+                double topMargin = request.TopMargin != 0 ? request.TopMargin : 50.0;
+                double bottomMargin = request.BottomMargin != 0 ? request.BottomMargin : 50.0;
 
-                double FontSizeScale = request.FontSizeScale != 0 ? request.FontSizeScale : 0.014;
+                double fontSizeScale = request.FontSizeScale != 0 ? request.FontSizeScale : 0.014;
 
                 // A 792-point-high page at scale 0.014 gives 11.088, rounded to 11 and inside the
                 // 9 to 18 clamp, so the line height is 16.5. Math.Round rounds halves to even, so
                 // 10.5 gives 10.
-                double fontSize = Math.Round(height * FontSizeScale);
+                double fontSize = Math.Round(height * fontSizeScale);
                 fontSize = Math.Max(9, Math.Min(18, fontSize));
 
                 double lineHeight = fontSize * 1.5;
@@ -125,8 +124,8 @@ namespace PdfRestService.Services
                     LineHeight = lineHeight,
                     LeftMargin = left,
                     RightMargin = right,
-                    TopMargin = TopMargin,
-                    BottomMargin = BottomMargin
+                    TopMargin = topMargin,
+                    BottomMargin = bottomMargin
                 };
             }
         }
@@ -160,11 +159,11 @@ namespace PdfRestService.Services
             /// Always returns true so the enumeration keeps going: one bad entry is logged and
             /// skipped rather than ending the walk.
             /// </summary>
-            public override bool Call(PDFObject pdfObject, PDFObject pdfObjectValue)
+            public override bool Call(PDFObject key, PDFObject value)
             {
                 try
                 {
-                    ProcessEntry(pdfObject, pdfObjectValue);
+                    ProcessEntry(key, value);
                 }
                 catch (Exception ex)
                 {

@@ -145,7 +145,6 @@ namespace PdfRestService.Services
                              Math.Clamp(c.B / scale, 0, 1));
         }
 
-        //TDM-Helpers
         private string ResolveTemplateWithinTemplatesDir(string templatePath)
         {
             if (string.IsNullOrWhiteSpace(templatePath) || string.IsNullOrWhiteSpace(_templatesDirectory))
@@ -413,22 +412,21 @@ namespace PdfRestService.Services
                         var element = content.GetElement(i);
                         if (element is Datalogics.PDFL.Path path)
                         {
-                            CheckColorSpace(path.GraphicState.FillColor, result);
-                            CheckColorSpace(path.GraphicState.StrokeColor, result);
+                            CountColorSpace(path.GraphicState.FillColor, result);
+                            CountColorSpace(path.GraphicState.StrokeColor, result);
                         }
                         else if (element is Text text)
                         {
                             for (int j = 0; j < text.NumberOfRuns; j++)
                             {
                                 var run = text.GetRun(j);
-                                CheckColorSpace(run.GraphicState.FillColor, result);
-                                CheckColorSpace(run.GraphicState.StrokeColor, result);
+                                CountColorSpace(run.GraphicState.FillColor, result);
+                                CountColorSpace(run.GraphicState.StrokeColor, result);
                             }
                         }
                         else if (element is Image image)
                         {
-                            var imgColorSpace = image.ColorSpace;
-                            CountColorSpace(imgColorSpace, result);
+                            CountColorSpace(image.ColorSpace, result);
                         }
                     }
                 }
@@ -452,7 +450,7 @@ namespace PdfRestService.Services
             else result.OtherCount++;
         }
 
-        private void CheckColorSpace(Color color, ColorSpaceAnalysisResult result)
+        private void CountColorSpace(Color color, ColorSpaceAnalysisResult result)
         {
             CountColorSpace(color.Space, result);
         }
@@ -474,8 +472,7 @@ namespace PdfRestService.Services
             try
             {
                 // Save file to disk
-                var tempInputPath = await SaveFileToDisk(request.File, _uploadDirectory);
-                savedFilePath = tempInputPath;
+                savedFilePath = await SaveFileToDisk(request.File, _uploadDirectory);
 
                 PDFAConvertType finalPdfAType;
                 string detectedColorSpace;

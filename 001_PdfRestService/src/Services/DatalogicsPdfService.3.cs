@@ -60,9 +60,9 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             // Converts to zero-based indices and sorts them. The range check inside repeats the
             // validation above, so every value that passes it is a real page.
-            foreach (var pageNum in request.PagesToExtract.Select(p => p - 1).OrderBy(p => p))
+            foreach (var pageIndex in request.PagesToExtract.Select(p => p - 1).OrderBy(p => p))
             {
-                if (pageNum >= 0 && pageNum < inputDocument.NumPages)
+                if (pageIndex >= 0 && pageIndex < inputDocument.NumPages)
                 {
                     // Only the structure-tree warning is swallowed here. It is written to the
                     // console and the loop goes on. Any other LibraryException reaches the outer
@@ -71,7 +71,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                     {
                         // -2 appends after the current last page, which keeps the copy behind the
                         // placeholder.
-                        outputDocument.InsertPages(-2, inputDocument, pageNum, 1, PageInsertFlags.All);
+                        outputDocument.InsertPages(-2, inputDocument, pageIndex, 1, PageInsertFlags.All);
                     }
                     catch (Datalogics.PDFL.LibraryException ex) when (ex.Message.Contains("An incorrect structure tree was found in the PDF file but operation continued"))
                     {
@@ -138,12 +138,12 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
             var fileNames = new List<string>();
 
             // An empty PageRangeGroups yields no output files.
-            foreach (var pageRange in request.PageRangeGroups)
+            foreach (var rangeGroup in request.PageRangeGroups)
             {
                 using var outputDocument = new Document();
                 var pageDescriptions = new List<string>();
 
-                foreach (var range in pageRange)
+                foreach (var range in rangeGroup)
                 {
                     // Example: range 3-5 becomes startPage 2, endPage 4 and pageCount 3.
                     var startPage = range.StartPage - 1;
@@ -743,8 +743,6 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 conversionTimeout,
                 _logger);
 
-            var success = res.Success;
-
             // Checked before success, as in ConvertToWordAsync.
             if (res.TimedOut)
             {
@@ -755,7 +753,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 };
             }
 
-            if (!success)
+            if (!res.Success)
             {
                 return new PdfOperationResponse { Success = false, Message = "Failed to convert PDF to Excel." };
             }

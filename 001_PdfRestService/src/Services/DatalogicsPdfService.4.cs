@@ -72,7 +72,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                 };
             }
 
-            // Debug: Check if file exists
+            // Check if file exists
             if (File.Exists(outputFilePath))
             {
                 _logger.LogInformation($"Confirmed file exists at: {outputFilePath}");
@@ -274,11 +274,11 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             using var doc = new Document(inputFilePath);
 
-            String upper_extension = (request.Format ?? "jpg").ToLowerInvariant();
+            String formatName = (request.Format ?? "jpg").ToLowerInvariant();
             ImageType image_format;
             CompressionCode compCode;
             string ext;
-            switch (upper_extension)
+            switch (formatName)
             {
                 case "png":
                     image_format = ImageType.PNG; compCode = CompressionCode.ZLIB; ext = "png"; break;

@@ -164,14 +164,14 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
             // The upload is buffered so FormDataService can check for XFA before the library opens
             // the file. Non-XFA input is rejected early and never written to disk.
-            byte[] xfaCheck;
+            byte[] uploadBytes;
             using (var probe = new MemoryStream())
             {
                 await request.File.CopyToAsync(probe);
-                xfaCheck = probe.ToArray();
+                uploadBytes = probe.ToArray();
             }
             var service = new FormDataService();
-            if (!service.TryDescribeXfa(xfaCheck, out _))
+            if (!service.TryDescribeXfa(uploadBytes, out _))
             {
                 return new PdfOperationResponse { Success = false, Message = "This PDF contains no XFA form to convert." };
             }

@@ -8,8 +8,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
-using System.Collections.Generic; // Added for List/Dictionary
-using PdfFont = Datalogics.PDFL.Font; // Add alias to avoid ambiguity
+using System.Collections.Generic;
+using PdfFont = Datalogics.PDFL.Font;
 using Path = System.IO.Path;
 
 namespace PdfRestService.Services
@@ -48,7 +48,7 @@ namespace PdfRestService.Services
         }
 
         // =====================================================================
-        // TOC configuration storage (DL-04b)
+        // TOC configuration storage
         //
         // Backed by JSON files under _configDirectory/TocConfigurations/, one
         // file per configuration. The file name is derived from the sanitized
@@ -208,7 +208,7 @@ namespace PdfRestService.Services
         }
 
         // =====================================================================
-        // DL-05 — page count / permissions
+        // Page count / permissions
         // =====================================================================
 
         public async Task<int> GetPdfPageCountAsync(IFormFile pdfFile)
@@ -271,7 +271,7 @@ namespace PdfRestService.Services
 
                     // Each flag is tested with mask equality, so a permission counts as allowed
                     // only when all bits of that flag are set.
-                    PdfPermissionsResponse resp = new PdfPermissionsResponse
+                    return new PdfPermissionsResponse
                     {
                         Success = true,
                         Message = "Permissions retrieved.",
@@ -287,8 +287,6 @@ namespace PdfRestService.Services
                         AllowAccessibility = (flags & Datalogics.PDFL.DocumentPermissions.Accessible) == Datalogics.PDFL.DocumentPermissions.Accessible,
                         AllowDocumentAssembly = (flags & Datalogics.PDFL.DocumentPermissions.DocumentAssembly) == Datalogics.PDFL.DocumentPermissions.DocumentAssembly
                     };
-
-                    return resp;
                 }
             }
             catch (LibraryException ex)
@@ -521,7 +519,7 @@ namespace PdfRestService.Services
         }
 
         // =====================================================================
-        // DL-12 / DL-13
+        // Clip
         // =====================================================================
 
         public async Task<PdfOperationResponse> ClipPdfAsync(ClipPdfRequest request)

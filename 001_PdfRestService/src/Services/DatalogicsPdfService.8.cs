@@ -144,18 +144,18 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
                     await File.WriteAllBytesAsync(scanTemp, pdfBytes);
                     // CancellationToken.None means the worker runs to completion or to its
                     // 10-minute timeout even if the caller goes away.
-                    var worked = await ConversionWorker.RunAsync(OfficeConversionKind.Ocr, scanTemp, scanOut,
+                    var ocrResult = await ConversionWorker.RunAsync(OfficeConversionKind.Ocr, scanTemp, scanOut,
                         TimeSpan.FromMinutes(10), _logger, CancellationToken.None, "English");
                     // Both the success flag and the output file are required. Otherwise the
                     // un-OCR'd bytes are kept, so an OCR failure never fails the request.
-                    if (worked.Success && File.Exists(scanOut))
+                    if (ocrResult.Success && File.Exists(scanOut))
                     {
                         pdfBytes = await File.ReadAllBytesAsync(scanOut);
                     }
                     else
                     {
                         _logger.LogWarning("Scan-to-PDF OCR did not complete (crashed={Crashed}, timedOut={TimedOut}); returning the PDF without a text layer",
-                            worked.Crashed, worked.TimedOut);
+                            ocrResult.Crashed, ocrResult.TimedOut);
                     }
                 }
                 finally { CleanupFiles(scanTemp, scanOut); }

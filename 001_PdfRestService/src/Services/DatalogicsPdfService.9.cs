@@ -507,7 +507,7 @@ public partial class DatalogicsPdfService : IPdfService, ITdmRepPdfService
 
         try
         {
-            var client = _httpClientFactory.CreateClient("SafeUrlFetch");
+            var client = _httpClientFactory.CreateClient(UrlSafetyValidator.SafeFetchClientName);
             // The parsed and validated policyUri is fetched, not the raw string.
             using var response = await client.GetAsync(policyUri);
             response.EnsureSuccessStatusCode();

@@ -38,9 +38,9 @@ public partial class DatalogicsPdfService
             // A null Label or Text concatenates as an empty string, so such a block adds only a
             // space to the sample.
             var font = SelectFontForText(reportText);
-            bool latinStd = DetectDominantScript(reportText) == TextScript.Latin;
-            var boldFont = latinStd ? TryFont("Helvetica-Bold", font) : font;
-            var monoFont = latinStd ? TryFont("Courier", font) : font;
+            bool isLatinScript = DetectDominantScript(reportText) == TextScript.Latin;
+            var boldFont = isLatinScript ? TryFont("Helvetica-Bold", font) : font;
+            var monoFont = isLatinScript ? TryFont("Courier", font) : font;
 
             // Every page, for the footer's "Page x of Y" pass (Y is only known once the
             // content has all been laid out).
@@ -204,13 +204,13 @@ public partial class DatalogicsPdfService
                             ReportTone.Warn => ReportWarn,
                             _ => ReportInk
                         };
-                        double valueWidth2 = rowValueFont.MeasureTextWidth(rowValue, 10);
+                        double rowValueWidth = rowValueFont.MeasureTextWidth(rowValue, 10);
                         double rightEdge = ReportPageWidth - ReportMarginX;
                         // Say indentX is 500 pt from the right edge and the value is 60 pt wide.
                         // The label gets 500 - 60 - 16 = 424 pt and the value stays inline. A
                         // 350-pt value leaves 134 pt, under 140, so the value moves below and the
                         // label gets all 500 pt.
-                        double labelBudget = rightEdge - indentX - valueWidth2 - 16;
+                        double labelBudget = rightEdge - indentX - rowValueWidth - 16;
                         bool valueAtNewLine = labelBudget < 140;
                         if (valueAtNewLine)
                         {
@@ -229,7 +229,7 @@ public partial class DatalogicsPdfService
                                     rowValue,
                                     rowValueFont,
                                     10,
-                                    rightEdge - valueWidth2,
+                                    rightEdge - rowValueWidth,
                                     y,
                                     rowColor,
                                     ref y,

@@ -90,7 +90,7 @@ namespace PdfRestService.Services
 
        
 
-        private async Task<Stream> GetFileStreamFromGoogleDocsAsync(
+        private async Task<Stream> GetFileStreamFromGoogleDriveAsync(
             string fileId, 
             string accessToken,
             CancellationToken cancellationToken = default)
@@ -559,7 +559,7 @@ namespace PdfRestService.Services
         private byte[] RenderPageToImage(Page page, PageImageParams imageParams)
         {
             // Rendering uses the crop box, so only the page's visible area appears in the image.
-            using var image1 = page.GetImage(page.CropBox, imageParams);
+            using var pageImage = page.GetImage(page.CropBox, imageParams);
             
             // Use unique temp filename
             var tempFileName = Path.Combine(_tempDirectory, $"temp_image_{Guid.NewGuid()}.png");
@@ -567,7 +567,7 @@ namespace PdfRestService.Services
             // name keeps concurrent renders from sharing a file.
             try
             {
-                image1.Save(tempFileName, ImageType.PNG);
+                pageImage.Save(tempFileName, ImageType.PNG);
                 return File.ReadAllBytes(tempFileName);
             }
             finally
@@ -651,7 +651,6 @@ namespace PdfRestService.Services
                             PageInsertFlags.All);
                         // Close the source document once its pages are inserted.
                         inputDoc.Close();
-                        var mergedSoFar = mergedDocument.NumPages;
                         inputsMerged++;
                     }
                     catch (Datalogics.PDFL.LibraryException ex) when (ex.Message.Contains("An incorrect structure tree was found in the PDF file but operation continued"))
@@ -724,8 +723,6 @@ namespace PdfRestService.Services
                 inputPath = await SaveFileToDisk(request.File, _uploadDirectory);
 
                 using var lib = DatalogicsLibraryManager.Instance.Acquire();
-                using var outputStream = new MemoryStream();
-                outputStream.Position = 0;
                 using var doc = new Datalogics.PDFL.Document(inputPath);
 
                 // Annotations are left out and spacing is preserved, so only page content text is
