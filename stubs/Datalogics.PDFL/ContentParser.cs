@@ -24,7 +24,7 @@ namespace Datalogics.PDFL
         private readonly Stack<Frame> _frames = new();
         private State _state;
         private int _pathStart = -1;
-        private bool _clips;
+        private bool _pathClips;
         private Text? _text;
         private int _textStart;
         private Matrix _textCtm = new();
@@ -173,22 +173,22 @@ namespace Datalogics.PDFL
                         AddElement(path, _pathStart, end, _state.Ctm);
                     }
                     _pathStart = -1;
-                    _clips = false;
+                    _pathClips = false;
                     break;
                 case "W" or "W*":
-                    _clips = true;
+                    _pathClips = true;
                     break;
                 case "n":
                     // A path that only clips is no element the caller sees; the content keeps it
                     // to move it with the elements it clips.
-                    if (_pathStart >= 0 && _clips)
+                    if (_pathStart >= 0 && _pathClips)
                     {
                         var clip = new ClipPath();
                         clip.SetSource(_source, _pathStart, end, _state.Ctm);
                         _frames.Peek().Clips.Add(clip);
                     }
                     _pathStart = -1;
-                    _clips = false;
+                    _pathClips = false;
                     break;
                 case "Do":
                     if (operands.LastOrDefault() is { Kind: OperandKind.Name } xobjectName)

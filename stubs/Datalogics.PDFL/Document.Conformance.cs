@@ -1,5 +1,5 @@
 // Part of the stand-in for the Datalogics PDF Library (see README.md): PDF/A and PDF/X
-// conversion. A PLAIN STAND-IN: no served package converts a document to these standards, so
+// conversion. A plain stand-in: no served package converts a document to these standards, so
 // nothing is converted (fonts, colours and transparency stay as they are). The document is only
 // rewritten with the conformance it was asked for: the identification in its XMP metadata
 // (pdfaid:part and pdfaid:conformance, or pdfxid:GTS_PDFXVersion), an output intent (GTS_PDFA1 or

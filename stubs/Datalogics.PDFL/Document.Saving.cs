@@ -14,7 +14,7 @@ namespace Datalogics.PDFL
         // The file as opened or last written, which an incremental save appends to, and the
         // document's change count at that moment.
         private byte[]? _baseBytes;
-        private int _baseVersion;
+        private int _baseChangeCount;
 
         /// <summary>The flags that qpdf carries out on the saved file.</summary>
         private const SaveFlags QpdfFlags = SaveFlags.Compressed | SaveFlags.AddFlate | SaveFlags.ReplaceLZW
@@ -32,7 +32,7 @@ namespace Datalogics.PDFL
         {
             // An encrypted file takes no update written in the clear: it is written whole.
             var incremental = (flags & SaveFlags.Full) == 0 && _encryptArguments == null && !_openedEncrypted && _baseBytes != null;
-            if (incremental && _version == _baseVersion)
+            if (incremental && _changeCount == _baseChangeCount)
             {
                 // Unchanged since it was opened or written: an incremental save appends nothing.
                 stream.Write(_baseBytes);
@@ -47,7 +47,7 @@ namespace Datalogics.PDFL
             else
                 bytes = QpdfPass(flags, bytes);
             _baseBytes = bytes;
-            _baseVersion = _version;
+            _baseChangeCount = _changeCount;
             stream.Write(bytes);
         }
 

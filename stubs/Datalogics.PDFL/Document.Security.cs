@@ -11,7 +11,9 @@ namespace Datalogics.PDFL
     public partial class Document
     {
         /// <summary>The permission bits of a PDF security handler's /P entry that <see cref="DocumentPermissions"/> shares.</summary>
-        private const int UserPermissionBits = 0x4 | 0x8 | 0x10 | 0x20 | 0x100 | 0x200 | 0x400 | 0x800;
+        private const int UserPermissionBits = (int)(DocumentPermissions.Print | DocumentPermissions.Edit | DocumentPermissions.Copy
+            | DocumentPermissions.EditNotes | DocumentPermissions.FillAndSign | DocumentPermissions.Accessible
+            | DocumentPermissions.DocumentAssembly | DocumentPermissions.HighQualityPrint);
 
         private DocumentPermissions _permissions;
         // Whether the file opened was encrypted: it then takes no update written in the clear.

@@ -27,9 +27,9 @@ namespace Datalogics.PDFL
         // The bytes the document was opened from, while nothing has changed it: pages are copied
         // out of a re-read of them instead of a fresh save.
         private byte[]? _openedBytes;
-        private int _version;
+        private int _changeCount;
         private PdfDocument? _importCopy;
-        private int _importCopyVersion;
+        private int _importCopyChangeCount;
 
         /// <summary>Creates an empty document with no pages.</summary>
         public Document()
@@ -198,7 +198,7 @@ namespace Datalogics.PDFL
         /// </summary>
         internal void MarkChanged()
         {
-            _version++;
+            _changeCount++;
             _openedBytes = null;
         }
 
@@ -248,7 +248,7 @@ namespace Datalogics.PDFL
                 if (handle.TryGetTarget(out var page) && oldPages.TryGetValue(page.PdfPage, out var index))
                     page.PdfPage = _pdf.Pages[index];
             }
-            _version++;
+            _changeCount++;
             _openedBytes = bytes;
         }
 
@@ -268,11 +268,11 @@ namespace Datalogics.PDFL
         /// </summary>
         private PdfDocument ImportCopy()
         {
-            if (_importCopy != null && _importCopyVersion == _version)
+            if (_importCopy != null && _importCopyChangeCount == _changeCount)
                 return _importCopy;
             _importCopy?.Dispose();
             _importCopy = Open(FileBytesForReading(), _password, PdfDocumentOpenMode.Import);
-            _importCopyVersion = _version;
+            _importCopyChangeCount = _changeCount;
             return _importCopy;
         }
 

@@ -33,8 +33,7 @@ namespace Datalogics.PDFL
             var last = filters.LastOrDefault();
             if (last is "DCTDecode" or "DCT")
             {
-                var jpeg = SKBitmap.Decode(dict.RawData);
-                return jpeg ?? throw new LibraryException("The image's JPEG data cannot be decoded.", LibraryException.CannotOpenFile);
+                return SKBitmap.Decode(dict.RawData) ?? throw new LibraryException("The image's JPEG data cannot be decoded.", LibraryException.CannotOpenFile);
             }
             if (last is "JPXDecode" or "CCITTFaxDecode" or "CCF" or "JBIG2Decode")
                 throw new LibraryException($"Images compressed with {last} cannot be decoded.", LibraryException.CannotOpenFile);
@@ -50,7 +49,7 @@ namespace Datalogics.PDFL
                 var paint = dict.DecodeInverted ? 1 : 0;
                 var bits = new SampleReader(samples, width, 1, 1);
                 for (var i = 0; i < width * height; i++)
-                    rgba[i * 4 + 3] = (byte)(bits.Next(i) == paint ? 255 : 0);
+                    rgba[i * 4 + 3] = (byte)(bits.SampleAt(i) == paint ? 255 : 0);
             }
             else
             {
@@ -61,7 +60,7 @@ namespace Datalogics.PDFL
                 for (var i = 0; i < width * height; i++)
                 {
                     for (var c = 0; c < values.Length; c++)
-                        values[c] = reader.Next(i * values.Length + c);
+                        values[c] = reader.SampleAt(i * values.Length + c);
                     space.ToRgb(values, max, rgba.AsSpan(i * 4, 3));
                     rgba[i * 4 + 3] = 255;
                 }
@@ -86,7 +85,7 @@ namespace Datalogics.PDFL
                 for (var x = 0; x < width; x++)
                 {
                     var index = y * mask.Height / height * mask.Width + x * mask.Width / width;
-                    rgba[(y * width + x) * 4 + 3] = (byte)(reader.Next(index) * 255 / max);
+                    rgba[(y * width + x) * 4 + 3] = (byte)(reader.SampleAt(index) * 255 / max);
                 }
             }
         }
@@ -308,7 +307,7 @@ namespace Datalogics.PDFL
             }
 
             /// <summary>The sample at <paramref name="index"/> (counted across rows), 0 past the data; 16-bit samples keep their high byte.</summary>
-            internal int Next(int index)
+            internal int SampleAt(int index)
             {
                 var row = index / _perRow;
                 var bit = (index % _perRow) * _bits;

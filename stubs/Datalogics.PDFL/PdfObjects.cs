@@ -80,7 +80,7 @@ namespace Datalogics.PDFL
 
         /// <summary>The keys, as names.</summary>
         public IEnumerable<PDFObject> Keys =>
-            Dictionary.Elements.Keys.Select(key => (PDFObject)new PDFName(new PdfName(key), Document)).ToList();
+            Dictionary.Elements.Keys.Select(key => new PDFName(new PdfName(key), Document)).ToList();
 
         /// <summary>The value under <paramref name="key"/> (without the slash), or null.</summary>
         public PDFObject? Get(string key) => Wrap(Dictionary.Elements[Slash(key)], Document);

@@ -36,7 +36,7 @@ namespace Datalogics.PDFL
         private readonly Document _document;
         // The document as PdfPig read it, and the pages' letters read so far, while the document is unchanged.
         private UglyToad.PdfPig.PdfDocument? _pdf;
-        private int _pdfVersion;
+        private int _pdfChangeCount;
         private readonly Dictionary<int, PageLetters> _pages = new();
 
         /// <summary>Creates a text finder for <paramref name="document"/>.</summary>
@@ -82,11 +82,11 @@ namespace Datalogics.PDFL
 
         private PageLetters Letters(int pageIndex)
         {
-            if (_pdf == null || _pdfVersion != _document.Version)
+            if (_pdf == null || _pdfChangeCount != _document.ChangeCount)
             {
                 _pdf?.Dispose();
                 _pdf = _document.OpenWithPdfPig();
-                _pdfVersion = _document.Version;
+                _pdfChangeCount = _document.ChangeCount;
                 _pages.Clear();
             }
             if (!_pages.TryGetValue(pageIndex, out var page))

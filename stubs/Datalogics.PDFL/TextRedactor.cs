@@ -16,7 +16,7 @@ namespace Datalogics.PDFL
         // form under its dictionary, the page's own content under a key object of its own.
         private readonly Dictionary<object, StreamPlan> _streams = new(ReferenceEqualityComparer.Instance);
         private readonly HashSet<PdfDictionary> _formsOpen = new(ReferenceEqualityComparer.Instance);
-        private int _glyph;
+        private int _glyphCount;
 
         private TextRedactor(HashSet<int> remove)
         {
@@ -35,8 +35,8 @@ namespace Datalogics.PDFL
             var pageKey = new object();
             var operations = ContentOperations.Parse(ContentOperations.ReadPage(page));
             redactor.Walk(pageKey, operations, page.Elements.GetDictionary("/Resources"), new TextState());
-            if (redactor._glyph != letterCount)
-                throw new LibraryException($"The page's text cannot be redacted: {redactor._glyph} glyphs were found where {letterCount} letters were read.", LibraryException.CannotRedact);
+            if (redactor._glyphCount != letterCount)
+                throw new LibraryException($"The page's text cannot be redacted: {redactor._glyphCount} glyphs were found where {letterCount} letters were read.", LibraryException.CannotRedact);
 
             foreach (var (key, plan) in redactor._streams)
             {
@@ -107,7 +107,7 @@ namespace Datalogics.PDFL
                     // Word spacing applies to the single-byte code 32 only.
                     var spacing = state.CharSpacing + (bytes.Length == 1 && code == 32 ? state.WordSpacing : 0);
                     var advance = widths.Width(code) + (state.FontSize != 0 ? spacing * 1000 / state.FontSize : 0);
-                    glyphs.Add(new Glyph(bytes, -advance, _remove.Contains(_glyph++)));
+                    glyphs.Add(new Glyph(bytes, -advance, _remove.Contains(_glyphCount++)));
                 }
             }
 
@@ -163,7 +163,7 @@ namespace Datalogics.PDFL
             public bool[] Removed { get; }
 
             /// <summary>The TJ array left: kept glyphs in strings, removed ones and adjustments as numbers.</summary>
-            public ContentOperand ToArray()
+            public ContentOperand ToTJOperand()
             {
                 var items = new List<ContentOperand>();
                 var text = new List<byte>();
@@ -221,7 +221,7 @@ namespace Datalogics.PDFL
                     }
                     if (operation.Operator is "'" or "\"")
                         yield return new ContentOperation("T*", []);
-                    yield return new ContentOperation("TJ", [show.ToArray()]);
+                    yield return new ContentOperation("TJ", [show.ToTJOperand()]);
                 }
             }
         }

@@ -26,7 +26,7 @@ namespace Datalogics.PDFL
 
             foreach (var annotation in annotations.Elements.Select(Document.Resolve).OfType<PdfDictionary>())
             {
-                found |= Opacity(annotation, "/CA", remove);
+                found |= VisitOpacity(annotation, "/CA", remove);
                 if (Document.Resolve(annotation.Elements["/AP"]) is not PdfDictionary appearances)
                     continue;
                 // Each appearance is a form, or a dictionary of forms by state.
@@ -86,7 +86,7 @@ namespace Datalogics.PDFL
 
         private static bool VisitState(PdfDictionary state, bool remove)
         {
-            var found = Opacity(state, "/CA", remove) | Opacity(state, "/ca", remove);
+            var found = VisitOpacity(state, "/CA", remove) | VisitOpacity(state, "/ca", remove);
             var softMask = Document.Resolve(state.Elements["/SMask"]);
             if (softMask != null && (softMask as PdfName)?.Value != "/None")
             {
@@ -106,7 +106,7 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>Whether the opacity <paramref name="key"/> of <paramref name="dictionary"/> is below 1; removed when asked.</summary>
-        private static bool Opacity(PdfDictionary dictionary, string key, bool remove)
+        private static bool VisitOpacity(PdfDictionary dictionary, string key, bool remove)
         {
             var found = dictionary.Elements.ContainsKey(key) && dictionary.Elements.GetReal(key) < 1;
             if (found && remove)

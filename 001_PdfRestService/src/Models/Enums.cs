@@ -34,7 +34,7 @@ public enum ImageQuality
 }
 
 /// <summary>
-/// PDF/A (and PDF 2.0 "PDF/4") conformance levels; each is converted as its RGB or CMYK variant
+/// PDF/A (PDF/A-1 to PDF/A-3, and the PDF 2.0-based PDF/A-4, 4e and 4f) conformance levels; each is converted as its RGB or CMYK variant
 /// after the document's dominant colour space.
 /// </summary>
 public enum PdfAType

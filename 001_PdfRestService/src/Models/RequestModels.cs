@@ -211,7 +211,7 @@ namespace PdfRestService.Models
     public class ReorganizePdfRequest
     {
         /// <summary>
-        /// The main or source PDF file. Renamed from the old “File” property.
+        /// The main or source PDF file.
         /// </summary>
         [Required]
         public required IFormFile File { get; set; }

@@ -332,8 +332,7 @@ public class FormDataService : IFormDataService
         // Most producers carry the user data in xfa:datasets; return just that
         // packet when it parses, falling back to the whole XDP stream so the
         // caller always receives something non-empty.
-        byte[]? datasets = SliceDatasets(packet);
-        return datasets ?? packet;
+        return SliceDatasets(packet) ?? packet;
     }
 
     /// <inheritdoc />

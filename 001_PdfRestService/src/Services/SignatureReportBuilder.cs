@@ -36,7 +36,7 @@ public static class SignatureReportBuilder
         return blocks;
     }
 
-    /// <summary>Biten partijen rapport: één batch-samenvatting die alle bestanden
+    /// <summary>Batchrapport: één batch-samenvatting die alle bestanden
     /// rangschikt op hun eigen regel, gevolgd door een volledige sectie per bestand
     /// (elk met zijn eigen SHA-256, zodat elk deel afzonderlijk ondubbelzinnig is).</summary>
     public static List<ReportBlock> BuildBatchReport(IReadOnlyList<SignatureFileValidation> files)

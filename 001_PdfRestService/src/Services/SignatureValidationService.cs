@@ -172,8 +172,8 @@ public class SignatureValidationService : ISignatureValidationService
         // instead.
         var checkedAt = info.SigningTimeUtc ?? DateTime.UtcNow;
         // With either certificate date missing, CertTimeValid stays false.
-        info.CertTimeValid = info.CertNotBeforeUtc is { } nb && info.CertNotAfterUtc is { } na
-            && checkedAt >= nb && checkedAt <= na;
+        info.CertTimeValid = info.CertNotBeforeUtc is { } notBefore && info.CertNotAfterUtc is { } notAfter
+            && checkedAt >= notBefore && checkedAt <= notAfter;
 
         // Trust: does the certificate chain to a root the machine the API runs on
         // trusts? This is about the validating machine's trust store — it does not
@@ -224,25 +224,25 @@ public class SignatureValidationService : ISignatureValidationService
     /// the PDF hex-string delimiters. Odd-length hex is trimmed to an even length.</summary>
     private static byte[]? ExtractContents(byte[] pdf, int start, int end)
     {
-        int a = -1, b = -1;
+        int hexStart = -1, hexEnd = -1;
         // Scanning stops at the next '>', so the hex is taken from the last '<' before the first
         // '>' in the gap.
         for (int i = start; i < end && i < pdf.Length; i++)
         {
             if (pdf[i] == (byte)'<')
-                a = i + 1;
+                hexStart = i + 1;
             else if (pdf[i] == (byte)'>')
             {
-                b = i;
+                hexEnd = i;
                 break;
             }
         }
 
-        if (a < 0 || b < 0 || b <= a)
+        if (hexStart < 0 || hexEnd < 0 || hexEnd <= hexStart)
             return null;
 
-        var sb = new StringBuilder(b - a);
-        for (int i = a; i < b; i++)
+        var sb = new StringBuilder(hexEnd - hexStart);
+        for (int i = hexStart; i < hexEnd; i++)
         {
             var c = (char)pdf[i];
             // Non-hex characters such as whitespace between digits are dropped before decoding.

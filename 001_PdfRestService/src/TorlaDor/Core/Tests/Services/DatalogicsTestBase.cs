@@ -62,13 +62,13 @@ public abstract class DatalogicsTestBase : IDisposable
     protected static async Task<OperationResult> Run(string id, string[] inputs, params (string Key, object? Value)[] parameters)
     {
         var uploads = Path.Combine(PdfEngine.DataRoot, "Uploads");
-        string[] Left() => Directory.Exists(uploads)
+        string[] LeftoverUploads() => Directory.Exists(uploads)
             ? Directory.GetFiles(uploads).Where(f => !new[] { ".docx", ".xlsx", ".pptx" }.Contains(Path.GetExtension(f))).ToArray()
             : Array.Empty<string>();
-        var before = Left();
+        var before = LeftoverUploads();
         var result = await WorkflowOps.Find(id)!.Execute(new OperationContext(inputs, PdfEngine.PdfService,
             parameters.ToDictionary(p => p.Key, p => p.Value)));
-        Assert.Empty(Left().Except(before));
+        Assert.Empty(LeftoverUploads().Except(before));
         return result;
     }
 

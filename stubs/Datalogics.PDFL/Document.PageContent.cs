@@ -67,7 +67,7 @@ namespace Datalogics.PDFL
         }
 
         /// <summary>A number that changes whenever the document does.</summary>
-        internal int Version => _version;
+        internal int ChangeCount => _changeCount;
 
         /// <summary>Keeps <paramref name="redaction"/> until <see cref="ApplyRedactions"/>.</summary>
         internal void AddRedaction(Redaction redaction) => _redactions.Add(redaction);
