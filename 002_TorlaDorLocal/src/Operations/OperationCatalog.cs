@@ -530,10 +530,10 @@ public static class OperationCatalog
             {
                 // The attachment parameter may resolve to no file, so the operation fails here
                 // before any request is sent.
-                var extra = ctx.FormFileParam("attachment");
-                if (extra == null) return OperationResult.Fail("Choose a file to embed.");
+                var attachment = ctx.FormFileParam("attachment");
+                if (attachment == null) return OperationResult.Fail("Choose a file to embed.");
                 // Exactly one attachment goes into the list.
-                var req = new AddEmbeddedFilesRequest { File = ctx.AsFormFile(), EmbeddedFiles = new List<Microsoft.AspNetCore.Http.IFormFile> { extra }, OutputFileName = ctx.InputBaseName("-attached", ".pdf") };
+                var req = new AddEmbeddedFilesRequest { File = ctx.AsFormFile(), EmbeddedFiles = new List<Microsoft.AspNetCore.Http.IFormFile> { attachment }, OutputFileName = ctx.InputBaseName("-attached", ".pdf") };
                 return OperationResult.FromResponseFlexible(await ctx.Pdf.AddEmbeddedFilesAsync(req), ctx.InputBaseName("-attached", ".pdf"));
             }
         },
@@ -891,34 +891,34 @@ public static class OperationCatalog
             {
                 // Only the success flag is checked before the report is built. A failed analysis
                 // shows its message instead of the report.
-                var a = await ctx.Pdf.AnalyzePdfAsync(new AnalyzePdfRequest { File = ctx.AsFormFile() });
-                if (!a.Success) return OperationResult.Fail(a.Message);
+                var analysis = await ctx.Pdf.AnalyzePdfAsync(new AnalyzePdfRequest { File = ctx.AsFormFile() });
+                if (!analysis.Success) return OperationResult.Fail(analysis.Message);
                 var sb = new System.Text.StringBuilder();
-                sb.AppendLine($"File:        {a.FileName}");
+                sb.AppendLine($"File:        {analysis.FileName}");
                 // N0 adds group separators and no decimals. For example, 1234567 displays as
                 // "1,234,567" under an English culture.
-                sb.AppendLine($"Size:        {a.FileSize:N0} bytes");
-                sb.AppendLine($"Pages:       {a.PageCount}");
-                sb.AppendLine($"PDF version: {a.PdfVersion}");
-                sb.AppendLine($"Title:       {a.Title}");
-                sb.AppendLine($"Author:      {a.Author}");
-                sb.AppendLine($"Producer:    {a.Producer}");
-                sb.AppendLine($"Permissions: {a.Permissions}");
+                sb.AppendLine($"Size:        {analysis.FileSize:N0} bytes");
+                sb.AppendLine($"Pages:       {analysis.PageCount}");
+                sb.AppendLine($"PDF version: {analysis.PdfVersion}");
+                sb.AppendLine($"Title:       {analysis.Title}");
+                sb.AppendLine($"Author:      {analysis.Author}");
+                sb.AppendLine($"Producer:    {analysis.Producer}");
+                sb.AppendLine($"Permissions: {analysis.Permissions}");
                 sb.AppendLine();
-                sb.AppendLine($"Tagged:            {a.Tagged}");
-                sb.AppendLine($"Image only:        {a.ImageOnly}");
-                sb.AppendLine($"Linearized:        {a.IsLinearized}");
-                sb.AppendLine($"PDF/A:             {a.IsPdfA}");
-                sb.AppendLine($"Has bookmarks:     {a.HasBookmarks}");
-                sb.AppendLine($"Has annotations:   {a.HasAnnotations}");
-                sb.AppendLine($"Contains signature:{a.ContainsSignature}");
-                sb.AppendLine($"Contains JS:       {a.ContainsJavaScript}");
-                sb.AppendLine($"AcroForms:         {a.ContainsAcroForms}");
-                sb.AppendLine($"XFA forms:         {a.ContainsXfaForms}");
-                sb.AppendLine($"Embedded files:    {a.ContainsEmbeddedFiles}");
-                sb.AppendLine($"Embedded fonts:    {a.HasEmbeddedFonts}");
-                sb.AppendLine($"Open password:     {a.HasOpenPassword}");
-                sb.AppendLine($"Transparency:      {a.ContainsTransparency}");
+                sb.AppendLine($"Tagged:            {analysis.Tagged}");
+                sb.AppendLine($"Image only:        {analysis.ImageOnly}");
+                sb.AppendLine($"Linearized:        {analysis.IsLinearized}");
+                sb.AppendLine($"PDF/A:             {analysis.IsPdfA}");
+                sb.AppendLine($"Has bookmarks:     {analysis.HasBookmarks}");
+                sb.AppendLine($"Has annotations:   {analysis.HasAnnotations}");
+                sb.AppendLine($"Contains signature:{analysis.ContainsSignature}");
+                sb.AppendLine($"Contains JS:       {analysis.ContainsJavaScript}");
+                sb.AppendLine($"AcroForms:         {analysis.ContainsAcroForms}");
+                sb.AppendLine($"XFA forms:         {analysis.ContainsXfaForms}");
+                sb.AppendLine($"Embedded files:    {analysis.ContainsEmbeddedFiles}");
+                sb.AppendLine($"Embedded fonts:    {analysis.HasEmbeddedFonts}");
+                sb.AppendLine($"Open password:     {analysis.HasOpenPassword}");
+                sb.AppendLine($"Transparency:      {analysis.ContainsTransparency}");
                 return OperationResult.Text(sb.ToString(), "Analysis complete.");
             }
         },
@@ -967,7 +967,7 @@ public static class OperationCatalog
                 }
 
                 // Single file keeps the detailed report; several collapse to a batch report.
-                var signer = Environment.UserName;
+                var requestedBy = Environment.UserName;
                 // With one file the detailed report is built; with two or more, the batch report
                 // summarises all of them. An empty input list would take the batch branch.
                 var blocks = files.Count == 1
@@ -979,7 +979,7 @@ public static class OperationCatalog
                 var report = await ctx.Pdf.GenerateReportPdfAsync(blocks, new PdfRestService.Models.ReportOptions
                 {
                     Title = "PDF Signature Validation Report",
-                    SubtitleLines = PdfRestService.Services.SignatureReportBuilder.BuildSubtitleLines(DateTime.UtcNow, signer),
+                    SubtitleLines = PdfRestService.Services.SignatureReportBuilder.BuildSubtitleLines(DateTime.UtcNow, requestedBy),
                     HeaderImagePath = Path.Combine(assets, "bravaza-logo.png"),
                     FooterImagePath = Path.Combine(assets, "pdfa-member-badge.png"),
                     FooterLine = "Bravaza TorlaDor Local"
@@ -1070,13 +1070,13 @@ public static class OperationCatalog
     /// computed once and shared by the request and the result, so the two always agree.
     /// </summary>
     private static PdfOperationDescriptor SimplePdfOp(
-        string id, string name, OperationCategory category, string description,
+        string id, string displayName, OperationCategory category, string description,
         System.Func<OperationContext, string, Task<PdfOperationResponse>> call, string outExt, bool requiresFormsModule = false)
     {
         return new PdfOperationDescriptor
         {
-            Id = id, DisplayName = name, Category = category, Description = description,
-            AcceptedExtensions = new[] { ".pdf" }, MinInputs = 1, MaxInputs = 1,
+            Id = id, DisplayName = displayName, Category = category, Description = description,
+            AcceptedExtensions = Pdf, MinInputs = 1, MaxInputs = 1,
             RequiresFormsModule = requiresFormsModule,
             Execute = async ctx =>
             {

@@ -41,7 +41,7 @@ public sealed class PdfOperationDescriptor
     /// <summary>
     /// Optional custom view model for an operation whose inputs/outputs don't fit the generic
     /// parameter editor (text in → file out, or file in → text out). When set, the center panel
-    /// is rendered from this view model instead of <see cref="ParameterEditorControl"/>.
+    /// is rendered from this view model instead of <see cref="Views.ParameterEditor"/>.
     /// </summary>
     public Func<object>? CustomViewModel { get; init; }
 }

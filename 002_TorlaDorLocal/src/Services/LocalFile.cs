@@ -8,7 +8,7 @@ namespace TorlaDor.Local.Services;
 /// <c>PdfRestService.Services</c> methods the web API does, with zero service changes.
 /// The stream is opened lazily and disposed by the service; nothing is ever uploaded
 /// because none of these services do network IO — they only touch memory + the local
-/// caravan/license files.
+/// config/license files.
 /// </summary>
 public static class LocalFile
 {

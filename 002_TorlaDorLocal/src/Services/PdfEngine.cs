@@ -14,7 +14,7 @@ namespace TorlaDor.Local.Services;
 /// </summary>
 public static class PdfEngine
 {
-    /// <summary>Per-user data root: %LOCALAPPDATA%\TorlaDor (temp, output, caravans, license).</summary>
+    /// <summary>Per-user data root: %LOCALAPPDATA%\TorlaDor (temp, output, configs, license).</summary>
     public static string DataRoot { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorlaDor");
 

@@ -11,6 +11,6 @@ public enum SaveMode
 {
     /// <summary>Show a save dialog for every output (default).</summary>
     AskEveryTime,
-    /// <summary>Save every output to <see cref="FolderSaveService.DefaultFolder"/>.</summary>
+    /// <summary>Save every output to <see cref="UserSettings.DefaultOutputFolder"/>.</summary>
     UseDefaultFolder
 }

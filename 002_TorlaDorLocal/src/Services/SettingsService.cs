@@ -13,10 +13,9 @@ public sealed class WindowSettings
 }
 
 /// <summary>
-/// User-level settings, written to Configs\settings.json under the app's data root. First shipped piece of app
-/// UX (ROADMAP "App UX"): where tools save their output, the default OCR language, window geometry,
-/// and the focus clipboard (recent tools + recent files). The editor's per-file *session* layer
-/// (open files, per-file outcomes, per-file undo) rides on a later app version — see ROADMAP.
+/// User-level settings, written to Configs\settings.json under the app's data root. They hold where tools save
+/// their output, the default OCR language, window geometry,
+/// and the recent lists (recent tools + recent files).
 /// </summary>
 public sealed class UserSettings
 {
@@ -29,11 +28,11 @@ public sealed class UserSettings
     /// <summary>Default language for OCR (Tesseract language name, e.g. "English").</summary>
     public string DefaultOcrLanguage { get; set; } = "English";
     public WindowSettings Window { get; set; } = new();
-    /// <summary>Focus clipboard: recently used tools (most recent first).</summary>
+    /// <summary>Recently used tools (most recent first).</summary>
     public List<string> RecentToolIds { get; set; } = new();
-    /// <summary>Focus clipboard: recently opened files (most recent first).</summary>
+    /// <summary>Recently opened files (most recent first).</summary>
     public List<string> RecentFiles { get; set; } = new();
-    /// <summary>Which way the app looks — System, Light, or Dark. See <see cref="AppThemeRuntime"/>.</summary>
+    /// <summary>Which way the app looks — System, Light, or Dark. See <see cref="ThemeManager"/>.</summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public AppTheme Theme { get; set; }
 

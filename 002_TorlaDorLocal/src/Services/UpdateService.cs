@@ -12,10 +12,10 @@ namespace TorlaDor.Local.Services;
 ///   { "version": "1.2.0", "url": "https://updates.example/pdfhublocal/TorlaDorLocal-Setup-1.2.0.exe", "notes": "…" }
 ///
 /// (`version` matching or below the running build's `AssemblyVersion` produces no prompt.)
-/// Once a day (and on demand via the Help tab) the app fetches that JSON, compares versions, and if
+/// Once a day (and on demand from the About dialog) the app fetches that JSON, compares versions, and if
 /// a new one is there offers the download; on confirm the setup *.exe is downloaded to the local temp
 /// folder and launched (UAC will re-elevate as needed) and the current process shuts down. No silent
-/// network calls — DESIGN.md forbids any quiet network path; this is the one exception and it's
+/// network calls: this is the one exception and it's
 /// visible, manual-capable, and tells the owner.
 /// </summary>
 public static class UpdateService
@@ -23,7 +23,7 @@ public static class UpdateService
     /// <summary>The static manifest — bare JSON, published alongside the setup at the same path.</summary>
     public const string ManifestUrl = "https://updates.example/pdfhublocal/latest.json";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    private static readonly JsonSerializerOptions Web = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>The version this build carries — the assembly version.</summary>
     public static Version CurrentVersion => typeof(UpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0);
@@ -38,7 +38,7 @@ public static class UpdateService
         try
         {
             string json = await Http.GetStringAsync(ManifestUrl);
-            var m = JsonSerializer.Deserialize<Manifest>(json, Web);
+            var m = JsonSerializer.Deserialize<Manifest>(json, JsonOptions);
             if (m == null || string.IsNullOrWhiteSpace(m.Url) || !System.Version.TryParse(m.Version, out var v)) return null;
             return v > CurrentVersion ? new UpdateInfo(v, m.Url, m.Notes!) : null;
         }
@@ -63,7 +63,7 @@ public static class UpdateService
         Prompt(info, allowSkip: true);
     }
 
-    /// <summary>Explicit check from the Help tab — always answers, including "you're up to date" and connection failures.</summary>
+    /// <summary>Explicit check from the About dialog — always answers, including "you're up to date" and connection failures.</summary>
     public static async Task CheckManuallyAsync(Window? owner)
     {
         UpdateInfo? info;
@@ -78,7 +78,7 @@ public static class UpdateService
         }
         if (info == null)
         {
-            // No notification colours (DESIGN.md): a neutral MessageBox.
+            // No notification colours: a neutral MessageBox.
             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                 System.Windows.MessageBox.Show(owner, $"You're up to date (version {Display(CurrentVersion)}).",
                     "TorlaDor Local", MessageBoxButton.OK, MessageBoxImage.Information));
@@ -97,10 +97,10 @@ public static class UpdateService
             string text = $"TorlaDor Local {Display(info.Version)} is available " +
                           $"(you have {Display(CurrentVersion)}).{notes}\n\nDownload and install it now?";
             var buttons = allowSkip ? MessageBoxButton.YesNoCancel : MessageBoxButton.YesNo;
-            string yesText = allowSkip ? "Update available" : "Update available";
+            string caption = "Update available";
             var r = (owner != null
-                ? MessageBox.Show(owner, text, yesText, buttons, MessageBoxImage.Information)
-                : MessageBox.Show(text, yesText, buttons, MessageBoxImage.Information));
+                ? MessageBox.Show(owner, text, caption, buttons, MessageBoxImage.Information)
+                : MessageBox.Show(text, caption, buttons, MessageBoxImage.Information));
             if (r == MessageBoxResult.Yes) { _ = DownloadAndLaunchAsync(info); return; }
             if (r == MessageBoxResult.Cancel && allowSkip)             // "Cancel" = skip this version (startup only)
             {
@@ -116,8 +116,7 @@ public static class UpdateService
     {
         try
         {
-            string temp = Path.GetTempPath();
-            string file = Path.Combine(temp, $"TorlaDorLocal-Setup-{info.Version}.exe");
+            string file = Path.Combine(Path.GetTempPath(), $"TorlaDorLocal-Setup-{info.Version}.exe");
             byte[] bytes = await Http.GetByteArrayAsync(info.Url);
             await File.WriteAllBytesAsync(file, bytes);
             Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });       // runs the installer, which elevates as needed

@@ -7,11 +7,11 @@ namespace TorlaDor.Local.Services;
 /// <summary>
 /// Runs a <see cref="WorkflowDefinition"/> — an ordered, linear chain of existing ops: step N's PDF
 /// output becomes step N+1's only input (ordered pipeline only, no branching/loops,
-/// no scripting — see ROADMAP "Workflow builder" v2).
+/// no scripting).
 ///
 /// Every step reuses the exact same <see cref="PdfOperationDescriptor.Execute"/> delegate and
 /// <see cref="OperationResult"/> contract the manual menu-launched flows use via
-/// <c>MainWindow.RunBgOperationAsync</c>/<c>AssessAndMaybeRepairAsync</c> — so "each step failed" is a
+/// <c>OperationViewModel.RunSingleAsync</c>/<c>HandleResultAsync</c> — so "each step failed" is a
 /// <see cref="OperationResult.Success"/> == false return from that delegate, surfaced immediately with
 /// the step number and operation name; the chain stops there (never silently skips a failed step and
 /// continues on the original input) and every intermediate temp file is deleted, success or failure.
@@ -23,7 +23,7 @@ public static class WorkflowRunner
     /// <param name="def">The workflow to run. An empty step list returns a failed result, never a silently-"successful" no-op.</param>
     /// <param name="inputPath">The original source file — step 1's first input.</param>
     /// <param name="pdf">The PDF engine handle (defaults to <see cref="PdfEngine.PdfService"/>) — passed onward to each step's <see cref="OperationContext"/>.</param>
-    /// <param name="onProgress">Optional per-step status text ("Step 2/3: Watermark…") — never a template; the last step's own result is returned untouched so its own restyle/commit path (<c>StudioSaveService</c>) behaves exactly as a manual run's would.</param>
+    /// <param name="onProgress">Optional per-step status text ("Step 2/3: Watermark…") — never a template; the last step's own result is returned untouched so its own restyle/commit path (<c>OperationViewModel.HandleResultAsync</c>) behaves exactly as a manual run's would.</param>
     public static async Task<OperationResult> RunAsync(
         WorkflowDefinition def,
         string inputPath,

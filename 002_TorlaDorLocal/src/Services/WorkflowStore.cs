@@ -6,10 +6,8 @@ using PdfRestService.Services;
 namespace TorlaDor.Local.Services;
 
 /// <summary>
-/// Saved user workflows — one JSON each under Configs\Workflows in the app's data root (ROADMAP
-/// "Workflow builder" v2: one .json per workflow, the same pattern as the batch-queue
-/// presets in <see cref="TileSettingsService"/>). Canonical format reference (fields NEVER removed
-/// or renamed once shipped — see ROADMAP's Workflow JSON format discipline paragraph):
+/// Saved user workflows — one JSON each under Configs\Workflows in the app's data root. Canonical format
+/// reference (fields NEVER removed or renamed once shipped):
 ///
 /// {
 ///   "name": "Compress then watermark",
@@ -19,7 +17,7 @@ namespace TorlaDor.Local.Services;
 ///   ]
 /// }
 ///
-/// "operationId" MUST match a <see cref="PdfOperationDescriptor.StableId"/> exposed by
+/// "operationId" MUST match a <see cref="PdfOperationDescriptor.Id"/> exposed by
 /// <see cref="WorkflowOps"/> — display names and menu order are cosmetic and may change; these ids may not.
 /// </summary>
 public static class WorkflowStore
@@ -27,14 +25,14 @@ public static class WorkflowStore
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>Folder holding one .json file per saved workflow.</summary>
-    public static string Directory_ { get; } = Path.Combine(PdfEngine.DataRoot, "Configs", "Workflows");
+    public static string WorkflowsFolder { get; } = Path.Combine(PdfEngine.DataRoot, "Configs", "Workflows");
 
     /// <summary>Every saved workflow, ordered by name. Unreadable files are skipped, not fatal.</summary>
     public static List<WorkflowDefinition> LoadAll()
     {
         var list = new List<WorkflowDefinition>();
-        if (!Directory.Exists(Directory_)) return list;
-        foreach (var file in Directory.EnumerateFiles(Directory_, "*.json"))
+        if (!Directory.Exists(WorkflowsFolder)) return list;
+        foreach (var file in Directory.EnumerateFiles(WorkflowsFolder, "*.json"))
         {
             try
             {
@@ -50,7 +48,7 @@ public static class WorkflowStore
     /// <summary>Saves under a filesystem-safe version of <see cref="WorkflowDefinition.Name"/>; an existing file of the same name is overwritten.</summary>
     public static void Save(WorkflowDefinition def)
     {
-        Directory.CreateDirectory(Directory_);
+        Directory.CreateDirectory(WorkflowsFolder);
         File.WriteAllText(PathFor(def.Name), JsonSerializer.Serialize(def, JsonOptions));
     }
 
@@ -66,6 +64,6 @@ public static class WorkflowStore
     {
         string safe = string.Concat(name.Trim().Split(Path.GetInvalidFileNameChars()));
         if (string.IsNullOrWhiteSpace(safe)) safe = "workflow";
-        return Path.Combine(Directory_, safe + ".json");
+        return Path.Combine(WorkflowsFolder, safe + ".json");
     }
 }

@@ -8,7 +8,7 @@ using TorlaDor.Local.Services;
 
 namespace TorlaDor.Local.ViewModels;
 
-/// <summary>One tool tile on the dashboard.</summary>
+/// <summary>The open tool's view: its inputs, parameters and result.</summary>
 public partial class OperationViewModel : ObservableObject
 {
     private readonly IDialogService _dialogs;
@@ -233,7 +233,7 @@ public partial class OperationViewModel : ObservableObject
         }
 
         // Single binary result.
-        if (result.Bytes is { Length: > 0 } bytes)
+        if (result.Bytes is { Length: > 0 })
         {
             var ext = Path.GetExtension(result.SuggestedFileName);
             var target = ResolveSaveDestination(result.SuggestedFileName, ext);

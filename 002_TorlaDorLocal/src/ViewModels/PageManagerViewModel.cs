@@ -129,7 +129,7 @@ public partial class PageManagerViewModel : ObservableObject
 
             // Output may come back as bytes or as a file path; inline bytes win, and an empty
             // result from both is an error.
-            byte[] outBytes = res.FileContent is { Length: > 0 } c ? res.FileContent
+            byte[] outBytes = res.FileContent is { Length: > 0 } ? res.FileContent
                 : !string.IsNullOrEmpty(res.FilePath) && File.Exists(res.FilePath) ? File.ReadAllBytes(res.FilePath) : Array.Empty<byte>();
             if (outBytes.Length == 0) { Status = "No output produced."; return; }
             File.WriteAllBytes(dest, outBytes);
